@@ -1,0 +1,48 @@
+using System;
+using System.Net.Sockets;
+
+namespace DradeRix
+{
+    /// <summary>
+    ///     Class that represents an asynchronous operation
+    /// </summary>
+    public class AsyncIBusMessageResult
+    {
+        /// <inheritdoc />
+        public AsyncIBusMessageResult(NetworkStream networkStream, int byteCount, string customInfo = "")
+            : this(networkStream, new PingMessage(), byteCount, customInfo)
+        {
+        }
+
+        /// <inheritdoc />
+        public AsyncIBusMessageResult(NetworkStream networkStream, iIBusMessage ibusMessage, int byteCount,
+            string customInfo = "")
+        {
+            if (networkStream == null) throw new ArgumentNullException("networkStream");
+            if (ibusMessage == null) throw new ArgumentNullException("ibusMessage");
+            NetorkStream = networkStream;
+            IBusMessage = ibusMessage;
+            // A non-positive count is stored as -1, so callers can test for "no fixed length"
+            // instead of zero.
+            NumberOfBytesToRead = (byteCount > 0) ? byteCount : -1;
+            // Allocated from the raw count, so a negative byteCount throws OverflowException here
+            // rather than yielding an empty buffer.
+            Buffer = new byte[byteCount];
+            CustomInfo = customInfo;
+        }
+
+        /// <summary>
+        /// Set once in the constructor and never null; both constructors reject a null stream.
+        /// </summary>
+        public NetworkStream NetorkStream { get; private set; }
+        public iIBusMessage IBusMessage { get; private set; }
+        public int NumberOfBytesToRead { get; private set; }
+        public byte[] Buffer { get; set; }
+    
+
+        /// <summary>
+        ///     Gets any data associated with this async operation.
+        /// </summary>
+        public string CustomInfo { get; private set; }
+    }
+}

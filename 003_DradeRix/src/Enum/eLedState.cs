@@ -1,0 +1,8 @@
+namespace DradeRix.Enum {
+    /// <summary>
+    /// Display state for an LED.
+    /// </summary>
+    public enum eLedState {
+        eOff, eBlink, eOn
+    }
+}
