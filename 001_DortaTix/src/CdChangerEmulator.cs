@@ -43,7 +43,7 @@ namespace DortaTix
                 if (_piIsPlay == value)
                     return;
 
-                Logger.Log(new LogMessage("old Value: '" + _piIsPlay + "' new value: '" + value + "'", eLogLvl.Debug, CLASS_NAME + ".PropPiIsPlay"));
+                Logger.Log(new LogMessage("old Value: '" + _piIsPlay + "' new value: '" + value + "'", eLogLvl.eDEBUG, CLASS_NAME + ".PropPiIsPlay"));
 
                 _piIsPlay = value;
                 RaiseOnPropertyChanged("PiIsPlay");
@@ -63,7 +63,7 @@ namespace DortaTix
                 if (_carIsUnlocked == value)
                     return;
 
-                Logger.Log(new LogMessage("old Value: " + _carIsUnlocked + " new value: " + value, eLogLvl.Debug, CLASS_NAME + ".CarIsUnlocked"));
+                Logger.Log(new LogMessage("old Value: " + _carIsUnlocked + " new value: " + value, eLogLvl.eDEBUG, CLASS_NAME + ".CarIsUnlocked"));
 
                 _carIsUnlocked = value;
                 OnCarLockStateStateChanged();
@@ -80,7 +80,7 @@ namespace DortaTix
                 if (_ignitionState == value)
                     return;
 
-                Logger.Log(new LogMessage("old Value: " + _ignitionState + " new value: " + value, eLogLvl.Debug, CLASS_NAME + ".IgnitionState"));
+                Logger.Log(new LogMessage("old Value: " + _ignitionState + " new value: " + value, eLogLvl.eDEBUG, CLASS_NAME + ".IgnitionState"));
 
                 _ignitionState = value;
                 OnIgnitionStateChanged();
@@ -97,7 +97,7 @@ namespace DortaTix
                 if (_cdChangerOnline == value)
                     return;
 
-                Logger.Log(new LogMessage("old Value: " + _cdChangerOnline + " new value: " + value, eLogLvl.Debug, CLASS_NAME + ".CdChangerOnline"));
+                Logger.Log(new LogMessage("old Value: " + _cdChangerOnline + " new value: " + value, eLogLvl.eDEBUG, CLASS_NAME + ".CdChangerOnline"));
 
                 _cdChangerOnline = value;
                 RaiseOnPropertyChanged("CdChangerOnline");
@@ -138,7 +138,7 @@ namespace DortaTix
         {
             string senderInfo = CLASS_NAME + ".Start";
 
-            Logger.Log(new LogMessage("Start CdChanger", eLogLvl.Info, senderInfo));
+            Logger.Log(new LogMessage("Start CdChanger", eLogLvl.eINFO0, senderInfo));
             Connect();
             DoJob(Alive());
             DoJob(Init());
@@ -159,13 +159,13 @@ namespace DortaTix
             // OnCarLockStateStateChanged restarts them when the car is unlocked.
             if (!CarIsUnlocked)
             {
-                Logger.Log(new LogMessage("Car Locked --> Stop sending Init", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("Car Locked --> Stop sending Init", eLogLvl.eINFO0, senderInfo));
                 return;
             }
 
             if (CdChangerOnline)
             {
-                Logger.Log(new LogMessage("CdChanger in Session --> Stop sending Init", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("CdChanger in Session --> Stop sending Init", eLogLvl.eINFO0, senderInfo));
                 return;
             }
             
@@ -174,14 +174,14 @@ namespace DortaTix
             if (_counterInit < 5)
             {
                 _counterInit++;
-                Logger.Log(new LogMessage("CdChanger not yet in Session --> Send Init " + _counterInit + "th time", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("CdChanger not yet in Session --> Send Init " + _counterInit + "th time", eLogLvl.eINFO0, senderInfo));
                 DoJob(Init());
                 DoJob(State());
             }
 
             else
             {
-                Logger.Log(new LogMessage("No Response --> giving Up", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("No Response --> giving Up", eLogLvl.eINFO0, senderInfo));
                 // Giving up also stops the periodic state responses, because State started that
                 // timer on every attempt.
                 _timerSendResponseToRadio.Stop();
@@ -202,12 +202,12 @@ namespace DortaTix
             DoJob(State(), true);
             if (this.IgnitionState != eIgnition.Off)
             {
-                Logger.Log(new LogMessage("Time to send new Response --> Restart Timer", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("Time to send new Response --> Restart Timer", eLogLvl.eINFO0, senderInfo));
                 _timerSendResponseToRadio.Start();
             }
             else
             {
-                Logger.Log(new LogMessage(string.Format("Ignition: {0} --> stop Timer", this.IgnitionState), eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage(string.Format("Ignition: {0} --> stop Timer", this.IgnitionState), eLogLvl.eINFO0, senderInfo));
             }
         }
 
@@ -219,19 +219,19 @@ namespace DortaTix
             // only if the earlier limit has not been reached.
             if (CarIsUnlocked && !CdChangerOnline)
             {
-                Logger.Log(new LogMessage("Car Unlocked --> restart Communication", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("Car Unlocked --> restart Communication", eLogLvl.eINFO0, senderInfo));
                 DoJob(Init());
                 _timerStartCommunication.Start();
             }
 
             else if (!CarIsUnlocked && IgnitionState == eIgnition.Off)
             {
-                Logger.Log(new LogMessage("Car Locked and Ignition OFF--> stop Communication", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("Car Locked and Ignition OFF--> stop Communication", eLogLvl.eINFO0, senderInfo));
                 _timerSendResponseToRadio.Stop();
                 CdChangerOnline = false;
             }
             else if (IgnitionState != eIgnition.Off)
-                Logger.Log(new LogMessage("Ignition on --> nothing to do", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("Ignition on --> nothing to do", eLogLvl.eINFO0, senderInfo));
         }
 
         private void OnIgnitionStateChanged()
@@ -242,13 +242,13 @@ namespace DortaTix
             {
                 if (_timerSendResponseToRadio.Enabled)
                 {
-                    Logger.Log(new LogMessage("Ignition Off --> stop _timerSendResponseToRadio", eLogLvl.Info, senderInfo));
+                    Logger.Log(new LogMessage("Ignition Off --> stop _timerSendResponseToRadio", eLogLvl.eINFO0, senderInfo));
                     _timerSendResponseToRadio.Stop();
                 }
             }
             else if (!CdChangerOnline && !_timerStartCommunication.Enabled)
             {
-                Logger.Log(new LogMessage("Ignition " + IgnitionState + " --> start TimerRadioRequestTimeOut", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("Ignition " + IgnitionState + " --> start TimerRadioRequestTimeOut", eLogLvl.eINFO0, senderInfo));
                 // Turning the ignition on resets the retry count, so a new five-attempt init
                 // sequence starts. Nothing happens if a session is already running or retries are
                 // already under way.
@@ -261,13 +261,13 @@ namespace DortaTix
         {
             string senderInfo = CLASS_NAME + ".dtor";
 
-            Logger.Log(new LogMessage("Quit CdChangerEmulator --> Cancel Thread", eLogLvl.Warning, senderInfo));
+            Logger.Log(new LogMessage("Quit CdChangerEmulator --> Cancel Thread", eLogLvl.eWARNING, senderInfo));
             // The finalizer runs on the finalizer thread and still tries to send a disconnect over
             // the current connection.
             if (_workerRecieveMessage.IsBusy)
                 _workerRecieveMessage.CancelAsync();
 
-            Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.Info, senderInfo));
+            Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.eINFO0, senderInfo));
             Send(new DisconnectMessage());
         }
 
@@ -325,16 +325,16 @@ namespace DortaTix
 
                 switch (msg.TelegramEnum)
                 {
-                    case eTelegram.Stop:
-                    case eTelegram.PlayPressed:
-                    case eTelegram.PausePressed:
-                    case eTelegram.TitlePlus:
-                    case eTelegram.TitleMinus:
-                    case eTelegram.Alive:
-                    case eTelegram.M7F1:
-                    case eTelegram.InitRequestPib:
-                    case eTelegram.CommunicationInit:
-                        Logger.Log(new LogMessage("CDC new Message: " + msg.TelegramEnum + " " + msg.MessageString, msg.TelegramEnum == eTelegram.UNKNONW ? eLogLvl.Trace : eLogLvl.Info, senderInfo));
+                    case eTelegram.eRadCdStop:
+                    case eTelegram.eRadCdPlay:
+                    case eTelegram.eRadCdPause:
+                    case eTelegram.eRadCdNext:
+                    case eTelegram.eRadCdPrev:
+                    case eTelegram.eRadCdRegAlive:
+                    case eTelegram.eRadCdM7F1:
+                    case eTelegram.eRadGtLcdClear_NoDisplayRequired:
+                    case eTelegram.eRadCdReqState:
+                        Logger.Log(new LogMessage("CDC new Message: " + msg.TelegramEnum + " " + msg.MessageString, msg.TelegramEnum == eTelegram.eNoTelegram ? eLogLvl.eDEBUG : eLogLvl.eINFO0, senderInfo));
                         break;
                 }
 
@@ -342,7 +342,7 @@ namespace DortaTix
                 {
                     // An init request from the radio is answered with an init message, and the
                     // retry timer is restarted, only while no session is running.
-                    case eTelegram.InitRequestPib:
+                    case eTelegram.eRadGtLcdClear_NoDisplayRequired:
                         if(!CdChangerOnline)
                         {
                             DoJob(Init());
@@ -350,40 +350,40 @@ namespace DortaTix
                         }
                         break;
                      
-                    case eTelegram.PausePressed:
-                    case eTelegram.Stop:
+                    case eTelegram.eRadCdPause:
+                    case eTelegram.eRadCdStop:
                         PiIsPlay = false;
                         break;
-                    case eTelegram.PlayPressed:
+                    case eTelegram.eRadCdPlay:
                         PiIsPlay = true;
                         break;
                     // Next track sends the state first and then increments the counter, while
                     // previous track decrements first. The state is built only after the 300 ms
                     // delay in its task, so both cases report the updated track number.
-                    case eTelegram.TitlePlus:
+                    case eTelegram.eRadCdNext:
                         SendStateDelayed();
                         _trackCounter += 1;
                         break;
-                    case eTelegram.TitleMinus:
+                    case eTelegram.eRadCdPrev:
                         // A byte decrement from 0 wraps to 255. State then resets any value of
                         // 0x98 or above to 1.
                         _trackCounter -= 1;
                         SendStateDelayed();
                         break;
-                    case eTelegram.M7F1:
+                    case eTelegram.eRadCdM7F1:
                         DoJob(M7F1Answer());
                         break;
-                    case eTelegram.Alive:
+                    case eTelegram.eRadCdRegAlive:
                         DoJob(Alive());
                         break;
-                    case eTelegram.CommunicationInit:
+                    case eTelegram.eRadCdReqState:
                         // The radio's CommunicationInit starts the session: the init counter is
                         // reset and the current state goes out at high priority.
                         _counterInit = 0;
                         DoJob(State(), true);
                         if (!CdChangerOnline)
                         {
-                            Logger.Log(new LogMessage("CdChanger in Session", eLogLvl.Info, senderInfo));
+                            Logger.Log(new LogMessage("CdChanger in Session", eLogLvl.eINFO0, senderInfo));
                             CdChangerOnline = true;
                         }
                         break;
@@ -400,17 +400,17 @@ namespace DortaTix
             var t = new Task(() =>
             {
                 int timeOut = 300;
-                Logger.Log(new LogMessage(string.Format("send play state delayed: '{0}'ms", timeOut), eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage(string.Format("send play state delayed: '{0}'ms", timeOut), eLogLvl.eINFO0, senderInfo));
                 Thread.Sleep(timeOut);
                 // Sends the state 300 ms after a track change, always as playing because forcePlay
                 // is true.
                 DoJob(State(true));
-                Logger.Log(new LogMessage(string.Format("sent play state delayed: '{0}'ms", timeOut), eLogLvl.Debug, senderInfo));
+                Logger.Log(new LogMessage(string.Format("sent play state delayed: '{0}'ms", timeOut), eLogLvl.eDEBUG, senderInfo));
             });
             t.Start();
             t.ContinueWith((task) =>
             {
-                Logger.Log(new LogMessage(string.Format("Error executing sending play state: {0}", task.Exception), eLogLvl.Error, senderInfo));
+                Logger.Log(new LogMessage(string.Format("Error executing sending play state: {0}", task.Exception), eLogLvl.eERROR, senderInfo));
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
@@ -425,14 +425,14 @@ namespace DortaTix
 
             if (e.Cancelled)
             {
-                Logger.Log(new LogMessage("canceled Worker", eLogLvl.Fatal, senderInfo));
+                Logger.Log(new LogMessage("canceled Worker", eLogLvl.eERROR, senderInfo));
             }
             else if (e.Error != null)
             {
-                Logger.Log(new LogMessage(sender + " ErrorMessage: " + e.Error.Message + " CallStack: " + e.Error.StackTrace + " Source: " + e.Error.Source + " Methode: " + e.Error.TargetSite + e.Error, eLogLvl.Error, senderInfo));
+                Logger.Log(new LogMessage(sender + " ErrorMessage: " + e.Error.Message + " CallStack: " + e.Error.StackTrace + " Source: " + e.Error.Source + " Methode: " + e.Error.TargetSite + e.Error, eLogLvl.eERROR, senderInfo));
             }
             else if (e.Result != null)
-                Logger.Log(new LogMessage(e.Result.ToString(), eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage(e.Result.ToString(), eLogLvl.eINFO0, senderInfo));
         }
 
         #endregion
@@ -458,13 +458,13 @@ namespace DortaTix
         private bool Reconnect()
         {
             string senderInfo = CLASS_NAME + ".Reconnect";
-            Logger.Log(new LogMessage("Reconnect", eLogLvl.Warning, senderInfo));
+            Logger.Log(new LogMessage("Reconnect", eLogLvl.eWARNING, senderInfo));
 
             // The flag keeps a reconnect from running twice when a send failure and a connect
             // failure both trigger it.
             if (mSemaphoreReconnect)
             {
-                Logger.Log(new LogMessage("Reconnect in Action --> return", eLogLvl.Warning, senderInfo));
+                Logger.Log(new LogMessage("Reconnect in Action --> return", eLogLvl.eWARNING, senderInfo));
                 return false;
             }
             mSemaphoreReconnect = true;
@@ -486,7 +486,7 @@ namespace DortaTix
 
                 // This return leaves mSemaphoreReconnect set, so after giving up every later
                 // Reconnect call returns at once without trying again.
-                Logger.Log(new LogMessage(string.Format("Tried to Reconnect {0} times, giving up", _clientRetryCounter), eLogLvl.Warning, senderInfo));
+                Logger.Log(new LogMessage(string.Format("Tried to Reconnect {0} times, giving up", _clientRetryCounter), eLogLvl.eWARNING, senderInfo));
                 return false;
             }
             _clientRetryCounter++;
@@ -501,11 +501,11 @@ namespace DortaTix
         private void Connect()
         {
             string senderInfo = CLASS_NAME + ".Connect";
-            Logger.Log(new LogMessage("Start CdChangerEmulator", eLogLvl.Warning, senderInfo));
+            Logger.Log(new LogMessage("Start CdChangerEmulator", eLogLvl.eWARNING, senderInfo));
             _tcpClient = new TcpClient();
             _openBmPort = 4287;
 
-            Logger.Log(new LogMessage("Try to connect OpenBmServer @ " + _openBmAdress + ":" + _openBmPort, eLogLvl.Warning, senderInfo));
+            Logger.Log(new LogMessage("Try to connect OpenBmServer @ " + _openBmAdress + ":" + _openBmPort, eLogLvl.eWARNING, senderInfo));
 
 
             try
@@ -514,7 +514,7 @@ namespace DortaTix
                 _networkStream = _tcpClient.GetStream();
 
                 int hiMessagePort = SendHiOpenBM();
-                Logger.Log(new LogMessage("Connected to " + _openBmAdress + ":" + _openBmPort + " --> got new Port! Have to Reconnect to Port: " + hiMessagePort, eLogLvl.Warning, senderInfo));
+                Logger.Log(new LogMessage("Connected to " + _openBmAdress + ":" + _openBmPort + " --> got new Port! Have to Reconnect to Port: " + hiMessagePort, eLogLvl.eWARNING, senderInfo));
                 // Connect works in two stages: the first connection to the fixed port only
                 // negotiates the port, and all later traffic, including pings and the receive
                 // loop, goes over the second connection.
@@ -528,13 +528,13 @@ namespace DortaTix
                 _networkStream.Close();
                 _networkStream.Dispose();
                 //connect
-                Logger.Log(new LogMessage("Try to connect @ " + _openBmAdress + ":" + _openBmPort, eLogLvl.Warning, senderInfo));
+                Logger.Log(new LogMessage("Try to connect @ " + _openBmAdress + ":" + _openBmPort, eLogLvl.eWARNING, senderInfo));
 
 
                 _tcpClient = new TcpClient(_openBmAdress, _openBmPort);
                 _networkStream = _tcpClient.GetStream();
 
-                Logger.Log(new LogMessage("CdChangerEmulator Online", eLogLvl.Info, senderInfo));
+                Logger.Log(new LogMessage("CdChangerEmulator Online", eLogLvl.eINFO0, senderInfo));
                 // A successful connect resets the retry count, which both Reconnect and the ping
                 // timer compare against _clientRetryPing.
                 _clientRetryCounter = 0;
@@ -546,7 +546,7 @@ namespace DortaTix
             {
                 Logger.Log(new LogMessage(
                     string.Format("No Server available @ {0}:{1} {2} time; Exception: {3}  + Callstack: {4}"
-                    , _openBmAdress, _openBmPort, _clientRetryCounter, e.Message, e.InnerException), eLogLvl.Error, senderInfo));
+                    , _openBmAdress, _openBmPort, _clientRetryCounter, e.Message, e.InnerException), eLogLvl.eERROR, senderInfo));
                 // A failed connect calls Reconnect, and Reconnect calls Connect again, so the two
                 // recurse until the retry limit is passed or a connection succeeds.
                 Reconnect();
@@ -575,7 +575,7 @@ namespace DortaTix
             }
             catch (Exception e)
             {
-                Logger.Log(new LogMessage("Error BeginRead Exception: " + e.Message, eLogLvl.Error, senderInfo));
+                Logger.Log(new LogMessage("Error BeginRead Exception: " + e.Message, eLogLvl.eERROR, senderInfo));
             }
         }
 
@@ -622,7 +622,7 @@ namespace DortaTix
                 else
                 {
                     StartRecieve();
-                    Logger.Log(new LogMessage("MessageType Unhandled: " + msg.GetType().Name, eLogLvl.Trace, senderInfo));
+                    Logger.Log(new LogMessage("MessageType Unhandled: " + msg.GetType().Name, eLogLvl.eDEBUG, senderInfo));
                 }
             }
             else
@@ -659,7 +659,7 @@ namespace DortaTix
 
             try
             {
-                Logger.Log(new LogMessage("Try to Send Message: " + tMsg.MessageString, tMsg is PingMessage ? eLogLvl.Verbose : eLogLvl.Trace, senderInfo));
+                Logger.Log(new LogMessage("Try to Send Message: " + tMsg.MessageString, tMsg is PingMessage ? eLogLvl.eDEBUG1 : eLogLvl.eDEBUG, senderInfo));
 
                 byte[] msg = IBusOpenBMConverter.ToOpenBMMessage(tMsg, prio);
                 if (_tcpClient.Connected && _networkStream != null)
@@ -668,25 +668,25 @@ namespace DortaTix
                 }
                 else
                 {
-                    Logger.Log(new LogMessage("Stream closed! Error sending Message: " + tMsg.MessageString, eLogLvl.Error, senderInfo));
+                    Logger.Log(new LogMessage("Stream closed! Error sending Message: " + tMsg.MessageString, eLogLvl.eERROR, senderInfo));
                     // A message is sent again only when the reconnect succeeded; that resend goes
                     // through DoJob with high priority and can itself reconnect again if it fails.
                     if (Reconnect())
                     {
-                        Logger.Log(new LogMessage("Resend Message: " + tMsg.MessageString, eLogLvl.Fatal, senderInfo));
-                        DoJob(new List<JobSendMessage> { new JobSendMessage(tMsg, String.Empty, String.Empty, ePrio.high) }, true);
+                        Logger.Log(new LogMessage("Resend Message: " + tMsg.MessageString, eLogLvl.eERROR, senderInfo));
+                        DoJob(new List<JobSendMessage> { new JobSendMessage(tMsg, String.Empty, String.Empty, ePrio.eHigh) }, true);
                     }
                 }
 
-                Logger.Log(new LogMessage(string.Format("Sent Prio: {0} Message: {1}", prio, tMsg.MessageString), tMsg is PingMessage ? eLogLvl.Verbose : eLogLvl.Trace, senderInfo));
+                Logger.Log(new LogMessage(string.Format("Sent Prio: {0} Message: {1}", prio, tMsg.MessageString), tMsg is PingMessage ? eLogLvl.eDEBUG1 : eLogLvl.eDEBUG, senderInfo));
             }
             catch (Exception e)
             {
-                Logger.Log(new LogMessage("Error sending Message: " + tMsg.MessageString + "Exception: " + e.Message + "Callstack: " + e.InnerException, eLogLvl.Error, senderInfo));
+                Logger.Log(new LogMessage("Error sending Message: " + tMsg.MessageString + "Exception: " + e.Message + "Callstack: " + e.InnerException, eLogLvl.eERROR, senderInfo));
                 if (Reconnect())
                 {
-                    Logger.Log(new LogMessage("Resend Message: " + tMsg.MessageString, eLogLvl.Fatal, senderInfo));
-                    DoJob(new List<JobSendMessage> { new JobSendMessage(tMsg, String.Empty, String.Empty, ePrio.high) }, true);
+                    Logger.Log(new LogMessage("Resend Message: " + tMsg.MessageString, eLogLvl.eERROR, senderInfo));
+                    DoJob(new List<JobSendMessage> { new JobSendMessage(tMsg, String.Empty, String.Empty, ePrio.eHigh) }, true);
                 }
             }
         }
@@ -696,7 +696,7 @@ namespace DortaTix
             string senderInfo = CLASS_NAME + ".SendHiOpenBM";
             byte[] responseRaw = new byte[8];
 
-            Logger.Log(new LogMessage("Send HiOpenBM", eLogLvl.Info, senderInfo));
+            Logger.Log(new LogMessage("Send HiOpenBM", eLogLvl.eINFO0, senderInfo));
 
             Send(new HiMessage());
 
@@ -720,11 +720,11 @@ namespace DortaTix
             // past the limit the timer is left stopped.
             if (_clientRetryCounter > _clientRetryPing)
             {
-                Logger.Log(new LogMessage("openBm Server is dead --> giving up ", eLogLvl.Error, senderInfo));
+                Logger.Log(new LogMessage("openBm Server is dead --> giving up ", eLogLvl.eERROR, senderInfo));
                 return;
             }
 
-            Logger.Log(new LogMessage("Send PingMessage ", eLogLvl.Verbose, senderInfo));
+            Logger.Log(new LogMessage("Send PingMessage ", eLogLvl.eDEBUG1, senderInfo));
             Send(new PingMessage());
             _openBmAliveTimer.Start();
         }
@@ -738,7 +738,7 @@ namespace DortaTix
             string senderInfo = CLASS_NAME + ".Alive";
             var listRet = new List<JobSendMessage>();
 
-            var msg = new IBusMessage(eIbusController.CID, eIbusController.CDChanger, new List<byte> { 2, 0 });
+            var msg = new IBusMessage(eIbusController.CdChanger, eIbusController.CdChanger, new List<byte> { 2, 0 });
             listRet.Add(new JobSendMessage(msg, "Alive", senderInfo));
 
             return listRet;
@@ -759,7 +759,7 @@ namespace DortaTix
             data.Add((byte)0x07);
             data.Add((byte)0x99);
 
-            var msg = new IBusMessage(eIbusController.CID, eIbusController.GraPhoneModInterface, data);
+            var msg = new IBusMessage(eIbusController.CdChanger, eIbusController.RAD, data);
             listRet.Add(new JobSendMessage(msg, "M7F1 answer", senderInfo));
 
             return listRet;
@@ -799,7 +799,7 @@ namespace DortaTix
             if (_trackCounter >= 0x98)
                 _trackCounter = 1;
 
-            var msg = new IBusMessage(eIbusController.CID, eIbusController.GraPhoneModInterface, data);
+            var msg = new IBusMessage(eIbusController.CdChanger, eIbusController.RAD, data);
             listRet.Add(new JobSendMessage(msg, remark, senderInfo));
             // Every state message restarts the periodic response timer, so the 20070 ms refresh
             // (10035 * 2) is counted from the most recent state rather than firing on a fixed
@@ -815,7 +815,7 @@ namespace DortaTix
             string senderInfo = CLASS_NAME + ".Init";
             var listRet = new List<JobSendMessage>();
 
-            var msg = new IBusMessage(eIbusController.CID, eIbusController.GraPhoneModInterface, new List<byte> { 0x02, 0x01 });
+            var msg = new IBusMessage(eIbusController.CdChanger, eIbusController.RAD, new List<byte> { 0x02, 0x01 });
             listRet.Add(new JobSendMessage(msg, "Init CdChanger", senderInfo));
 
             return listRet;
@@ -834,7 +834,7 @@ namespace DortaTix
             // same priority byte, 1 for high and 0 for normal.
             foreach (var message in tJobList)
             {
-                Logger.Log(new LogMessage(message.WorkingInfo, eLogLvl.Warning, message.GeneralInfo));
+                Logger.Log(new LogMessage(message.WorkingInfo, eLogLvl.eWARNING, message.GeneralInfo));
 
                 Send(message.IBusMessage, Convert.ToByte(highPrio ? 1 : 0));
             }

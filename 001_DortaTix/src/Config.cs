@@ -6,6 +6,7 @@ namespace DortaTix
 
     using DradeRix;
     using DradeRix.Enum;
+    using CommonStrings = DradeRix.CommonStrings;
 
     /// <summary>
     /// Settings singleton. Each value keeps its field default unless the XML file supplies its
@@ -104,7 +105,7 @@ namespace DortaTix
         private void ReadConfig()
         {
             string senderInfo = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
-            Logger.Log(new DradeRix.LogMessage("Start loading Config", eLogLvl.eDebug, senderInfo));
+            Logger.Log(new DradeRix.LogMessage("Start loading Config", eLogLvl.eDEBUG, senderInfo));
 
             var configXML = new XmlDocument();
 
@@ -115,7 +116,7 @@ namespace DortaTix
             catch (Exception)
             {
                 Logger.Log(
-                    new LogMessage("cant find config file @ " + CommonStrings.Texts.ConfigFilePath, eLogLvl.eCritical, senderInfo));
+                    new LogMessage("cant find config file @ " + CommonStrings.Texts.ConfigFilePath, eLogLvl.eERROR, senderInfo));
                 return;
             }
 
@@ -127,7 +128,7 @@ namespace DortaTix
             {
                 Logger.Log(new LogMessage(
                     "cant find garravan.interface.Repository.RaspBerryController @ " + CommonStrings.Texts.ConfigFilePath
-                    + " --> Continue with defauls values", eLogLvl.eCritical, senderInfo));
+                    + " --> Continue with defauls values", eLogLvl.eERROR, senderInfo));
                 return;
             }
 
@@ -135,59 +136,59 @@ namespace DortaTix
 
             // FirstChild hands the found child back through xmlNode. The null check below decides
             // whether its values are read.
-            this.HandleConfig(XMLHelper.FirstChild(xmlAlibriConfigNode, "PiUser", out xmlNode), "PiUser", xmlNode);
+            this.HandleConfig(XMLHelper.FirstChild(xmlAlibriConfigNode, "PiUser", ref xmlNode), "PiUser", xmlNode);
 
             if (xmlNode != null)
             {
                 // The out argument writes straight into the field, and C# requires Read to assign
                 // it. So the field keeps its default only if Read assigns that value back.
                 this.HandleConfig(
-                    XMLHelper.Read(xmlNode, "user", out this.mPiUser),
+                    XMLHelper.Read(xmlNode, "user", ref this.mPiUser),
                     "user", this.mPiUser);
 
                 this.HandleConfig(
-                    XMLHelper.Read(xmlNode, "password", out this.mPiUserPassword),
+                    XMLHelper.Read(xmlNode, "password", ref this.mPiUserPassword),
                     "password", this.mPiUserPassword);
                 // Reset so the next FirstChild call starts from null and a stale node cannot leak
                 // into the next section.
                 xmlNode = null;
             }
 
-            this.HandleConfig(XMLHelper.FirstChild(xmlAlibriConfigNode, "PiRoot", out xmlNode), "PiRoot", xmlNode);
+            this.HandleConfig(XMLHelper.FirstChild(xmlAlibriConfigNode, "PiRoot", ref xmlNode), "PiRoot", xmlNode);
 
             if (xmlNode != null)
             {
                 this.HandleConfig(
-                    XMLHelper.Read(xmlNode, "user", out this.mPiRootUser),
+                    XMLHelper.Read(xmlNode, "user", ref this.mPiRootUser),
                     "user", this.mPiRootUser);
 
                 this.HandleConfig(
-                    XMLHelper.Read(xmlNode, "password", out this.mPiRootUserPassword),
+                    XMLHelper.Read(xmlNode, "password", ref this.mPiRootUserPassword),
                     "password", this.mPiRootUserPassword);
                 xmlNode = null;
             }
 
             this.HandleConfig(
-                XMLHelper.FirstChild(xmlAlibriConfigNode, "SSHAddress", out xmlNode),
+                XMLHelper.FirstChild(xmlAlibriConfigNode, "SSHAddress", ref xmlNode),
                 "SSHAddress", xmlNode);
 
             if (xmlNode != null)
             {
                 this.HandleConfig(
-                    XMLHelper.Read(xmlNode, "IP", out this.mSSHAddress),
+                    XMLHelper.Read(xmlNode, "IP", ref this.mSSHAddress),
                     "IP", this.mSSHAddress);
 
                 xmlNode = null;
             }
 
             this.HandleConfig(
-                XMLHelper.FirstChild(xmlAlibriConfigNode, "OpenBMAddress", out xmlNode),
+                XMLHelper.FirstChild(xmlAlibriConfigNode, "OpenBMAddress", ref xmlNode),
                 "OpenBMAddress", xmlNode);
 
             if (xmlNode != null)
             {
                 this.HandleConfig(
-                    XMLHelper.Read(xmlNode, "IP", out this.mOpenBMAddress),
+                    XMLHelper.Read(xmlNode, "IP", ref this.mOpenBMAddress),
                     "IP", this.mOpenBMAddress);
 
                 xmlNode = null;

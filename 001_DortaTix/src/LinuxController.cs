@@ -34,11 +34,11 @@ namespace DortaTix
         {
             this.CLASS_NAME = typeof(LinuxController).ToString();
             string senderInfo = this.CLASS_NAME + ".ctor";
-            Logger.Log(new LogMessage("Start LinuxController", eLogLvl.eDebug, senderInfo));
+            Logger.Log(new LogMessage("Start LinuxController", eLogLvl.eDEBUG, senderInfo));
 
             this.ConnectUserAsync();
 
-            Logger.Log(new LogMessage("LinuxController Instance", eLogLvl.eDebug, senderInfo));
+            Logger.Log(new LogMessage("LinuxController Instance", eLogLvl.eDEBUG, senderInfo));
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace DortaTix
             var myTask = new Task(
                 () =>
                     {
-                        Logger.Log(new LogMessage("Connect SSH Sessions", eLogLvl.eInform, senderInfo));
+                        Logger.Log(new LogMessage("Connect SSH Sessions", eLogLvl.eINFO0, senderInfo));
                         //Connect User
                         if (!this._sshUser.IsConnected)
                         {
@@ -61,7 +61,7 @@ namespace DortaTix
                                     "Init SSH Session to {0} as {1}",
                                     Config.SSHAddress,
                                     Config.PiUser),
-                                eLogLvl.eInform, senderInfo));
+                                eLogLvl.eINFO0, senderInfo));
 
                             this._sshUser = new SshClient(Config.SSHAddress, Config.PiUser, Config.PiUserPassword);
                             // If Connect throws, the task faults and the OnlyOnFaulted
@@ -79,10 +79,10 @@ namespace DortaTix
                                         "Connect UserSession to {0} as {1} faild --try again",
                                         Config.SSHAddress,
                                         Config.PiUser),
-                                    eLogLvl.eInform, senderInfo));
+                                    eLogLvl.eINFO0, senderInfo));
                             }
 
-                            Logger.Log(new LogMessage("Connected Linux UserSession", eLogLvl.eInform, senderInfo));
+                            Logger.Log(new LogMessage("Connected Linux UserSession", eLogLvl.eINFO0, senderInfo));
                         }
 
                         //Connect Root
@@ -93,7 +93,7 @@ namespace DortaTix
                                    "Init SSH Session to {0} as {1}",
                                    Config.SSHAddress,
                                    Config.PiRootUser),
-                               eLogLvl.eInform, senderInfo));
+                               eLogLvl.eINFO0, senderInfo));
 
                             this._sshRoot = new SshClient(
                                 Config.SSHAddress,
@@ -110,10 +110,10 @@ namespace DortaTix
                                         "Connect RootSession to {0} as {1} faild --try again",
                                         Config.SSHAddress,
                                         Config.PiRootUser),
-                                    eLogLvl.eInform, senderInfo));
+                                    eLogLvl.eINFO0, senderInfo));
                             }
 
-                            Logger.Log(new LogMessage("Connected Linux RootSession", eLogLvl.eInform, senderInfo));
+                            Logger.Log(new LogMessage("Connected Linux RootSession", eLogLvl.eINFO0, senderInfo));
                         }
 
                         //again if still offline
@@ -124,7 +124,7 @@ namespace DortaTix
                                     String.Format(
                                         "SSH {0} not yet connected --> reconnect",
                                         (this._sshUser.IsConnected) ? "User" : "Root"),
-                                    eLogLvl.eCritical, senderInfo));
+                                    eLogLvl.eERROR, senderInfo));
 
                             // Starts a new task rather than looping in this one, so the attempts
                             // chain as separate tasks.
@@ -135,7 +135,7 @@ namespace DortaTix
             myTask.Start();
 
             myTask.ContinueWith(
-                t => { Logger.Log(new LogMessage(string.Format("Error executing connect Taskt: {0}", t.Exception), eLogLvl.eCritical, senderInfo)); },
+                t => { Logger.Log(new LogMessage(string.Format("Error executing connect Taskt: {0}", t.Exception), eLogLvl.eERROR, senderInfo)); },
                 TaskContinuationOptions.OnlyOnFaulted);
         }
 
@@ -150,7 +150,7 @@ namespace DortaTix
         private bool ExecuteCommand(string tCommand, Boolean tAsRoot = false)
         {
             string senderInfo = this.CLASS_NAME + ".ExecuteCommand";
-            Logger.Log(new LogMessage(String.Format("'{0}' as root:'{1}'", tCommand, tAsRoot), eLogLvl.eInform, senderInfo));
+            Logger.Log(new LogMessage(String.Format("'{0}' as root:'{1}'", tCommand, tAsRoot), eLogLvl.eINFO0, senderInfo));
 
             if (tAsRoot)
             {
@@ -160,7 +160,7 @@ namespace DortaTix
                 }
                 else
                 {
-                    Logger.Log(new LogMessage("SSH Root Session not yet online --> Have to wait", eLogLvl.eCritical, senderInfo));
+                    Logger.Log(new LogMessage("SSH Root Session not yet online --> Have to wait", eLogLvl.eERROR, senderInfo));
                     return false;
                 }
             }
@@ -172,7 +172,7 @@ namespace DortaTix
                 }
                 else
                 {
-                    Logger.Log(new LogMessage("SSH User Session not yet online --> Have to wait", eLogLvl.eCritical, senderInfo));
+                    Logger.Log(new LogMessage("SSH User Session not yet online --> Have to wait", eLogLvl.eERROR, senderInfo));
                     return false;
                 }
             }
@@ -243,7 +243,7 @@ namespace DortaTix
             }
             else
             {
-                Logger.Log(new LogMessage("SSH Session not yet Online --> DoShellCommand", eLogLvl.eWarning, senderInfo));
+                Logger.Log(new LogMessage("SSH Session not yet Online --> DoShellCommand", eLogLvl.eWARNING, senderInfo));
                 Process.Start("sh", "/home/GarravanInterface/Script/KillOpenBmServer");
                 Thread.Sleep(100);
                 Process.Start("sh", "/home/GarravanInterface/Script/StartOpenBmServer");

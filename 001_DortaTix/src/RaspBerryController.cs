@@ -29,27 +29,27 @@ namespace DortaTix
             string senderInfo = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
 
             Logger.Log(new LogMessage(
-                "Start RaspBerryController " + Config.Version, eLogLvl.eInform, senderInfo));
+                "Start RaspBerryController " + Config.Version, eLogLvl.eINFO0, senderInfo));
 
-            Logger.Log(new LogMessage("Create LinuxController", eLogLvl.eInform, senderInfo));
+            Logger.Log(new LogMessage("Create LinuxController", eLogLvl.eINFO0, senderInfo));
             // Must exist before the client starts, because its RestartOpenBmServer is passed to
             // the client.
             this.mLinuxController = new LinuxController();
 
-            Logger.Log(new LogMessage("LinuxController Instance", eLogLvl.eInform, senderInfo));
+            Logger.Log(new LogMessage("LinuxController Instance", eLogLvl.eINFO0, senderInfo));
 
             this.PiIsActive = false;
 
-            Logger.Log(new LogMessage("Create TCPIPClient", eLogLvl.eInform, senderInfo));
+            Logger.Log(new LogMessage("Create TCPIPClient", eLogLvl.eINFO0, senderInfo));
             this.mClient = new TCPIPClient();
 
-            Logger.Log(new LogMessage("TCPIPClient Instance", eLogLvl.eInform, senderInfo));
+            Logger.Log(new LogMessage("TCPIPClient Instance", eLogLvl.eINFO0, senderInfo));
 
             // Subscribed before Start so messages arriving right after start are not lost.
             this.mClient.OnNewIBusMessage += this.mClient_OnNewIBusMessage;
             this.mClient.Start(this.mLinuxController.RestartOpenBmServer);
 
-            Logger.Log(new LogMessage("RaspBerryController Online", eLogLvl.eInform, senderInfo));
+            Logger.Log(new LogMessage("RaspBerryController Online", eLogLvl.eINFO0, senderInfo));
         }
 
         /// <summary>
@@ -68,28 +68,28 @@ namespace DortaTix
             {
                 if (!this.PiIsActive)
                 {
-                    Logger.Log(new LogMessage("ActivatePi", eLogLvl.eInform, senderInfo));
+                    Logger.Log(new LogMessage("ActivatePi", eLogLvl.eINFO0, senderInfo));
                     // PiIsActive follows the return value, so it stays false when the SSH command
                     // could not be sent.
                     this.PiIsActive = this.mLinuxController.ActivatePi();
                 }
                 else
                 {
-                    Logger.Log(new LogMessage("Pi active --> nothing to do", eLogLvl.eInform, senderInfo));
+                    Logger.Log(new LogMessage("Pi active --> nothing to do", eLogLvl.eINFO0, senderInfo));
                 }
             }
             else
             {
                 if (this.PiIsActive)
                 {
-                    Logger.Log(new LogMessage("DeActivatePi", eLogLvl.eInform, senderInfo));
+                    Logger.Log(new LogMessage("DeActivatePi", eLogLvl.eINFO0, senderInfo));
                     // Negated because DeActivatePi returns true on success; a failed attempt
                     // leaves the unit marked active.
                     this.PiIsActive = !this.mLinuxController.DeActivatePi();
                 }
                 else
                 {
-                    Logger.Log(new LogMessage("Pi not active --> nothing to do", eLogLvl.eInform, senderInfo));
+                    Logger.Log(new LogMessage("Pi not active --> nothing to do", eLogLvl.eINFO0, senderInfo));
                 }
             }
         }

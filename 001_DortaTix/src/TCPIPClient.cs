@@ -72,13 +72,13 @@ namespace DortaTix
         ~TCPIPClient()
         {
             var cMethodeName = CLASS_NAME + ".dtor";
-            Logger.Log(new LogMessage("Quit TCPIPClient --> Cancel Thread", eLogLvl.eMessageDebug, cMethodeName));
+            Logger.Log(new LogMessage("Quit TCPIPClient --> Cancel Thread", eLogLvl.eDEBUG, cMethodeName));
 
             if (_worker.IsBusy)
             {
                 _worker.CancelAsync();
             }
-            Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.eMessageDetail, cMethodeName));
+            Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.eINFO1, cMethodeName));
             Send(new DisconnectMessage());
         }
 
@@ -135,7 +135,7 @@ namespace DortaTix
                 catch (Exception ex)
                 {
                     Logger.Log(new LogMessage("Error doing Job: " + cJob.GeneralInfo + "Exception: " + ex.Message,
-                                              eLogLvl.eMessageError, cMethodeName));
+                                              eLogLvl.eERROR, cMethodeName));
                 }
             }
         }
@@ -182,7 +182,7 @@ namespace DortaTix
             if (mSemaphoreReconnect)
             {
                 Logger.Log(new LogMessage("Reconnect in Action --> return",
-                                      eLogLvl.eMessageError, cMethodeName));
+                                      eLogLvl.eERROR, cMethodeName));
                 return;
             }
             mSemaphoreReconnect = true;
@@ -195,12 +195,12 @@ namespace DortaTix
                 }
                 _tcpClient.Close();
                 Logger.Log(new LogMessage("Start OpenBMServer",
-                                          eLogLvl.eMessageInfo, cMethodeName));
+                                          eLogLvl.eINFO0, cMethodeName));
                 // The gateway server is restarted before every retry, including the last one that
                 // gives up.
                 _restartOpenBMServer();
                 Logger.Log(new LogMessage("done OpenBMServerstart",
-                                          eLogLvl.eMessageInfo, cMethodeName));
+                                          eLogLvl.eINFO0, cMethodeName));
                 // Retries stop once the counter passes _clientRetryPing. This return leaves the
                 // in-progress flag set, so later Reconnect calls exit at the check above.
                 if (_clientRetryCounter > _clientRetryPing)
@@ -208,7 +208,7 @@ namespace DortaTix
                     Logger.Log(
                         new LogMessage(
                             string.Format("Tried to Reconnect {0} times, giving up", _clientRetryCounter),
-                            eLogLvl.eMessageError, cMethodeName));
+                            eLogLvl.eERROR, cMethodeName));
                     return;
                 }
                 // This short pause gives the restarted server time before the next Connect.
@@ -222,14 +222,14 @@ namespace DortaTix
         private void Connect()
         {
             var cMethodeName = CLASS_NAME + ".Connect";
-            Logger.Log(new LogMessage("Start TcpIPClient", eLogLvl.eMessageDebug, cMethodeName));
+            Logger.Log(new LogMessage("Start TcpIPClient", eLogLvl.eDEBUG, cMethodeName));
             _tcpClient = new TcpClient();
             // Every attempt starts at the fixed handshake port, because a port stored from an
             // earlier session may no longer be served.
             _openBMPort = 4287;
 
             Logger.Log(new LogMessage("Try to connect OpenBmServer @ " + _openBMAdress + ":" + _openBMPort,
-                                      eLogLvl.eMessageDebug, cMethodeName));
+                                      eLogLvl.eDEBUG, cMethodeName));
             try
             {
                 _tcpClient.Connect(IPAddress.Parse(_openBMAdress), _openBMPort);
@@ -237,7 +237,7 @@ namespace DortaTix
                 var cPort = SendHiOpenBM();
 
                 Logger.Log(new LogMessage("Connected to " + _openBMAdress + ":" + _openBMPort + " --> got new Port! Have to Reconnect to Port: " + cPort,
-                                      eLogLvl.eMessageDebug, cMethodeName));
+                                      eLogLvl.eDEBUG, cMethodeName));
                 // The first connection is used only to learn the session port; it is then shut
                 // down and a new client connects to the port the server returned.
                 _openBMPort = cPort;
@@ -246,11 +246,11 @@ namespace DortaTix
                 _networkStream.Close();
                 _networkStream.Dispose();
                 Logger.Log(new LogMessage("Try to connect @ " + _openBMAdress + ":" + _openBMPort,
-                                          eLogLvl.eMessageDebug, cMethodeName));
+                                          eLogLvl.eDEBUG, cMethodeName));
                 _tcpClient = new TcpClient(_openBMAdress, _openBMPort);
 
                 _networkStream = _tcpClient.GetStream();
-                Logger.Log(new LogMessage("TcpIPClient Online", eLogLvl.eMessageDetail, cMethodeName));
+                Logger.Log(new LogMessage("TcpIPClient Online", eLogLvl.eINFO1, cMethodeName));
 
                 // A good connection resets the counter to zero, so a later failure gets the full
                 // set of retries again.
@@ -263,7 +263,7 @@ namespace DortaTix
                 Logger.Log(
                     new LogMessage(string.Format("No Server available @ {0}:{1} {2} time --> Reconnect, Ex: {3}",
                                                  _openBMAdress, _openBMPort, _clientRetryCounter, ex),
-                                   eLogLvl.eMessageError, cMethodeName));
+                                   eLogLvl.eERROR, cMethodeName));
                 // Connect and Reconnect call each other until a connection succeeds or the retry
                 // counter passes _clientRetryPing, so repeated failures nest deeper on the stack.
                 Reconnect();
@@ -291,7 +291,7 @@ namespace DortaTix
             catch (Exception ex)
             {
                 Logger.Log(new LogMessage("Error BeginRead Exception: " + ex.Message,
-                                          eLogLvl.eMessageError, cMethodeName));
+                                          eLogLvl.eERROR, cMethodeName));
             }
         }
 
@@ -338,7 +338,7 @@ namespace DortaTix
                     // read is pending at a time.
                     StartRecieve();
                     Logger.Log(new LogMessage("MessageType Unhandled: " + cIBusMessage.GetType().Name,
-                                              eLogLvl.eMessageVerbose, cMethodeName));
+                                              eLogLvl.eDEBUG1, cMethodeName));
                     return;
                 }
             }
@@ -381,7 +381,7 @@ namespace DortaTix
                 try
                 {
                     Logger.Log(new LogMessage("Try to Send Message: " + tMsg.MessageString,
-                                              tMsg is PingMessage ? eLogLvl.eMessageTrace : eLogLvl.eMessageVerbose,
+                                              tMsg is PingMessage ? eLogLvl.eDEBUG : eLogLvl.eDEBUG1,
                                               cMethodeName));
                     byte[] cMessagearray = IBusOpenBMConverter.ToOpenBMMessage(tMsg, 0, 0);
                     // Write is skipped while the client is disconnected; the message is resent
@@ -393,24 +393,24 @@ namespace DortaTix
                     else
                     {
                         Logger.Log(new LogMessage("Stream closed! Error sending Message: " + tMsg.MessageString,
-                                                  eLogLvl.eMessageError, cMethodeName));
+                                                  eLogLvl.eERROR, cMethodeName));
                         Reconnect();
                         Logger.Log(new LogMessage("Enqueue Message: " + tMsg.MessageString,
-                                                  eLogLvl.eMessageInfo, cMethodeName));
+                                                  eLogLvl.eINFO0, cMethodeName));
                         AddJob(new JobSendMessage(tMsg,"","",ePrio.eLow));
                     }
                     Logger.Log(new LogMessage("Sent Message: " + tMsg.MessageString,
-                                              tMsg is PingMessage ? eLogLvl.eMessageTrace : eLogLvl.eMessageVerbose,
+                                              tMsg is PingMessage ? eLogLvl.eDEBUG : eLogLvl.eDEBUG1,
                                               cMethodeName));
                 }
                 catch (Exception ex)
                 {
                     Logger.Log(new LogMessage("Error sending Message: " + tMsg.MessageString + 
                                               "Exception: " + ex.Message + "Inner: " + ex.InnerException + "Stack: " + ex.StackTrace,
-                                              eLogLvl.eMessageError, cMethodeName));
+                                              eLogLvl.eERROR, cMethodeName));
                     Reconnect();
                     Logger.Log(new LogMessage("Enqueue Message: " + tMsg.MessageString,
-                                              eLogLvl.eMessageInfo, cMethodeName));
+                                              eLogLvl.eINFO0, cMethodeName));
                     AddJob(new JobSendMessage(tMsg,"","",ePrio.eLow));
                 }
             }
@@ -421,7 +421,7 @@ namespace DortaTix
             var cMethodeName = CLASS_NAME + ".SendHiOpenBM";
 
             var cBuffer = new byte[8];
-            Logger.Log(new LogMessage("Send HiOpenBM ", eLogLvl.eMessageDetail, cMethodeName));
+            Logger.Log(new LogMessage("Send HiOpenBM ", eLogLvl.eINFO1, cMethodeName));
             Send(new HiMessage());
 
             // The reply must arrive within 100 ms, and the timeout stays set on this stream, which
@@ -444,7 +444,7 @@ namespace DortaTix
             if (e.Cancelled)
             {
                 Logger.Log(new LogMessage("canceled Worker",
-                                          eLogLvl.eMessageInfo, cMethodeName));
+                                          eLogLvl.eINFO0, cMethodeName));
                 return;
             }
             if (e.Error != null)
@@ -452,13 +452,13 @@ namespace DortaTix
                 Logger.Log(new LogMessage(sender + " ErrorMessage: " + e.Error.Message + " CallStack: " +
                                           e.Error.StackTrace
                                           + " Source: " + e.Error.Source + " Methode: " + e.Error.TargetSite + e.Error,
-                                          eLogLvl.eMessageError, cMethodeName));
+                                          eLogLvl.eERROR, cMethodeName));
                 return;
             }
             if (e.Result != null)
             {
                 Logger.Log(new LogMessage(e.Result.ToString(),
-                                          eLogLvl.eMessageDetail, cMethodeName));
+                                          eLogLvl.eINFO1, cMethodeName));
             }
         }
 
@@ -475,10 +475,10 @@ namespace DortaTix
             if (_clientRetryCounter>_clientRetryPing)
             {
                 Logger.Log(new LogMessage("openBm Server is dead --> giving up ",
-                                          eLogLvl.eMessageError, cMethodeName));
+                                          eLogLvl.eERROR, cMethodeName));
                 return;
             }
-            Logger.Log(new LogMessage("Send PingMessage ", eLogLvl.eMessageTrace, cMethodeName));
+            Logger.Log(new LogMessage("Send PingMessage ", eLogLvl.eDEBUG, cMethodeName));
             // Pings go in at high priority so a backlog of low-priority jobs does not hold up the
             // keep-alive.
             AddJob(new JobSendMessage(new PingMessage(),"","",ePrio.eHigh));

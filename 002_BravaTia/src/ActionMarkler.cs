@@ -8,6 +8,7 @@ using DradeRix.Enum;
 using DradeRix.Job;
 using DradeRix.Message;
 using System.Xml;
+using CommonStrings = DradeRix.CommonStrings;
 
 namespace BravaTia
 {
@@ -50,7 +51,7 @@ namespace BravaTia
             }
             catch (Exception)
             {
-                Logger.Log(new LogMessage("cant find config file @ " + CommonStrings.Texts.ConfigFilePath, eLogLvl.Error, CMETH_NAME));
+                Logger.Log(new LogMessage("cant find config file @ " + CommonStrings.Texts.ConfigFilePath, eLogLvl.eERROR, CMETH_NAME));
                 return null;
             }
             // Only the first garravan.interface.logic element is used; it must have at least one
@@ -59,7 +60,7 @@ namespace BravaTia
 
             if (cActionNode == null || cActionNode.ChildNodes.Count < 1)
             {
-                Logger.Log(new LogMessage("cant find CustomActionNode --> No CustomAction defined" + CommonStrings.Texts.ConfigFilePath, eLogLvl.Error, CMETH_NAME));
+                Logger.Log(new LogMessage("cant find CustomActionNode --> No CustomAction defined" + CommonStrings.Texts.ConfigFilePath, eLogLvl.eERROR, CMETH_NAME));
                 return null;
             }
             // --- default Actions
@@ -365,7 +366,7 @@ namespace BravaTia
                         }
                         else
                         {
-                            Logger.Log(new LogMessage("Cant convert '" + tempNode.InnerText + "' to Integer. --> Cancel Action", eLogLvl.Warn, CMETH_NAME));
+                            Logger.Log(new LogMessage("Cant convert '" + tempNode.InnerText + "' to Integer. --> Cancel Action", eLogLvl.eWARNING, CMETH_NAME));
                             return false;
                         }
                         // --- sendMessage
@@ -389,11 +390,11 @@ namespace BravaTia
                         {
                             // The JobSendMessage takes msg, which GetIBusMessageFromXMLNode has
                             // just filled; WorkingInfo is not passed to it.
-                            tJobList.Add(new JobSendMessage(msg, String.Empty, String.Empty, ePrio.Normal));
+                            tJobList.Add(new JobSendMessage(msg, String.Empty, String.Empty, ePrio.eLow));
                         }
                         else
                         {
-                            Logger.Log(new LogMessage("Cant convert '" + tempNode.InnerText + "' to IBusMessage. --> Cancel Action", eLogLvl.Warn, CMETH_NAME));
+                            Logger.Log(new LogMessage("Cant convert '" + tempNode.InnerText + "' to IBusMessage. --> Cancel Action", eLogLvl.eWARNING, CMETH_NAME));
                             return false;
                         }
                         // --- ExecuteSurface
@@ -417,19 +418,19 @@ namespace BravaTia
                             return false;
                         }
 
-                        eControls controlTemp = eControls.none;
+                        eControls controlTemp = eControls.eERROR;
                         // --- got SurfaceControl Node
                         if (HandleConfig(Enum.TryParse(tempNode.FirstChild.Name, out controlTemp), "surfaceControl", controlTemp))
                         {
                             // A parsed value of none adds no job but does not fail the list.
-                            if (controlTemp != eControls.none)
+                            if (controlTemp != eControls.eERROR)
                             {
-                                tJobList.Add(new JobExecuteControl(controlTemp, String.Empty, String.Empty, ePrio.Normal));
+                                tJobList.Add(new JobExecuteControl(controlTemp, String.Empty, String.Empty, ePrio.eLow));
                             }
                         }
                         else
                         {
-                            Logger.Log(new LogMessage("Cant convert '" + tempNode.InnerText + "' to Integer. --> Cancel Action", eLogLvl.Warn, CMETH_NAME));
+                            Logger.Log(new LogMessage("Cant convert '" + tempNode.InnerText + "' to Integer. --> Cancel Action", eLogLvl.eWARNING, CMETH_NAME));
                             return false;
                         }
                     }
@@ -582,7 +583,7 @@ namespace BravaTia
                 // and only a successful read changes them.
                 if (src == 0x00 || dst == 0x00 || !allComplete || customName == String.Empty)
                 {
-                    Logger.Log(new LogMessage("Your IBus Message is not well formed! --> Cancel Build ", eLogLvl.Error, CMETH_NAME));
+                    Logger.Log(new LogMessage("Your IBus Message is not well formed! --> Cancel Build ", eLogLvl.eERROR, CMETH_NAME));
                     return false;
                 }
                 tIBusMessage = new IBusMessage(src, dst, data, customName);
@@ -591,7 +592,7 @@ namespace BravaTia
             // --- existing telegram
             else if (XMLHelper.ChildExists(tIBusMessageNode, "ExistingIBusMessage"))
             {
-                eTelegram iBusName = eTelegram.None;
+                eTelegram iBusName = eTelegram.eNoTelegram;
                 HandleConfig(XMLHelper.FirstChild(tIBusMessageNode, "ExistingIBusMessage", ref iBusName), "ExistingIBusMessage", iBusName);
                 tIBusMessage = IBusMessageHelper.GetTelegram(iBusName);
                 // A telegram lookup that yields null fails the message; a missing or unreadable

@@ -1,6 +1,5 @@
 using DradeRix;
 using DradeRix.Enum;
-using DradeRix.Model;
 
 namespace BravaTia {
     /// <summary>

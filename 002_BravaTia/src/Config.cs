@@ -5,6 +5,7 @@ using DradeRix.CarModel;
 using DradeRix.Enum;
 using DradeRix.Interface;
 using DortaTix;
+using CommonStrings = DradeRix.CommonStrings;
 
 namespace BravaTia
 {
@@ -34,7 +35,7 @@ namespace BravaTia
 		private int _speed;
 		private bool _carIsUnlocked;
 		private eIgnition _ignitionState;
-		private eLogLvl _logLvl = eLogLvl.Info;
+		private eLogLvl _logLvl = eLogLvl.eINFO0;
 		/// <summary>
 		/// Controlles, if the Pi should be marked as active
 		/// </summary>
@@ -129,12 +130,12 @@ namespace BravaTia
 			// state.
 			if (Instance._piIsPlay == value && !force)
 			{
-				Logger.Log(new LogMessage(string.Format("PiPlay already has value: '{0}' --> nothing to do", value), eLogLvl.Debug, loggingIdentifierString));
+				Logger.Log(new LogMessage(string.Format("PiPlay already has value: '{0}' --> nothing to do", value), eLogLvl.eDEBUG, loggingIdentifierString));
 				return;
 			}
 			Instance._piIsPlay = value;
 			//also raise event, if instance was initialized just now and no event was raised yet or it is forced
-			Instance.FireOnStatusChanged(new PiStatusEventArgs(eStatusChanged.Play, value));
+			Instance.FireOnStatusChanged(new PiStatusEventArgs(eStatusChanged.ePlayStatusChanged, value));
 
 			Instance.RaiseOnPropertyChanged("PiIsPlay");
 		}
@@ -151,13 +152,13 @@ namespace BravaTia
 			// raises an event.
 			if (Instance._piIsActive == tValue)
 			{
-				Logger.Log(new LogMessage(string.Format("PiActive already has value: '{0}' --> nothing to do", tValue), eLogLvl.Debug, loggingIdentifierString));
+				Logger.Log(new LogMessage(string.Format("PiActive already has value: '{0}' --> nothing to do", tValue), eLogLvl.eDEBUG, loggingIdentifierString));
 				return;
 			}
 
 			Instance._piIsActive = tValue;
 			//also raise event, if instance was initialized just now and no event was raised yet
-			Instance.FireOnStatusChanged(new PiStatusEventArgs(eStatusChanged.Active, tValue));
+			Instance.FireOnStatusChanged(new PiStatusEventArgs(eStatusChanged.eActiveStatusChanged, tValue));
 
 			Instance.RaiseOnPropertyChanged("PiIsActive");
 		}
@@ -196,7 +197,7 @@ namespace BravaTia
 		{
 			// Logging identifier built from the runtime type name plus "ReadConfig".
 			string config = GetType() + "." + MethodBase.GetCurrentMethod().Name;
-			Logger.Log(new LogMessage("Start loading Config", eLogLvl.Info, config));
+			Logger.Log(new LogMessage("Start loading Config", eLogLvl.eINFO0, config));
 
 			System.Xml.XmlDocument genericConfigDoc = new System.Xml.XmlDocument();
 			try
@@ -205,7 +206,7 @@ namespace BravaTia
 			}
 			catch (Exception)
 			{
-				Logger.Log(new LogMessage("cant find config file @ " + CommonStrings.Texts.ConfigFilePath, eLogLvl.Fatal, config));
+				Logger.Log(new LogMessage("cant find config file @ " + CommonStrings.Texts.ConfigFilePath, eLogLvl.eERROR, config));
 				return;
 			}
 			// Only the first "garravan.interface.logic" element is read; further ones are ignored.
@@ -235,35 +236,35 @@ namespace BravaTia
 			eCarModel carModel;
 			string readCarModel = string.Empty;
 			HandleConfig(XMLHelper.FirstChild(node, "CarModel", ref readCarModel), "CarModel", readCarModel);
-			// Parsing ignores case, so "bmwe34" and "BMWe34" give the same model.
+			// Parsing ignores case, so "E39" and "e39" give the same model.
 			if (Enum.TryParse(readCarModel, true, out carModel))
 			{
-				// Several configured models share one implementation here: BMWe34, BMWe36 and
-				// BMWe38 all get BMWe39.
+				// Several configured models share one implementation here: e39, e38 and
+				// e53 all get BMWe39.
 				switch (carModel)
 				{
-					case eCarModel.BMWe34:
-					case eCarModel.BMWe36:
-					case eCarModel.BMWe38:
+					case eCarModel.e39:
+					case eCarModel.e38:
+					case eCarModel.e53:
 						_carModel = new BMWe39();
 						break;
-					case eCarModel.BMWe82:
+					case eCarModel.e83:
 						_carModel = new BMWe83();
 						break;
-					case eCarModel.BMWe85:
+					case eCarModel.e46:
 						_carModel = new BMWe46();
 						break;
 				}
 				// A value that parses but matches no case leaves _carModel null, and the log shows
 				// an empty name.
-				Logger.Log(new LogMessage("Created Instance of " + _carModel, eLogLvl.Trace, config));
+				Logger.Log(new LogMessage("Created Instance of " + _carModel, eLogLvl.eDEBUG, config));
 			}
 			else
 			{
 				// A missing or unparsable CarModel falls back to BMWe39 and is logged as Fatal,
 				// yet loading goes on.
 				_carModel = new BMWe39();
-				Logger.Log(new LogMessage("Cant convert CarModel --> Created Default Instance: " + _carModel, eLogLvl.Fatal, config));
+				Logger.Log(new LogMessage("Cant convert CarModel --> Created Default Instance: " + _carModel, eLogLvl.eERROR, config));
 			}
 		}
 

@@ -42,7 +42,7 @@ namespace BravaTia
 				throw new ArgumentOutOfRangeException("scrollTime");
 			}
 			_scrollTime = scrollTime;
-			Logger.Log(new LogMessage("ScrollTime: " + _scrollTime, eLogLvl.Info, loggingIdentifierString));
+			Logger.Log(new LogMessage("ScrollTime: " + _scrollTime, eLogLvl.eINFO0, loggingIdentifierString));
 
 			// Fixed at construction from Config.CarModel: for BMWe46 every send request is
 			// silently dropped.
@@ -54,8 +54,8 @@ namespace BravaTia
 			_worker.ProgressChanged += Worker_ProgressChanged;
 			_worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
 
-			Logger.Log(new LogMessage(string.Format("CarModel is {0} --> {1} MessageFactory", Config.CarModel, (Config.CarModel is BMWe46) ? "disable" : "enable"), eLogLvl.Info, loggingIdentifierString));
-			Logger.Log(new LogMessage("Instance", eLogLvl.Info, loggingIdentifierString));
+			Logger.Log(new LogMessage(string.Format("CarModel is {0} --> {1} MessageFactory", Config.CarModel, (Config.CarModel is BMWe46) ? "disable" : "enable"), eLogLvl.eINFO0, loggingIdentifierString));
+			Logger.Log(new LogMessage("Instance", eLogLvl.eINFO0, loggingIdentifierString));
 		}
 
 		#endregion
@@ -79,7 +79,7 @@ namespace BravaTia
 
 			// Longest text sent in one message; longer text is scrolled.
 			int maxLength = 19;
-			(sender as BackgroundWorker).ReportProgress(0, new LogMessage("start", eLogLvl.Debug, loggingIdentifierString));
+			(sender as BackgroundWorker).ReportProgress(0, new LogMessage("start", eLogLvl.eDEBUG, loggingIdentifierString));
 			while (_stringToSendQueue.Count > 0)
 			{
 				string value = _stringToSendQueue.Dequeue();
@@ -91,16 +91,16 @@ namespace BravaTia
 					// Fixed message header, sent before every text chunk.
 					byteArray = new List<byte>() { 0x23, 0x62, 0x30, 0x07 };
 					byteArray.AddRange(Encoding.ASCII.GetBytes(value.Remove(maxLength)).ToList());
-					(sender as BackgroundWorker).ReportProgress(0, new LogMessage("send: '" + value.Remove(maxLength) + "'", eLogLvl.Trace, loggingIdentifierString));
-					AddJobToQueue(new JobSendMessage(new IBusMessage(eIbusController.RPI, eIbusController.IKE, byteArray, "send: " + value.Remove(maxLength)), "", "", ePrio.ValHigh));
+					(sender as BackgroundWorker).ReportProgress(0, new LogMessage("send: '" + value.Remove(maxLength) + "'", eLogLvl.eDEBUG, loggingIdentifierString));
+					AddJobToQueue(new JobSendMessage(new IBusMessage(eIbusController.RAD, eIbusController.IKE, byteArray, "send: " + value.Remove(maxLength)), "", "", ePrio.eHigh));
 					// Moving the start forward by one character makes the text scroll left.
 					value = value.Remove(0, 1);
 					Thread.Sleep(_scrollTime);
 				}
-				(sender as BackgroundWorker).ReportProgress(0, new LogMessage("send: '" + value + "'", eLogLvl.Trace, loggingIdentifierString));
+				(sender as BackgroundWorker).ReportProgress(0, new LogMessage("send: '" + value + "'", eLogLvl.eDEBUG, loggingIdentifierString));
 				byteArray = new List<byte>() { 0x23, 0x62, 0x30, 0x07 };
 				byteArray.AddRange(Encoding.ASCII.GetBytes(value).ToList());
-				AddJobToQueue(new JobSendMessage(new IBusMessage(eIbusController.RPI, eIbusController.IKE, byteArray, "send: " + value), "", "", ePrio.ValHigh));
+				AddJobToQueue(new JobSendMessage(new IBusMessage(eIbusController.RAD, eIbusController.IKE, byteArray, "send: " + value), "", "", ePrio.eHigh));
 				// The final position stays shown five times longer than a scroll step before the
 				// next queued string starts.
 				Thread.Sleep(_scrollTime * 5);
@@ -124,13 +124,13 @@ namespace BravaTia
 			// queued.
 			if (value == string.Empty || value == " ")
 			{
-				Logger.Log(new LogMessage(string.Format("have to send string: '{0}' --> Nothing to Send --> break", value), eLogLvl.Warn, loggingIdentifierString));
+				Logger.Log(new LogMessage(string.Format("have to send string: '{0}' --> Nothing to Send --> break", value), eLogLvl.eWARNING, loggingIdentifierString));
 				return;
 			}
 			// The trailing space keeps the end of the text apart from the start of the next queued
 			// string.
 			value += " ";
-			Logger.Log(new LogMessage(string.Format("have to send string: '{0}'", value), eLogLvl.Debug, loggingIdentifierString));
+			Logger.Log(new LogMessage(string.Format("have to send string: '{0}'", value), eLogLvl.eDEBUG, loggingIdentifierString));
 			_stringToSendQueue.Enqueue(value);
 			// Only one worker run at a time; a string queued while it runs is picked up by the
 			// running while loop, since it keeps going until the queue is empty.
@@ -144,7 +144,7 @@ namespace BravaTia
 		{
 			const string METHODE_NAME = ".SendStringJSON";
 			string loggingIdentifierString = CLASS_NAME + METHODE_NAME;
-			Logger.Log(new LogMessage(string.Format("got Methode: '{0}' param: '{1}'", methodeName, paramz), eLogLvl.Trace, loggingIdentifierString));
+			Logger.Log(new LogMessage(string.Format("got Methode: '{0}' param: '{1}'", methodeName, paramz), eLogLvl.eDEBUG, loggingIdentifierString));
 			// Only "DisplayText" is handled; any other method name is ignored and an empty string
 			// is returned.
 			if (methodeName == "DisplayText")

@@ -34,7 +34,7 @@ namespace BravaTia {
       private readonly BackgroundWorker _workerCustomAction;
       private List<iAction> _actionList;
       private bool _playFlag = false;
-      private eMode _lastMode = eMode.TAPE;
+      private eMode _lastMode = eMode.eRadio;
       private bool _cdChangerOnline = false;
       private bool _isNaviTimeAvailable = false;
 
@@ -48,7 +48,7 @@ namespace BravaTia {
             // the welcome text or the LEDs.
             if (_cdChangerOnline == value) return;
             _cdChangerOnline = value;
-            Logger.Log(new LogMessage("CdChanger says 'Im ready' -->", eLogLvl.MAXIMUM, CLASS_NAME + ".PROPCdChangerOnline"));
+            Logger.Log(new LogMessage("CdChanger says 'Im ready' -->", eLogLvl.eDEBUG, CLASS_NAME + ".PROPCdChangerOnline"));
             OnCdChangerOnlineStateChanged();
          }
       }
@@ -69,7 +69,7 @@ namespace BravaTia {
 
          CLASS_NAME = typeof (Logic).ToString();
          String currMethod = CLASS_NAME + ".ctor";
-         Logger.Log(new LogMessage("Create Logic " + Config.Version, eLogLvl.HIGH, currMethod));
+         Logger.Log(new LogMessage("Create Logic " + Config.Version, eLogLvl.eINFO0, currMethod));
 
          _iBusMessageFromCarForControlQueue = new Queue<iIBusMessage>();
          _workerRecievedMessage = new BackgroundWorker() { WorkerSupportsCancellation = true };
@@ -96,7 +96,7 @@ namespace BravaTia {
          if(Config.CdChangerEmulatorActive)
             _cdChangerEmulator = new CdChangerEmulator();
 
-         Logger.Log(new LogMessage("Logic Instance", eLogLvl.HIGH, currMethod));
+         Logger.Log(new LogMessage("Logic Instance", eLogLvl.eINFO0, currMethod));
       }
       #endregion
 
@@ -104,16 +104,16 @@ namespace BravaTia {
       public void Start() {
          string CLASS_METHOD = CLASS_NAME + ".start";
 
-         Logger.Log(new LogMessage("Start Logic", eLogLvl.HIGH, CLASS_METHOD));
+         Logger.Log(new LogMessage("Start Logic", eLogLvl.eINFO0, CLASS_METHOD));
 
 
-         Logger.Log(new LogMessage("Try to Start HardwareController", eLogLvl.MIDDLE, CLASS_METHOD));
-         Logger.Log(new LogMessage("Register OnPiStatusChangedEvent", eLogLvl.MIDDLE, CLASS_METHOD));
+         Logger.Log(new LogMessage("Try to Start HardwareController", eLogLvl.eINFO1, CLASS_METHOD));
+         Logger.Log(new LogMessage("Register OnPiStatusChangedEvent", eLogLvl.eINFO1, CLASS_METHOD));
          // The subscription comes before the hardware starts, so that status changes raised during
          // start-up already reach the LEDs and the player.
          Config.Instance.OnPiStatusChanged += Config_OnPiStatusChanged;
          _hardwareController.Start();
-         Logger.Log(new LogMessage("HardwareController Online", eLogLvl.MIDDLE, CLASS_METHOD));
+         Logger.Log(new LogMessage("HardwareController Online", eLogLvl.eINFO1, CLASS_METHOD));
          if (Config.CdChangerEmulatorActive) {
             _cdChangerEmulator.Start();
          }
@@ -149,10 +149,10 @@ namespace BravaTia {
          }
          
 
-         Logger.Log(new LogMessage("Ask for IgnitionState", eLogLvl.HIGH, CLASS_METHOD));
+         Logger.Log(new LogMessage("Ask for IgnitionState", eLogLvl.eINFO0, CLASS_METHOD));
          // This asks for the current ignition state at start so that IgnitionState is set without
          // waiting for a change.
-         AddJobToJobQueue(new JobSendMessage(eTelegram.IGNITION.GetTelegram()));
+         AddJobToJobQueue(new JobSendMessage(eTelegram.eIgnitionReg.GetTelegram()));
 
 
 
@@ -169,7 +169,7 @@ namespace BravaTia {
          #endregion
 
 
-         Logger.Log(new LogMessage("Logic Online --> start working", eLogLvl.HIGH, CLASS_METHOD));
+         Logger.Log(new LogMessage("Logic Online --> start working", eLogLvl.eINFO0, CLASS_METHOD));
       }
 
       
@@ -189,22 +189,22 @@ namespace BravaTia {
 
             // Position info arrives often, so it is logged only at the most verbose level and
             // skipped by the switch.
-            Logger.Log(new LogMessage("HI new Message: " + tIBusMessage.TelegramEnum + " " + tIBusMessage.MessageString, tIBusMessage.TelegramEnum == eTelegram.IKE_NAVI_POS_INFO ? eLogLvl.MAXIMUM : eLogLvl.HIGH, senderInfo));
+            Logger.Log(new LogMessage("HI new Message: " + tIBusMessage.TelegramEnum + " " + tIBusMessage.MessageString, tIBusMessage.TelegramEnum == eTelegram.eNoTelegram ? eLogLvl.eDEBUG : eLogLvl.eINFO0, senderInfo));
 
             switch(tIBusMessage.TelegramEnum) {
-               case eTelegram.IKE_NAVI_POS_INFO:
+               case eTelegram.eNoTelegram:
                   continue;
 
-               case eTelegram.BACK_BUTTON:
-                  FireOnNewControl(new ControlEventArgs(Config.PiIsActive ? eControls.BACK_BUTTON : eControls.PAUSE));
+               case eTelegram.eBMArrowLeftPressedLong:
+                  FireOnNewControl(new ControlEventArgs(Config.PiIsActive ? eControls.eBack : eControls.ePause));
                   continue;
-               case eTelegram.MENU_BUTTON:
-                  FireOnNewControl(new ControlEventArgs(Config.PiIsActive ? eControls.MENU_BUTTON : eControls.PLAY));
+               case eTelegram.eBMMenuPressed:
+                  FireOnNewControl(new ControlEventArgs(Config.PiIsActive ? eControls.eHome : eControls.ePlay));
                   continue;
-               case eTelegram.MODE_BUTTON:
-               case eTelegram.PHONE_BUTTON:
-               case eTelegram.SOURCE_BUTTON:
-               case eTelegram.TAPE_BUTTON:
+               case eTelegram.eBMReversePressed:
+               case eTelegram.eBMReversePressedLong:
+               case eTelegram.eBMSelectPressed_4_3:
+               case eTelegram.eBMSelectPressed_16_9:
                   // When the player is inactive, break leaves the switch without firing, and the
                   // message is otherwise ignored. The continue and break cases behave alike
                   // because nothing follows the switch.
@@ -212,7 +212,7 @@ namespace BravaTia {
                   FireOnNewControl(new ControlEventArgs(tIBusMessage.TelegramEnum.iBusTelegrammToSurfaceControl()));
                   continue;
 
-               case eTelegram.ROTATE_RIGHT:
+               case eTelegram.eBMRotatorKnobTurnedLeft:
                   if(!Config.PiIsActive) break;
                   // Data[1] is the number of detent steps turned right, so a value of 3 fires the
                   // control three times and 0 fires nothing.
@@ -220,7 +220,7 @@ namespace BravaTia {
                      FireOnNewControl(new ControlEventArgs(tIBusMessage.TelegramEnum.iBusTelegrammToSurfaceControl()));
                   }
                   continue;
-               case eTelegram.ROTATE_LEFT:
+               case eTelegram.eBMRotatorKnobTurnedRight:
                   if(!Config.PiIsActive) break;
                   // Left turns arrive with the high bit set, so counting starts at 129: a Data[1]
                   // of 131 fires three controls, and anything below 129 fires none.
@@ -229,95 +229,95 @@ namespace BravaTia {
                   }
                   continue;
 
-               case eTelegram.NEXT_BUTTON_LONG:
+               case eTelegram.eBMRotatorKnobPressedLong:
                   // The flag is set before the PiIsActive check, so the release that follows is
                   // swallowed even when the player is inactive.
                   _rotatorKnowPressedLong = true;
                   if(!Config.PiIsActive) break;
-                  FireOnNewControl(new ControlEventArgs(eControls.REWIND));
+                  FireOnNewControl(new ControlEventArgs(eControls.eContextMenu));
                   continue;
 
-               case eTelegram.NEXT_BUTTON_SHORT:
+               case eTelegram.eBMRotatorKnobReleased:
             
                   // A long press sets the flag and is followed by a short-press message on
                   // release. That short message is then swallowed, so a long press rewinds without
                   // also fast forwarding, and the flag is reset for the next press.
                   if(!_rotatorKnowPressedLong && Config.PiIsActive) {
-                     FireOnNewControl(new ControlEventArgs(eControls.FAST_FORWARD));
+                     FireOnNewControl(new ControlEventArgs(eControls.eSelect));
                   }
                   _rotatorKnowPressedLong = false;
                   continue;
             
 
-               case eTelegram.TEL_BUTTON:
-               case eTelegram.TAPE_BUTTON_CDC:
+               case eTelegram.eBMChangePressed:
+               case eTelegram.eBMModePressed:
                   _playFlag = false;
                   Config.SetPiActive(!Config.PiIsActive);
                   break;
 
-               case eTelegram.CD_BUTTON:
-               case eTelegram.CD_1_6_BUTTON:
+               case eTelegram.eBMButton6Pressed:
+               case eTelegram.eBMButton6Released:
                   _playFlag = true;
                   break;
 
-               case eTelegram.CD_NEXT:
-               case eTelegram.CD_1_6_NEXT:
+               case eTelegram.eBMArrowRightPressedLong:
+               case eTelegram.eBMArrowRightReleased:
                   // Play toggling through CD next is armed only after a CD button press and
-                  // disarmed by TEL or TAPE_CDC.
+                  // disarmed by the change or mode button.
                   if(!_playFlag) break;
                   Config.SetPiPlay(!Config.PiIsPlay, false);
                   break;
 
-               case eTelegram.CD_NEXT_BUTTON:
-               case eTelegram.CD_PREV_BUTTON:
-               case eTelegram.CD_1_6_NEXT_BUTTON:
-               case eTelegram.CD_1_6_PREV_BUTTON:
+               case eTelegram.eSteerWheelNext:
+               case eTelegram.eSteerWheelPrev:
+               case eTelegram.eBMArrowRightPressed:
+               case eTelegram.eBMArrowLeftPressed:
                   Config.SetPiActive(false);
                   break;
 
-               case eTelegram.IGNITION_OFF:
-                  Logger.Log(new LogMessage("LastMode = " + _lastMode + " PiActive: " + Config.PiIsActive, eLogLvl.MIDDLE, senderInfo));
+               case eTelegram.eRadGtLcdClear_RadioDisplayOff:
+                  Logger.Log(new LogMessage("LastMode = " + _lastMode + " PiActive: " + Config.PiIsActive, eLogLvl.eINFO1, senderInfo));
                   // These two branches apply only when the CD changer emulator is active. Turning
                   // the ignition off either activates the player, when the last mode was radio, or
                   // deactivates it.
-                  if(Config.CdChangerEmulatorActive && _lastMode == eMode.RADIO && !Config.PiIsActive) {
+                  if(Config.CdChangerEmulatorActive && _lastMode == eMode.ePi && !Config.PiIsActive) {
                      Config.SetPiActive(true);
                   } else if(Config.CdChangerEmulatorActive && Config.PiIsActive){
                      Config.SetPiActive(false);
                   }
                   break;
 
-               case eTelegram.IGNITION_ON:
-                  Logger.Log(new LogMessage("LastMode = " + _lastMode, eLogLvl.MIDDLE, senderInfo));
-                  if(_lastMode == eMode.TAPE && Config.CdChangerEmulatorActive) {
-                     Logger.Log(new LogMessage("Last Mode Radio --> PiActive + PiPlay", eLogLvl.MIDDLE, senderInfo));
+               case eTelegram.eObcOdometer:
+                  Logger.Log(new LogMessage("LastMode = " + _lastMode, eLogLvl.eINFO1, senderInfo));
+                  if(_lastMode == eMode.eRadio && Config.CdChangerEmulatorActive) {
+                     Logger.Log(new LogMessage("Last Mode Radio --> PiActive + PiPlay", eLogLvl.eINFO1, senderInfo));
                      Config.SetPiActive(true);
                      Config.SetPiPlay(true, false);
-                  } else if(_lastMode == eMode.RADIO && Config.CdChangerEmulatorActive) {
-                     Logger.Log(new LogMessage("Last Mode Pi --> deactivate Pi + Pause", eLogLvl.MIDDLE, senderInfo));
+                  } else if(_lastMode == eMode.ePi && Config.CdChangerEmulatorActive) {
+                     Logger.Log(new LogMessage("Last Mode Pi --> deactivate Pi + Pause", eLogLvl.eINFO1, senderInfo));
                      Config.SetPiActive(false);
                      Config.SetPiPlay(false, false);
                   }
                   break;
 
-               case eTelegram.RADIO_MODE: {
-                  // RADIO_MODE records TAPE as the last mode, and the satnav CD modes record
-                  // RADIO. IGNITION_ON reads these same values to decide whether to resume or
+               case eTelegram.eRadGtLcdClear_RadioModeActive: {
+                  // Radio mode records eRadio as the last mode, and the two Pi displays record
+                  // ePi. eObcOdometer (ignition on) reads these same values to decide whether to resume or
                   // pause.
-                  _lastMode = eMode.TAPE;
+                  _lastMode = eMode.eRadio;
                    Config.SetPiActive(false);
                    if(Config.SetDspDigitalInputByPiAsSource) {
-                      AddJobToJobQueue(new JobSendMessage(eTelegram.REQ_DSP_DIG_INPUT_OFF.GetTelegram(), "deactivate Digital Input DSP"));
+                      AddJobToJobQueue(new JobSendMessage(eTelegram.eDspSetDigitalInputInactive.GetTelegram(), "deactivate Digital Input DSP"));
                    }
                   break;
                }
-               case eTelegram.AUX_MODE: {
-                  _lastMode = eMode.AUX;
+               case eTelegram.eRadGtLcdClear_AuxModeActive: {
+                  _lastMode = eMode.eAux;
                   if(Config.ActivatePiInAuxMode) {
                      Config.SetPiActive(true);
                      Config.SetPiPlay(true, false);
                      if(Config.SetDspDigitalInputByPiAsSource) {
-                        AddJobToJobQueue(new JobSendMessage(eTelegram.REQ_DSP_DIG_INPUT_ON.GetTelegram(), "activate Digital Input DSP"));
+                        AddJobToJobQueue(new JobSendMessage(eTelegram.eDspSetDigitalInputActive.GetTelegram(), "activate Digital Input DSP"));
                      }
                   } else {
                      Config.SetPiActive(false);
@@ -325,13 +325,13 @@ namespace BravaTia {
                   break;
                }
 
-               case eTelegram.CD_MODE_FROM_HEAD_UNIT: {
-                  _lastMode = eMode.CD;
+               case eTelegram.eRadGtLcdClear_TapeModeActive: {
+                  _lastMode = eMode.eTape;
                   if(Config.ActivatePiInTapeMode) {
                      Config.SetPiPlay(true, false);
                      Config.SetPiActive(true);
                      if(Config.SetDspDigitalInputByPiAsSource) {
-                        AddJobToJobQueue(new JobSendMessage(eTelegram.REQ_DSP_DIG_INPUT_ON.GetTelegram(), "activate Digital Input DSP"));
+                        AddJobToJobQueue(new JobSendMessage(eTelegram.eDspSetDigitalInputActive.GetTelegram(), "activate Digital Input DSP"));
                      }
                   }else {
                     Config.SetPiActive(false);
@@ -339,84 +339,84 @@ namespace BravaTia {
                   break;
                }
                   
-               case eTelegram.FM:
-               case eTelegram.AM:
+               case eTelegram.eBMButton1Pressed:
+               case eTelegram.eBMButton2Pressed:
                   Config.SetPiActive(false);
                   break;
 
-               case eTelegram.CD_MODE_FROM_SATNAV:
-               case eTelegram.CD_CHANGER_MODE_FROM_SATNAV: {
-                  _lastMode = eMode.RADIO;
+               case eTelegram.eRadGtLcdClear_PiActive:
+               case eTelegram.eRadGtLcdClear_PiActiveBM24: {
+                  _lastMode = eMode.ePi;
                   if(Config.CdChangerEmulatorActive) {
                      Config.SetPiActive(true);
                      Config.SetPiPlay(true, false);
                      if(Config.SetDspDigitalInputByPiAsSource) {
-                        AddJobToJobQueue(new JobSendMessage(eTelegram.REQ_DSP_DIG_INPUT_ON.GetTelegram(), "activate Digital Input DSP"));
+                        AddJobToJobQueue(new JobSendMessage(eTelegram.eDspSetDigitalInputActive.GetTelegram(), "activate Digital Input DSP"));
                      }
                   }
                   break;
                }
 
-               case eTelegram.BACK_FROM_OBC: {
-                  FireOnNewControl(new ControlEventArgs(eControls.PLAY));
+               case eTelegram.eBMClockPressedLong: {
+                  FireOnNewControl(new ControlEventArgs(eControls.ePlay));
                   break;
                }
-               case eTelegram.ENTER_FROM_OBC: {
-                  FireOnNewControl(new ControlEventArgs(eControls.PAUSE));
+               case eTelegram.eBMClockPressed: {
+                  FireOnNewControl(new ControlEventArgs(eControls.ePause));
                   break;
                }
-               case eTelegram.CAR_UNLOCKED: {
+               case eTelegram.eRemoteLockPressed: {
                   Config.CarIsUnlocked = false;
                   break;
                }
-               case eTelegram.CAR_LOCKED: {
+               case eTelegram.eRemoteUnlockPressed: {
                   Config.CarIsUnlocked = true;
                   break;
                }
 
-               case eTelegram.TIME_DIGITAL: {
+               case eTelegram.eDateTime: {
                   HandleDateTime(tIBusMessage);
                   break;
                }
-               case eTelegram.STEERIGN_WHEEL_BUTTONS_PRESSED:
-               case eTelegram.STEERIGN_WHEEL_BUTTONS_RELEASED:
+               case eTelegram.eObcClock:
+               case eTelegram.eObcDate:
                   HandleDateTime(tIBusMessage, false);
                   break;
 
-               case eTelegram.HUD:
+               case eTelegram.eSpeedAndRpm:
                   // Data[1] is scaled by 2 (for example, 50 becomes 100), and Data[2] is scaled by
                   // 100 (for example, 30 becomes 3000).
                   Config.Speed = Convert.ToInt32(tIBusMessage.Data[1] * 2);
                   Config.Velocity = Convert.ToInt32(((Int16)tIBusMessage.Data[2]) * 100);
                   break;
 
-               case eTelegram.IGNITION_0:
-                  Config.IgnitionState = eIgnition.STATE_0;
-                  Logger.Log(new LogMessage("Ignition Off --> Stop Play", eLogLvl.MIDDLE, senderInfo));
+               case eTelegram.eIgnitionOff:
+                  Config.IgnitionState = eIgnition.Off;
+                  Logger.Log(new LogMessage("Ignition Off --> Stop Play", eLogLvl.eINFO1, senderInfo));
                   Config.SetPiPlay(false, false);
                   break;
-               case eTelegram.IGNITION_1:
+               case eTelegram.eIgnitionAcc:
                   // The welcome text is sent only on the step from ignition state 0 to 1, and only
                   // when a source that can use the player is available. The state is assigned
-                  // after the check, so repeated IGNITION_1 messages do not resend it.
-                  if((CdChangerOnline || Config.ActivatePiInAuxMode || Config.ActivatePiInTapeMode || !Config.CdChangerEmulatorActive) && Config.IgnitionState == eIgnition.STATE_0 ) {
+                  // after the check, so repeated eIgnitionAcc messages do not resend it.
+                  if((CdChangerOnline || Config.ActivatePiInAuxMode || Config.ActivatePiInTapeMode || !Config.CdChangerEmulatorActive) && Config.IgnitionState == eIgnition.Off ) {
                      _messageFactory.SendStringToIke(Config.WelcomeMessage);
                   }
-                  Config.IgnitionState = eIgnition.STATE_1;
+                  Config.IgnitionState = eIgnition.Acc;
                   break;
-               case eTelegram.IGNITION_2:
-                  Config.IgnitionState = eIgnition.STATE_2;
+               case eTelegram.eIgnitionOn:
+                  Config.IgnitionState = eIgnition.On;
                   break;
-               case eTelegram.IGNITION_3:
-                  Config.IgnitionState = eIgnition.STATE_3;
+               case eTelegram.eIgnitionAccOn:
+                  Config.IgnitionState = eIgnition.AccOn;
                   break;
-               case eTelegram.IGNITION_4:
-                  Config.IgnitionState = eIgnition.STATE_4;
+               case eTelegram.eIgnitionStart:
+                  Config.IgnitionState = eIgnition.Start;
                   break;
 
-               case eTelegram.GM_BRIGHTNESS: {
+               case eTelegram.eLightDimmer: {
                   if(Config.CarModel is BMWe46) {
-                     AddJobToJobQueue(new JobSendMessage(eTelegram.REQ_LSZ_LIGHT_STATUS.GetTelegram(), "Got Dimmer, Car is e46 --> Ask for Lsz Light State"));
+                     AddJobToJobQueue(new JobSendMessage(eTelegram.eLightLszReqLight.GetTelegram(), "Got Dimmer, Car is e46 --> Ask for Lsz Light State"));
                   }
                   break;
                }
@@ -432,11 +432,11 @@ namespace BravaTia {
             // Messages dequeued before Start fills the action list are dropped, not kept.
             if(_actionList == null) continue;
             // Custom actions see every message, including position info. All other actions skip
-            // IKE_NAVI_POS_INFO.
+            // eNoTelegram.
             foreach(CustomAction tAction in _actionList.Where(a => a is CustomAction)) {
                tAction.CheckCondition(tIBusMessage);
             }
-            if(tIBusMessage.TelegramEnum == eTelegram.IKE_NAVI_POS_INFO) continue;
+            if(tIBusMessage.TelegramEnum == eTelegram.eNoTelegram) continue;
             foreach(iAction tAction in _actionList.Where(a => !(a is CustomAction))) {
                tAction.CheckCondition(tIBusMessage);
             }
@@ -445,7 +445,7 @@ namespace BravaTia {
 
       private void HandleDateTime(iIBusMessage iBusMessage, bool isNaviTime = true) {
          string senderInfo = this.CLASS_NAME + ".HandleDateTime";
-         Logger.Log(new LogMessage(String.Format("Have to Handle DateTime isNavi: '{0}': Enum: '{1}' Message: '{2}'", isNaviTime, iBusMessage.TelegramEnum, iBusMessage.MessageString, iBusMessage), eLogLvl.MAXIMUM, senderInfo));
+         Logger.Log(new LogMessage(String.Format("Have to Handle DateTime isNavi: '{0}': Enum: '{1}' Message: '{2}'", isNaviTime, iBusMessage.TelegramEnum, iBusMessage.MessageString, iBusMessage), eLogLvl.eDEBUG, senderInfo));
 
          // The parsing and clock setting run on a separate task so that setting the system time
          // does not stall the receive loop. Fields are written without locking, so two overlapping
@@ -454,11 +454,11 @@ namespace BravaTia {
             // Once a navi time has been seen, OBC times from steering wheel messages are ignored
             // for the rest of the run, because the flag is never cleared.
             if(_isNaviTimeAvailable && !isNaviTime) {
-               Logger.Log(new LogMessage("Got OBC Time, NaviTime is available --> return", eLogLvl.MIDDLE, senderInfo));
+               Logger.Log(new LogMessage("Got OBC Time, NaviTime is available --> return", eLogLvl.eINFO1, senderInfo));
                return;
             }
             if(isNaviTime) {
-               Logger.Log(new LogMessage("DateInfo is Navi", eLogLvl.MIDDLE, senderInfo));
+               Logger.Log(new LogMessage("DateInfo is Navi", eLogLvl.eINFO1, senderInfo));
                _isNaviTimeAvailable = true;
                // Each byte is printed as two hex digits and read back as decimal, which turns
                // packed-digit bytes into their shown value: 0x12 and 0x34 give 1234, and 0x09
@@ -475,7 +475,7 @@ namespace BravaTia {
             } else {
                switch(iBusMessage.Data[1]) {
                   case 0x01:
-                     Logger.Log(new LogMessage("DateInfo is OBC", eLogLvl.MIDDLE, senderInfo));
+                     Logger.Log(new LogMessage("DateInfo is OBC", eLogLvl.eINFO1, senderInfo));
                      // The OBC payload is ASCII text: hour digits at offsets 3..4 and minutes at
                      // 6..7 of Data. Non-digit characters make the conversion throw inside the
                      // task.
@@ -499,18 +499,18 @@ namespace BravaTia {
                }
             }
 
-            Logger.Log(new LogMessage(String.Format("Try to Set Date to {0}.{1}.{2} {3}.{4}Uhr", _day, _month , _year , _hour , _min), eLogLvl.HIGH, senderInfo));
+            Logger.Log(new LogMessage(String.Format("Try to Set Date to {0}.{1}.{2} {3}.{4}Uhr", _day, _month , _year , _hour , _min), eLogLvl.eINFO0, senderInfo));
             if(_hardwareController.SetDateAndTime(new DateTime(_year, _month, _day, _hour, _min, 0))) {
-               Logger.Log(new LogMessage("DONE - Set Date", eLogLvl.MIDDLE, senderInfo));
+               Logger.Log(new LogMessage("DONE - Set Date", eLogLvl.eINFO1, senderInfo));
             } else {
-               Logger.Log(new LogMessage(String.Format("Error Set Date. --> Try next Time"), eLogLvl.ERROR, senderInfo));
+               Logger.Log(new LogMessage(String.Format("Error Set Date. --> Try next Time"), eLogLvl.eERROR, senderInfo));
             }
          });
 
          tTask.Start();
          // Only faulted tasks are logged. A failed SetDateAndTime that returns false is logged
          // inside the task itself.
-         tTask.ContinueWith(t => { Logger.Log(new LogMessage(String.Format("Error executing date time Task: {0}", t.Exception), eLogLvl.ERROR, senderInfo)); }, TaskContinuationOptions.OnlyOnFaulted);
+         tTask.ContinueWith(t => { Logger.Log(new LogMessage(String.Format("Error executing date time Task: {0}", t.Exception), eLogLvl.eERROR, senderInfo)); }, TaskContinuationOptions.OnlyOnFaulted);
 
       }
 
@@ -523,7 +523,7 @@ namespace BravaTia {
          lock (_sync) {
             string method = String.Format("{0}.{1}", CLASS_NAME, "AddJobToJobQueue");
 
-            Logger.Log(new LogMessage(tJob.WorkingInfo, eLogLvl.MAXIMUM, method));
+            Logger.Log(new LogMessage(tJob.WorkingInfo, eLogLvl.eDEBUG, method));
 
             if(tJob is JobSendMessage) {
                _hardwareController.AddJob(tJob as JobSendMessage);
@@ -541,13 +541,13 @@ namespace BravaTia {
          string method = CLASS_NAME + ".Worker_RunWorkerCompleted";
          
          if (true == e.Cancelled) {
-            Logger.Log(new LogMessage("canceled Worker", eLogLvl.LOW, method));
+            Logger.Log(new LogMessage("canceled Worker", eLogLvl.eINFO2, method));
          } else {
             if (null != e.Error) {
-               Logger.Log(new LogMessage(sender + " ErrorMessage: " + e.Error.Message + " CallStack: " + e.Error.StackTrace + " Source: " + e.Error.Source + " Methode: " + e.Error.TargetSite + e.Error, eLogLvl.ERROR, method));
+               Logger.Log(new LogMessage(sender + " ErrorMessage: " + e.Error.Message + " CallStack: " + e.Error.StackTrace + " Source: " + e.Error.Source + " Methode: " + e.Error.TargetSite + e.Error, eLogLvl.eERROR, method));
             } else {
                if (null != e.Result) {
-                  Logger.Log(new LogMessage(e.Result.ToString(), eLogLvl.MIDDLE, method));
+                  Logger.Log(new LogMessage(e.Result.ToString(), eLogLvl.eINFO1, method));
                }
             }
          }
@@ -556,15 +556,15 @@ namespace BravaTia {
 
       private void Config_OnPiStatusChanged(object tsender, PiStatusEventArgs targs) {
          switch(targs.StatusChanged) {
-            case eStatusChanged.TAPE_PLAY:
-               FireOnNewControl(targs.Value ? new ControlEventArgs(eControls.MP3TapePlay) : new ControlEventArgs(eControls.TapePause));
+            case eStatusChanged.ePlayStatusChanged:
+               FireOnNewControl(targs.Value ? new ControlEventArgs(eControls.ePlay) : new ControlEventArgs(eControls.ePause));
                break;
 
-            case eStatusChanged.LED_ACTIVE:
+            case eStatusChanged.eActiveStatusChanged:
                // Hardware activation and the green LED follow the same flag: the LED stays on
                // while active and blinks while inactive.
                _hardwareController.Activate(targs.Value);
-               AddJobToJobQueue(new JobSendMessage(Converter.BMLedToIbusMessage(targs.Value ? eLedState.STATE_UP : eLedState.STATE_DOWN, eLedState.STATE_STANDBY, eLedState.STATE_STANDBY), "Set active LED green: '" + (targs.Value ? "on'" : "blink'")));
+               AddJobToJobQueue(new JobSendMessage(Converter.BMLedToIbusMessage(targs.Value ? eLedState.eOn : eLedState.eBlink, eLedState.eOff, eLedState.eOff), "Set active LED green: '" + (targs.Value ? "on'" : "blink'")));
 
                break;
          }
@@ -578,28 +578,28 @@ namespace BravaTia {
                // The red and yellow LEDs blink at start-up. Without the emulator, after 5 seconds
                // the green LED shows player activity. With the emulator,
                // OnCdChangerOnlineStateChanged sets the LEDs instead.
-               AddJobToJobQueue(new JobSendMessage(Converter.BMLedToIbusMessage(eLedState.STATE_STANDBY, eLedState.STATE_DOWN, eLedState.STATE_DOWN ), "Set Startup LEDs blink red and yellow"));
+               AddJobToJobQueue(new JobSendMessage(Converter.BMLedToIbusMessage(eLedState.eOff, eLedState.eBlink, eLedState.eBlink ), "Set Startup LEDs blink red and yellow"));
                if(!Config.CdChangerEmulatorActive) {
                   Thread.Sleep(5000);
-                  eLedState tPiState = Config.PiIsActive ? eLedState.STATE_UP : eLedState.STATE_DOWN;
-                  AddJobToJobQueue(new JobSendMessage(Converter.BMLedToIbusMessage(tPiState, eLedState.STATE_STANDBY, eLedState.STATE_STANDBY) , "Set running LED green: '" + (Config.PiIsActive ? "on'" : "blink'")));
+                  eLedState tPiState = Config.PiIsActive ? eLedState.eOn : eLedState.eBlink;
+                  AddJobToJobQueue(new JobSendMessage(Converter.BMLedToIbusMessage(tPiState, eLedState.eOff, eLedState.eOff) , "Set running LED green: '" + (Config.PiIsActive ? "on'" : "blink'")));
                }
             }
             );
             tTask.Start();
-            tTask.ContinueWith(t => { Logger.Log(new LogMessage(String.Format("Error executing led status task: {0}", t.Exception), eLogLvl.ERROR, senderInfo)); }, TaskContinuationOptions.OnlyOnFaulted);
+            tTask.ContinueWith(t => { Logger.Log(new LogMessage(String.Format("Error executing led status task: {0}", t.Exception), eLogLvl.eERROR, senderInfo)); }, TaskContinuationOptions.OnlyOnFaulted);
          }
       }
 
       private void OnCdChangerOnlineStateChanged() {
          // The welcome text is sent when the emulator comes online while the ignition is not in
          // state 0. The LEDs turn red while the changer is offline.
-         if(Config.IgnitionState != eIgnition.STATE_0) {
+         if(Config.IgnitionState != eIgnition.Off) {
             _messageFactory.SendStringToIke(Config.WelcomeMessage);
          }
          if(Config.ShowPiStateByBoardMonitorLed) {
-            eLedState green = Config.PiIsActive ? eLedState.STATE_UP : eLedState.STATE_DOWN;
-            eLedState red = CdChangerOnline ? eLedState.STATE_STANDBY : eLedState.STATE_DOWN;
+            eLedState green = Config.PiIsActive ? eLedState.eOn : eLedState.eBlink;
+            eLedState red = CdChangerOnline ? eLedState.eOff : eLedState.eBlink;
            
             AddJobToJobQueue(new JobSendMessage(Converter.BMLedToIbusMessage(green ,red ,red ), "Set CdChanger LED green: '" + green + "' others: '" + red + "'"));
          }
@@ -627,9 +627,9 @@ namespace BravaTia {
          if (OnSurfaceControl != null) {
             OnSurfaceControl(this, tArgs);
          }
-         // SPECIAL controls also push their UserInfo text to the IKE display. The null check
+         // eUserInfo controls also push their UserInfo text to the IKE display. The null check
          // covers controls that are fired before Start creates the factory.
-         if (tArgs.Control == eControls.SPECIAL && _messageFactory != null) {
+         if (tArgs.Control == eControls.eUserInfo && _messageFactory != null) {
             _messageFactory.SendStringToIke(tArgs.UserInfo.Info);
          }
          
@@ -640,7 +640,7 @@ namespace BravaTia {
 
       public void TitleChanged(MediaInfo tMediaInfo) {
          String senderInfo = CLASS_NAME + ".TitleChanged";
-         Logger.Log(new LogMessage("got new Title available: " + String.Format("Artist: \"{0}\" Album: \"{1}\" Title: \"{2}\"", tMediaInfo.Artist, tMediaInfo.Album , tMediaInfo.Title), eLogLvl.MIDDLE, senderInfo));
+         Logger.Log(new LogMessage("got new Title available: " + String.Format("Artist: \"{0}\" Album: \"{1}\" Title: \"{2}\"", tMediaInfo.Artist, tMediaInfo.Album , tMediaInfo.Title), eLogLvl.eINFO1, senderInfo));
       }
 
    }

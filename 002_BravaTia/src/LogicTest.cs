@@ -69,7 +69,7 @@ namespace BravaTia
 
         private void TestFunction()
         {
-            WriteLogFile(new LogMessage("Zaehler: " + _zaehler, eLogLvl.eDebug, "TestFunc"));
+            WriteLogFile(new LogMessage("Zaehler: " + _zaehler, eLogLvl.eDEBUG, "TestFunc"));
             _testTimer.Elapsed += mTestTimer_Elapsed;
             _testTimer.Start();
         }
@@ -83,7 +83,7 @@ namespace BravaTia
         private void OBCTest()
         {
             var tPath = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
-            WriteLogFile(new LogMessage("Start OBC Test", eLogLvl.eDebug, tPath));
+            WriteLogFile(new LogMessage("Start OBC Test", eLogLvl.eDEBUG, tPath));
             mObcNewObcValueTimer.Elapsed += mObcNewObcValueTimer_Elapsed;
             mObcNewObcValueTimer.Start();
         }
@@ -93,7 +93,7 @@ namespace BravaTia
             var tPath = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
             mObcNewObcValueTimer.Stop();
             mObcNewObcValueTimer.Start();
-            WriteLogFile(new LogMessage("Time for new Values", eLogLvl.eDebug, tPath));
+            WriteLogFile(new LogMessage("Time for new Values", eLogLvl.eDEBUG, tPath));
             mTemp++;
             mCons1++;
             mCons2++;
@@ -118,19 +118,19 @@ namespace BravaTia
         {
             switch (tTelegram)
             {
-                case eTelegram.AutomatikGang: return 0x03;
-                case eTelegram.eCons1: return 0x04;
-                case eTelegram.eTemp: return 0x05;
-                case eTelegram.ePlus: return 0x06;
-                case eTelegram.eZeit: return 0x0A;
-                case eTelegram.eStartstop: return 0x07;
-                case eTelegram.eRange: return 0x08;
-                case eTelegram.eAvgSpeed: return 0x09;
-                case eTelegram.eArrival: return 0x0E;
-                case eTelegram.eCons2: return 0x0F;
-                case eTelegram.eMinus: return 0x10;
-                case eTelegram.AdaptivtesFahrwerk: return 0x01;
-                case eTelegram.eBrakePad: return 0x02;
+                case eTelegram.eObcOutsideTemp: return 0x03;
+                case eTelegram.eObcCons1: return 0x04;
+                case eTelegram.eObcCons2: return 0x05;
+                case eTelegram.eObcRange: return 0x06;
+                case eTelegram.eObcAvgSpeed: return 0x0A;
+                case eTelegram.eObcDistance: return 0x07;
+                case eTelegram.eObcArrival: return 0x08;
+                case eTelegram.eObcLimit: return 0x09;
+                case eTelegram.eObcStopWatch: return 0x0E;
+                case eTelegram.eObcTimer1: return 0x0F;
+                case eTelegram.eObcTimer2: return 0x10;
+                case eTelegram.eObcClock: return 0x01;
+                case eTelegram.eObcDate: return 0x02;
                 default: return 0x00;
 
 
@@ -140,7 +140,7 @@ namespace BravaTia
         private void PdcTest()
         {
             var tPath = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
-            WriteLogFile(new LogMessage("Start Pdc Test", eLogLvl.eDebug, tPath));
+            WriteLogFile(new LogMessage("Start Pdc Test", eLogLvl.eDEBUG, tPath));
             mPdcTestTimer.Elapsed += mPdcTestTimer_Elapsed;
             mPdcTestTimer.Start();
         }
@@ -149,7 +149,7 @@ namespace BravaTia
         {
             var tPath = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
             mPdcTestTimer.Stop();
-            WriteLogFile(new LogMessage("Time for new Values", eLogLvl.eDebug, tPath));
+            WriteLogFile(new LogMessage("Time for new Values", eLogLvl.eDEBUG, tPath));
             SetRecievedMessage(null, new IBusMessageEventArgs(new IBusMessage(96, 0xd0, new List<byte> { 0x5a }, "")));
             SetRecievedMessage(null, new IBusMessageEventArgs(new IBusMessage(96, 0x3f, new List<byte> { 0xa0, 0x24, 0x25, 0x26, 0x27, 0x28, 0x29, 0x30, 0x24, 0x25, 0x26, 0x27, 0x28, 0x29, 0x30 }, "")));
         }
@@ -157,7 +157,7 @@ namespace BravaTia
         private void MirrorTest()
         {
             var tPath = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
-            WriteLogFile(new LogMessage("Start Mirror Test", eLogLvl.eDebug, tPath));
+            WriteLogFile(new LogMessage("Start Mirror Test", eLogLvl.eDEBUG, tPath));
             mMirrorTimer.Elapsed += mMirrorTimer_Elapsed;
             mMirrorTimer.Start();
         }
@@ -166,8 +166,8 @@ namespace BravaTia
         {
             var tPath = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
             mMirrorTimer.Stop();
-            WriteLogFile(new LogMessage("Time for new Values", eLogLvl.eDebug, tPath));
-            SetRecievedMessage(null, new IBusMessageEventArgs(IBusMessageHelper.GetTelegram(eTelegram.eMirrorOff)));
+            WriteLogFile(new LogMessage("Time for new Values", eLogLvl.eDEBUG, tPath));
+            SetRecievedMessage(null, new IBusMessageEventArgs(IBusMessageHelper.GetTelegram(eTelegram.eRemoteLockPressed)));
         }
         #endregion
 

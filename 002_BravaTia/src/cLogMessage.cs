@@ -1,5 +1,4 @@
 using DradeRix;
-using DradeRix.Model;
 using DradeRix.Enum;
 
 namespace BravaTia {

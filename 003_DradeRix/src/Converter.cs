@@ -5,7 +5,7 @@ using DradeRix.Enum;
 
 namespace DradeRix
 {
-    public class Converter
+    public static class Converter
     {
         /// <summary>
         /// Maps a controller to its bus address byte. LCM and LSZ share 0xD0, and any unlisted
@@ -65,7 +65,7 @@ namespace DradeRix
         /// Turns a bus telegram into a screen control; anything unmapped becomes eERROR, so callers
         /// must check for it.
         /// </summary>
-        public static eControls iBusTelegrammToSurfaceControl(eTelegram tTelegram)
+        public static eControls iBusTelegrammToSurfaceControl(this eTelegram tTelegram)
         {
             switch (tTelegram)
             {

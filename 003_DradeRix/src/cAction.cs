@@ -50,22 +50,22 @@ namespace DradeRix
             this.mDisableConditionList = tDisableConditionList;
 
             string MethodeInfo = GetType() + " " + MethodInfo.GetCurrentMethod().Name;
-            WriteLogFile("Create new CustomAction:  " + mActionName, eLogLvl.eINFO, MethodeInfo);
+            WriteLogFile("Create new CustomAction:  " + mActionName, eLogLvl.eINFO0, MethodeInfo);
             foreach (var enableCondition in mEnableConditionList)
             {
                 WriteLogFile(
                     $"Found EnableCondition:  {enableCondition.IBusMessage.CustomName} Enum: {enableCondition.IBusMessage.TelegramEnum}",
-                    eLogLvl.eINFO, MethodeInfo);
+                    eLogLvl.eINFO0, MethodeInfo);
             }
             foreach (var disableCondition in mDisableConditionList)
             {
                 WriteLogFile(
                     $"Found DisableCondition:  {disableCondition.IBusMessage.CustomName} Enum: {disableCondition.IBusMessage.TelegramEnum}",
-                    eLogLvl.eINFO, MethodeInfo);
+                    eLogLvl.eINFO0, MethodeInfo);
             }
             foreach (var job in mJobQueue)
             {
-                WriteLogFile($"Found Job: {job.GeneralInfo} Prio: {job.Prio} WorkingInfo: {job.WorkingInfo}", eLogLvl.eINFO, MethodeInfo);
+                WriteLogFile($"Found Job: {job.GeneralInfo} Prio: {job.Prio} WorkingInfo: {job.WorkingInfo}", eLogLvl.eINFO0, MethodeInfo);
             }
         }
 
@@ -80,7 +80,7 @@ namespace DradeRix
             {
                 WriteLogFile(
                     $"Check CustomAction: {mActionName} --> got EnableCondition: {tIBusMessage.CustomName} Enum: {tIBusMessage.TelegramEnum}",
-                    eLogLvl.eINFO, MethodeInfo);
+                    eLogLvl.eINFO0, MethodeInfo);
                 WriteLogFile($"Check CustomAction: {mActionName} Message: {tIBusMessage.MessageString} ", eLogLvl.eINFO1,
                     MethodeInfo);
                 enableCondition.ConditionIsTrue = true;
@@ -93,7 +93,7 @@ namespace DradeRix
             {
                 WriteLogFile(
                     $"Check CustomAction: {mActionName} --> got DisableCondition: {tIBusMessage.CustomName} Enum: {tIBusMessage.TelegramEnum}",
-                    eLogLvl.eINFO, MethodeInfo);
+                    eLogLvl.eINFO0, MethodeInfo);
                 WriteLogFile($"Check CustomAction: {mActionName} Message: {tIBusMessage.MessageString} ", eLogLvl.eINFO1,
                     MethodeInfo);
                 disableCondition.ConditionIsTrue = false;

@@ -25,7 +25,7 @@ namespace BravaTia.JSON_RPC
             _jsonServer = new JSONServer();
             _jsonServer.OnNewJSONRequest += _jsonServer_OnNewJSONRequest;
             _jsonServer.Start();
-            Logger.Log(new LogMessage(CLASS_NAME + " Instance", DradeRix.Enum.eLogLvl.eDebug, CLASS_NAME + ".ctor"));
+            Logger.Log(new LogMessage(CLASS_NAME + " Instance", DradeRix.Enum.eLogLvl.eDEBUG, CLASS_NAME + ".ctor"));
         }
         #endregion
 

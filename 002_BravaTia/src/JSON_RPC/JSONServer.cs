@@ -21,7 +21,7 @@ namespace BravaTia.JSON_RPC
         public JSONServer()
         {
             CLASS_NAME = typeof(JSONServer).ToString();
-            DradeRix.Logger.Log(new DradeRix.LogMessage(CLASS_NAME + " Instance", DradeRix.Enum.eLogLvl.eDebug, CLASS_NAME + ".ctor"));
+            DradeRix.Logger.Log(new DradeRix.LogMessage(CLASS_NAME + " Instance", DradeRix.Enum.eLogLvl.eDEBUG, CLASS_NAME + ".ctor"));
         }
         #endregion
 
@@ -32,12 +32,12 @@ namespace BravaTia.JSON_RPC
         public void Start()
         {
             string tPath = CLASS_NAME + ".Start";
-            DradeRix.Logger.Log(new DradeRix.LogMessage("Start JSON Server", DradeRix.Enum.eLogLvl.eDebug, tPath));
+            DradeRix.Logger.Log(new DradeRix.LogMessage("Start JSON Server", DradeRix.Enum.eLogLvl.eDEBUG, tPath));
             HttpListener tListener = new HttpListener();
             tListener.Prefixes.Add("http://+:44000/jsonrpc/");
             tListener.Start();
             tListener.BeginGetContext(ListenerCallback, tListener);
-            DradeRix.Logger.Log(new DradeRix.LogMessage("JSON Server Online", DradeRix.Enum.eLogLvl.eDebug, tPath));
+            DradeRix.Logger.Log(new DradeRix.LogMessage("JSON Server Online", DradeRix.Enum.eLogLvl.eDEBUG, tPath));
         }
         #endregion
 
@@ -47,7 +47,7 @@ namespace BravaTia.JSON_RPC
             string tPath = CLASS_NAME + ".ListenerCallback";
             HttpListener tListener = (HttpListener)Result.AsyncState;
             HttpListenerContext tContext = tListener.EndGetContext(Result);
-            DradeRix.Logger.Log(new DradeRix.LogMessage("got new Message: '" + tContext.Request.Url + "'", DradeRix.Enum.eLogLvl.eDebug, tPath));
+            DradeRix.Logger.Log(new DradeRix.LogMessage("got new Message: '" + tContext.Request.Url + "'", DradeRix.Enum.eLogLvl.eDEBUG, tPath));
 
             JSONRequest jsonRequest = new JSONRequest(tContext);
             if (jsonRequest != null && jsonRequest.Response != null)
@@ -56,7 +56,7 @@ namespace BravaTia.JSON_RPC
             }
             else
             {
-                DradeRix.Logger.Log(new DradeRix.LogMessage("no Hi JsonRequest --> dump it", DradeRix.Enum.eLogLvl.eError, tPath));
+                DradeRix.Logger.Log(new DradeRix.LogMessage("no Hi JsonRequest --> dump it", DradeRix.Enum.eLogLvl.eERROR, tPath));
                 System.IO.Stream tOutput = tContext.Response.OutputStream;
                 byte[] tErrorMessage = Encoding.UTF8.GetBytes("Error -> can not handle Request");
                 tOutput.Write(tErrorMessage, 0, tErrorMessage.Length);

@@ -51,7 +51,7 @@ namespace DradeRix.Action
                 Logger.Log(new LogMessage("old Value: '" + _ignitionState + "' new value: '" + value + "'", eLogLvl.eINFO2, CLASS_NAME + ".PropIgnitionState"));
                 _ignitionState = value;
                 // Ignition off unlocks a locked car whatever the speed.
-                if ((!CarIsUnlocked) && (_ignitionState == eIgnition.eKLEMME_OFF))
+                if ((!CarIsUnlocked) && (_ignitionState == eIgnition.Off))
                 {
                     Logger.Log(new LogMessage(string.Format("got ignition State: '{0}'", _ignitionState), eLogLvl.eINFO1, CLASS_NAME + ".IgnitionState"));
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
-using DradeRix.Engine;
 using DradeRix.Enum;
 using DradeRix.Job;
 using DradeRix.Message;

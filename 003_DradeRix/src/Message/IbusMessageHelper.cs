@@ -17,7 +17,7 @@ namespace DradeRix.Message
         /// payload. Telegrams with no case here return null, so callers must check the result
         /// before sending.
         /// </summary>
-        public static IBusMessage GetTelegram(eTelegram telegramEnum)
+        public static IBusMessage GetTelegram(this eTelegram telegramEnum)
         {
             Byte src = 0;
             Byte dst = 0;
