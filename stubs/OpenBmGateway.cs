@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading.Tasks;
+using System.Threading;
 
 namespace StandIns
 {
@@ -32,12 +32,12 @@ namespace StandIns
         public void Start()
         {
             _listener.Start();
-            Task.Run(async () =>
+            Run(() =>
             {
                 while (true)
                 {
-                    TcpClient tClient = await _listener.AcceptTcpClientAsync();
-                    _ = Task.Run(() => Handshake(tClient));
+                    TcpClient tClient = _listener.AcceptTcpClient();
+                    Run(() => Handshake(tClient));
                 }
             });
         }
@@ -50,25 +50,31 @@ namespace StandIns
             Forward(tFrame, null);
         }
 
-        private async Task Handshake(TcpClient tClient)
+        /// <summary>Each client gets a thread of its own, so that a busy thread pool never delays the handshake.</summary>
+        private static void Run(ThreadStart tWork)
+        {
+            new Thread(tWork) { IsBackground = true }.Start();
+        }
+
+        private void Handshake(TcpClient tClient)
         {
             using (tClient)
             {
                 NetworkStream tStream = tClient.GetStream();
                 byte[] tHi = new byte[8];
-                await tStream.ReadExactlyAsync(tHi);
+                tStream.ReadExactly(tHi);
                 if (tHi[0] != 'h' || tHi[1] != 'i') return;
                 TcpListener tSessionListener = new TcpListener(_address, 0);
                 tSessionListener.Start();
                 int tPort = ((IPEndPoint)tSessionListener.LocalEndpoint).Port;
-                await tStream.WriteAsync(new byte[] { (byte)'h', (byte)'i', 0, 0, (byte)(tPort & 0xFF), (byte)(tPort >> 8), 0, 0 });
-                TcpClient tSession = await tSessionListener.AcceptTcpClientAsync();
+                tStream.Write(new byte[] { (byte)'h', (byte)'i', 0, 0, (byte)(tPort & 0xFF), (byte)(tPort >> 8), 0, 0 });
+                TcpClient tSession = tSessionListener.AcceptTcpClient();
                 tSessionListener.Stop();
-                _ = Task.Run(() => Serve(tSession));
+                Run(() => Serve(tSession));
             }
         }
 
-        private async Task Serve(TcpClient tSession)
+        private void Serve(TcpClient tSession)
         {
             NetworkStream tStream = tSession.GetStream();
             lock (_sessions) _sessions.Add(tStream);
@@ -77,9 +83,9 @@ namespace StandIns
                 while (true)
                 {
                     byte[] tHeader = new byte[8];
-                    await tStream.ReadExactlyAsync(tHeader);
+                    tStream.ReadExactly(tHeader);
                     byte[] tData = new byte[tHeader[2]];
-                    await tStream.ReadExactlyAsync(tData);
+                    tStream.ReadExactly(tData);
                     if (tHeader[0] == 0xAA && tHeader[1] == 0xAA && tData.Length == 0) continue;
                     string tLine = string.Join(" ", new[] { tHeader[0], tHeader[1] }.Concat(tData).Select(b => b.ToString("X2")));
                     Console.WriteLine("bus> " + tLine);

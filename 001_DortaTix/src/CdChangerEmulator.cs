@@ -316,9 +316,8 @@ namespace DortaTix
         {
             string senderInfo = CLASS_NAME + "._workerRecieveMessage_DoWork";
 
-            // A single worker run drains every queued message. Telegrams that neither switch
-            // handles reach the default case, which returns and ends the run early, so any
-            // messages still queued wait until the next enqueue starts the worker again.
+            // A single worker run drains every queued message; telegrams that neither switch
+            // handles are skipped.
             while (_recievedIBusMessages.Count > 0)
             {
                 iIBusMessage msg = _recievedIBusMessages.Dequeue();
@@ -388,7 +387,7 @@ namespace DortaTix
                         }
                         break;
                     default:
-                        return;
+                        break;
                 }
             }
         }

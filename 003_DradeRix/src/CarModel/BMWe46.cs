@@ -286,7 +286,7 @@ namespace DradeRix.CarModel
                     new ObcSensor("IBUS_OBC_TEMP",             "°C",         eTelegram.eObcOutsideTemp,      6,  "--"),
                     new ObcSensor("IBUS_OBC_TMR1",             "s",          eTelegram.eObcTimer1,           8,  "--"),
                     new ObcSensor("IBUS_OBC_TMR2",             "s",          eTelegram.eObcTimer2,           8,  "--"),
-                    new ObcSensor("IBUS_OBC_STPWTCH",          "s",          eTelegram.eObcTimer2,           10, "--"),
+                    new ObcSensor("IBUS_OBC_STPWTCH",          "s",          eTelegram.eObcStopWatch,           10, "--"),
                     new ObcSensor("IBUS_OBC_RPM",              "1/min",      eTelegram.eSpeedAndRpm,         0,  "--"),
                     new ObcSensor("IBUS_OBC_SPEED_KMH",        "km/h",       eTelegram.eSpeedAndRpm,         0,  "--"),
                     new ObcSensor("IBUS_OBC_FUELLEVEL",        "1",          eTelegram.eObcFuelLevel,        0,  "--"),
