@@ -140,8 +140,8 @@ namespace DortaTix
 
             if (xmlNode != null)
             {
-                // The out argument writes straight into the field, and C# requires Read to assign
-                // it. So the field keeps its default only if Read assigns that value back.
+                // The ref argument writes straight into the field, so a missing child leaves the
+                // field at its default.
                 this.HandleConfig(
                     XMLHelper.Read(xmlNode, "user", ref this.mPiUser),
                     "user", this.mPiUser);

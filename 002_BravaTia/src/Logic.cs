@@ -187,8 +187,8 @@ namespace BravaTia {
             iIBusMessage tIBusMessage = _iBusMessageFromCarForControlQueue.Dequeue();
             if(tIBusMessage == null) continue;
 
-            // Position info arrives often, so it is logged only at the most verbose level and
-            // skipped by the switch.
+            // Frames no rule decodes, position info among them, arrive often, so they are logged
+            // only at debug level and skipped by the switch.
             Logger.Log(new LogMessage("HI new Message: " + tIBusMessage.TelegramEnum + " " + tIBusMessage.MessageString, tIBusMessage.TelegramEnum == eTelegram.eNoTelegram ? eLogLvl.eDEBUG : eLogLvl.eINFO0, senderInfo));
 
             switch(tIBusMessage.TelegramEnum) {
