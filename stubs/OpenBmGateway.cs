@@ -50,6 +50,15 @@ namespace StandIns
             Forward(tFrame, null);
         }
 
+        /// <summary>Closes every client's session, as the gateway does when it is stopped or restarted.</summary>
+        public void DropSessions()
+        {
+            lock (_sessions)
+            {
+                foreach (NetworkStream tStream in _sessions) tStream.Close();
+            }
+        }
+
         /// <summary>Each client gets a thread of its own, so that a busy thread pool never delays the handshake.</summary>
         private static void Run(ThreadStart tWork)
         {

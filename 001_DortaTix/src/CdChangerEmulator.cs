@@ -590,11 +590,19 @@ namespace DortaTix
             var streamObject = (AsyncIBusMessageResult)asyncResult.AsyncState;
 
             NetworkStream netStream = streamObject.NetorkStream;
+            int bytesRead = netStream.EndRead(asyncResult);
+
+            // A read of 0 bytes means the relay closed the session: the receive chain ends, and
+            // the next ping meets the broken session and reconnects.
+            if (bytesRead == 0)
+            {
+                return;
+            }
 
             // A header is handled only when EndRead returned the full 8 bytes; a short read is
             // dropped and reading starts over, so the stream can fall out of step with the message
             // boundaries.
-            if (streamObject.NetorkStream.EndRead(asyncResult) == streamObject.NumberOfBytesToRead)
+            if (bytesRead == streamObject.NumberOfBytesToRead)
             {
                 iIBusMessage msg = IBusOpenBMConverter.GetMessageFromOpenHeader(streamObject.Buffer);
 
@@ -647,8 +655,8 @@ namespace DortaTix
                 AddNewRecievedMessage(new IBusMessage(streamObject.IBusMessage.Src, streamObject.IBusMessage.Dst, streamObject.Buffer.ToList()));
             }
 
-            // Reading always restarts here, even after a short read, so the receive chain only
-            // ends when the client reports that it is disconnected.
+            // Reading always restarts here, even after a short read; the receive chain ends when
+            // the client reports that it is disconnected or a header read finds the session closed.
             StartRecieve();
         }
 

@@ -304,10 +304,17 @@ namespace DortaTix
             var cMethodeName = CLASS_NAME + ".HandleRecievedHeader";
             var cAsyncIBusMessageResult = (AsyncIBusMessageResult) (asyncResult.AsyncState);
             var cNetworkStream = cAsyncIBusMessageResult.NetorkStream;
+            var cBytesRead = cNetworkStream.EndRead(asyncResult);
 
+            // A read of 0 bytes means the gateway closed the session: the receive chain ends, and
+            // the next ping meets the broken session and reconnects.
+            if (cBytesRead == 0)
+            {
+                return;
+            }
             // A header is handled only when EndRead returns all 8 requested bytes. A short read
             // drops those bytes and starts a new header read.
-            if (cAsyncIBusMessageResult.NetorkStream.EndRead(asyncResult) == cAsyncIBusMessageResult.NumberOfBytesToRead)
+            if (cBytesRead == cAsyncIBusMessageResult.NumberOfBytesToRead)
             {
                 var cIBusMessage = IBusOpenBMConverter.GetMessageFromOpenHeader(cAsyncIBusMessageResult.Buffer);
 

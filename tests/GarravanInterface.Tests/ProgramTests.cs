@@ -292,6 +292,21 @@ namespace GarravanInterface.Tests
         }
 
         [Fact]
+        public void GatewaySessionsLost_TheGatewayIsRestartedAndBothClientsConnectAgain()
+        {
+            int tMark = _car.CommandMark;
+            _car.Gateway.DropSessions();
+            List<string> tCommands = _car.WaitCommands(tMark, Has("pkill openbm-gateway", "nohup"));
+            Assert.Contains("osmc: pkill openbm-gateway", tCommands);
+            Assert.Contains("osmc: nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &", tCommands);
+            for (int i = 0; i < 100 && _car.Gateway.SessionCount < 2; i++) Thread.Sleep(100);
+            Assert.Equal(2, _car.Gateway.SessionCount);
+            tMark = _car.CommandMark;
+            _car.Bus("F0 3B 48 33");
+            Assert.Contains(_car.WaitCommands(tMark, Has("Action(Play)")), c => c.Contains("--action=\"Action(Play)\""));
+        }
+
+        [Fact]
         public void LogFile_GetsTheMessagesOfThisRun()
         {
             string tFrame = "F0 3B 48 7F " + string.Join(" ", Guid.NewGuid().ToByteArray().Take(6).Select(b => b.ToString("X2")));
