@@ -29,6 +29,9 @@ namespace StandIns
 
         public int SessionCount { get { lock (_sessions) return _sessions.Count; } }
 
+        /// <summary>While set, the handshake reply and each frame go out in pieces of 3 bytes, as TCP may deliver them.</summary>
+        public bool InPieces { get; set; }
+
         public void Start()
         {
             _listener.Start();
@@ -76,7 +79,16 @@ namespace StandIns
                 TcpListener tSessionListener = new TcpListener(_address, 0);
                 tSessionListener.Start();
                 int tPort = ((IPEndPoint)tSessionListener.LocalEndpoint).Port;
-                tStream.Write(new byte[] { (byte)'h', (byte)'i', 0, 0, (byte)(tPort & 0xFF), (byte)(tPort >> 8), 0, 0 });
+                try
+                {
+                    Write(tStream, new byte[] { (byte)'h', (byte)'i', 0, 0, (byte)(tPort & 0xFF), (byte)(tPort >> 8), 0, 0 });
+                }
+                catch (Exception)
+                {
+                    // The client hung up before the whole reply was out.
+                    tSessionListener.Stop();
+                    return;
+                }
                 TcpClient tSession = tSessionListener.AcceptTcpClient();
                 tSessionListener.Stop();
                 Run(() => Serve(tSession));
@@ -115,8 +127,17 @@ namespace StandIns
             {
                 foreach (NetworkStream tStream in _sessions.Where(s => s != tFrom))
                 {
-                    try { tStream.Write(tFrame, 0, tFrame.Length); } catch (Exception) { }
+                    try { Write(tStream, tFrame); } catch (Exception) { }
                 }
+            }
+        }
+
+        private void Write(NetworkStream tStream, byte[] tBytes)
+        {
+            for (int i = 0; i < tBytes.Length; i += InPieces ? 3 : tBytes.Length)
+            {
+                if (i > 0) Thread.Sleep(20);
+                tStream.Write(tBytes, i, Math.Min(InPieces ? 3 : tBytes.Length, tBytes.Length - i));
             }
         }
     }

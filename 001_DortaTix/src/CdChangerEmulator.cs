@@ -197,7 +197,7 @@ namespace DortaTix
             string senderInfo = CLASS_NAME + "._timerSendResponseToRadio_Elapsed";
 
             // Sending the state below restarts this timer through State, so when the ignition is
-            // off the timer is stopped again in the else branch by not restarting it.
+            // off the timer is stopped again in the else branch.
             _timerSendResponseToRadio.Stop();
             DoJob(State(), true);
             if (this.IgnitionState != eIgnition.Off)
@@ -208,6 +208,7 @@ namespace DortaTix
             else
             {
                 Logger.Log(new LogMessage(string.Format("Ignition: {0} --> stop Timer", this.IgnitionState), eLogLvl.eINFO0, senderInfo));
+                _timerSendResponseToRadio.Stop();
             }
         }
 
@@ -262,13 +263,16 @@ namespace DortaTix
             string senderInfo = CLASS_NAME + ".dtor";
 
             Logger.Log(new LogMessage("Quit CdChangerEmulator --> Cancel Thread", eLogLvl.eWARNING, senderInfo));
-            // The finalizer runs on the finalizer thread and still tries to send a disconnect over
-            // the current connection.
+            // The finalizer runs on the finalizer thread; it sends a disconnect only over a
+            // connection that is still open.
             if (_workerRecieveMessage.IsBusy)
                 _workerRecieveMessage.CancelAsync();
 
-            Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.eINFO0, senderInfo));
-            Send(new DisconnectMessage());
+            if (_tcpClient != null && _tcpClient.Connected)
+            {
+                Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.eINFO0, senderInfo));
+                Send(new DisconnectMessage());
+            }
         }
 
 
@@ -302,12 +306,15 @@ namespace DortaTix
         private void AddNewRecievedMessage(iIBusMessage tMessage)
         {
             // The queue is filled from the socket callback thread and emptied on the worker
-            // thread, but nothing locks it. If the worker is busy, it picks up the new item on its
-            // next loop pass.
-            _recievedIBusMessages.Enqueue(tMessage);
+            // thread, under its lock. If the worker is busy, it picks up the new item on its next
+            // loop pass, or _worker_RunWorkerCompleted starts it again.
+            lock (_recievedIBusMessages)
+            {
+                _recievedIBusMessages.Enqueue(tMessage);
 
-            if (!_workerRecieveMessage.IsBusy)
-                _workerRecieveMessage.RunWorkerAsync();
+                if (!_workerRecieveMessage.IsBusy)
+                    _workerRecieveMessage.RunWorkerAsync();
+            }
         }
 
         private readonly Queue<iIBusMessage> _recievedIBusMessages = new Queue<iIBusMessage>();
@@ -320,7 +327,9 @@ namespace DortaTix
             // handles are skipped.
             while (_recievedIBusMessages.Count > 0)
             {
-                iIBusMessage msg = _recievedIBusMessages.Dequeue();
+                iIBusMessage msg;
+                lock (_recievedIBusMessages)
+                    msg = _recievedIBusMessages.Dequeue();
 
                 switch (msg.TelegramEnum)
                 {
@@ -432,6 +441,12 @@ namespace DortaTix
             }
             else if (e.Result != null)
                 Logger.Log(new LogMessage(e.Result.ToString(), eLogLvl.eINFO0, senderInfo));
+
+            lock (_recievedIBusMessages)
+            {
+                if (_recievedIBusMessages.Count > 0 && !_workerRecieveMessage.IsBusy)
+                    _workerRecieveMessage.RunWorkerAsync();
+            }
         }
 
         #endregion
@@ -490,10 +505,12 @@ namespace DortaTix
             }
             _clientRetryCounter++;
 
-            //try a new connection
+            //try a new connection; the flag is cleared first, so a failed Connect can call
+            //Reconnect for the next try
+            mSemaphoreReconnect = false;
             Connect();
             mSemaphoreReconnect = false;
-            return true;
+            return _tcpClient.Connected;
         }
 
 
@@ -590,7 +607,16 @@ namespace DortaTix
             var streamObject = (AsyncIBusMessageResult)asyncResult.AsyncState;
 
             NetworkStream netStream = streamObject.NetorkStream;
-            int bytesRead = netStream.EndRead(asyncResult);
+            int bytesRead;
+            try
+            {
+                bytesRead = netStream.EndRead(asyncResult);
+            }
+            catch (Exception)
+            {
+                // The stream was closed by Reconnect or Stop while this read was pending.
+                return;
+            }
 
             // A read of 0 bytes means the relay closed the session: the receive chain ends, and
             // the next ping meets the broken session and reconnects.
@@ -599,10 +625,15 @@ namespace DortaTix
                 return;
             }
 
-            // A header is handled only when EndRead returned the full 8 bytes; a short read is
-            // dropped and reading starts over, so the stream can fall out of step with the message
-            // boundaries.
-            if (bytesRead == streamObject.NumberOfBytesToRead)
+            // A short read keeps its bytes and reads the rest of the header into the same buffer;
+            // the header is handled once the full 8 bytes are in.
+            streamObject.BytesRead += bytesRead;
+            if (streamObject.BytesRead < streamObject.NumberOfBytesToRead)
+            {
+                netStream.BeginRead(streamObject.Buffer, streamObject.BytesRead, streamObject.NumberOfBytesToRead - streamObject.BytesRead, new AsyncCallback(HandleRecieveHeader), streamObject);
+                return;
+            }
+            if (streamObject.BytesRead == streamObject.NumberOfBytesToRead)
             {
                 iIBusMessage msg = IBusOpenBMConverter.GetMessageFromOpenHeader(streamObject.Buffer);
 
@@ -647,16 +678,39 @@ namespace DortaTix
             }
 
             var streamObject = (AsyncIBusMessageResult)asyncResult.AsyncState;
+            int bytesRead;
+            try
+            {
+                bytesRead = streamObject.NetorkStream.EndRead(asyncResult);
+            }
+            catch (Exception)
+            {
+                // The stream was closed by Reconnect or Stop while this read was pending.
+                return;
+            }
 
-            if (streamObject.NetorkStream.EndRead(asyncResult) == streamObject.NumberOfBytesToRead)
+            // A read of 0 bytes means the relay closed the session, and the receive chain ends.
+            if (bytesRead == 0)
+            {
+                return;
+            }
+
+            // A partial body keeps its bytes and the rest is read into the same buffer.
+            streamObject.BytesRead += bytesRead;
+            if (streamObject.BytesRead < streamObject.NumberOfBytesToRead)
+            {
+                streamObject.NetorkStream.BeginRead(streamObject.Buffer, streamObject.BytesRead, streamObject.NumberOfBytesToRead - streamObject.BytesRead, new AsyncCallback(HandleRecievedData), streamObject);
+                return;
+            }
+            if (streamObject.BytesRead == streamObject.NumberOfBytesToRead)
             {
                 // A new IBusMessage is built from the source and destination of the header
                 // together with the body bytes, then queued for the worker.
                 AddNewRecievedMessage(new IBusMessage(streamObject.IBusMessage.Src, streamObject.IBusMessage.Dst, streamObject.Buffer.ToList()));
             }
 
-            // Reading always restarts here, even after a short read; the receive chain ends when
-            // the client reports that it is disconnected or a header read finds the session closed.
+            // Reading restarts here once the body is in; the receive chain ends when the client
+            // reports that it is disconnected or a read finds the session closed.
             StartRecieve();
         }
 
@@ -708,11 +762,16 @@ namespace DortaTix
             Send(new HiMessage());
 
             _networkStream.ReadTimeout = 100;
-            _networkStream.Read(responseRaw, 0, responseRaw.Length);
+            int count = 0;
+            int read;
+            while (count < responseRaw.Length && (read = _networkStream.Read(responseRaw, count, responseRaw.Length - count)) > 0)
+            {
+                count += read;
+            }
             // The relay replies to the hello with an 8-byte frame whose bytes 4 and 5 hold the
-            // session port, low byte first; e.g. bytes 0x90, 0x10 give 16*256 + 144 = 4240. Only
-            // one Read is issued with a 100 ms timeout, so a reply that arrives later or in pieces
-            // leaves zeros in the buffer and yields port 0.
+            // session port, low byte first; e.g. bytes 0x90, 0x10 give 16*256 + 144 = 4240. A reply
+            // in pieces is read until all 8 bytes are in; each read waits at most 100 ms, and a
+            // reply later than that throws and the connect fails.
             return responseRaw[5] * 256 + responseRaw[4];
         }
 

@@ -64,15 +64,13 @@ namespace DortaTix
                                 eLogLvl.eINFO0, senderInfo));
 
                             this._sshUser = new SshClient(Config.SSHAddress, Config.PiUser, Config.PiUserPassword);
-                            // If Connect throws, the task faults and the OnlyOnFaulted
-                            // continuation only logs; no further retry is scheduled.
-                            this._sshUser.Connect();
+                            // A Connect that throws (Pi not reachable) counts as not connected.
+                            TryConnect(this._sshUser);
 
-                            // Retries once per second with no limit, as long as Connect returns
-                            // without throwing.
+                            // Retries once per second with no limit.
                             while (!this._sshUser.IsConnected)
                             {
-                                this._sshUser.Connect();
+                                TryConnect(this._sshUser);
                                 Thread.Sleep(1000);
                                 Logger.Log(new LogMessage(
                                     String.Format(
@@ -99,11 +97,11 @@ namespace DortaTix
                                 Config.SSHAddress,
                                 Config.PiRootUser,
                                 Config.PiRootUserPassword);
-                            this._sshRoot.Connect();
+                            TryConnect(this._sshRoot);
 
                             while (!this._sshRoot.IsConnected)
                             {
-                                this._sshRoot.Connect();
+                                TryConnect(this._sshRoot);
                                 Thread.Sleep(1000);
                                 Logger.Log(new LogMessage(
                                     String.Format(
@@ -137,6 +135,18 @@ namespace DortaTix
             myTask.ContinueWith(
                 t => { Logger.Log(new LogMessage(string.Format("Error executing connect Taskt: {0}", t.Exception), eLogLvl.eERROR, senderInfo)); },
                 TaskContinuationOptions.OnlyOnFaulted);
+        }
+
+        private static void TryConnect(SshClient tClient)
+        {
+            try
+            {
+                tClient.Connect();
+            }
+            catch (Exception)
+            {
+                // The caller sees IsConnected false and tries again.
+            }
         }
 
         #endregion
@@ -188,6 +198,8 @@ namespace DortaTix
         {
             this._sshUser.Disconnect();
             this._sshRoot.Disconnect();
+            this._sshUser.Dispose();
+            this._sshRoot.Dispose();
         }
 
         /// <summary>
@@ -203,7 +215,7 @@ namespace DortaTix
             // Without an SSH session, this starts a reconnect and runs a local script instead. It
             // returns true without knowing whether the script succeeded.
             this.ConnectUserAsync();
-            Process.Start("sh", "/home/GarravanInterface/Script/ActivatePi");
+            Process.Start("sh", "/home/GarravanInterface/Script/ActivatePi").Dispose();
             return true;
         }
 
@@ -215,7 +227,7 @@ namespace DortaTix
             }
 
             this.ConnectUserAsync();
-            Process.Start("sh", "/home/GarravanInterface/Script/DeActivatePi");
+            Process.Start("sh", "/home/GarravanInterface/Script/DeActivatePi").Dispose();
             return true;
         }
 
@@ -232,28 +244,32 @@ namespace DortaTix
 
             this._restartOpenBmServerSemaphore = true;
 
-            if (this._sshUser.IsConnected)
+            try
             {
-                this.ExecuteCommand("pkill openbm-gateway");
-                // Gives pkill time to end the old gateway before the new one is started.
-                Thread.Sleep(100);
-                // nohup, the output redirection and & detach the gateway so RunCommand returns
-                // instead of waiting on the process.
-                this.ExecuteCommand("nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &");
+                if (this._sshUser.IsConnected)
+                {
+                    this.ExecuteCommand("pkill openbm-gateway");
+                    // Gives pkill time to end the old gateway before the new one is started.
+                    Thread.Sleep(100);
+                    // nohup, the output redirection and & detach the gateway so RunCommand returns
+                    // instead of waiting on the process.
+                    this.ExecuteCommand("nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &");
+                }
+                else
+                {
+                    Logger.Log(new LogMessage("SSH Session not yet Online --> DoShellCommand", eLogLvl.eWARNING, senderInfo));
+                    Process.Start("sh", "/home/GarravanInterface/Script/KillOpenBmServer").Dispose();
+                    Thread.Sleep(100);
+                    Process.Start("sh", "/home/GarravanInterface/Script/StartOpenBmServer").Dispose();
+                }
+
+                Thread.Sleep(200);
             }
-            else
+            finally
             {
-                Logger.Log(new LogMessage("SSH Session not yet Online --> DoShellCommand", eLogLvl.eWARNING, senderInfo));
-                Process.Start("sh", "/home/GarravanInterface/Script/KillOpenBmServer");
-                Thread.Sleep(100);
-                Process.Start("sh", "/home/GarravanInterface/Script/StartOpenBmServer");
+                // Cleared also when an exception escapes above, so later restarts still run.
+                this._restartOpenBmServerSemaphore = false;
             }
-
-            Thread.Sleep(200);
-
-            // Cleared only on normal completion. If an exception escapes above, later restart
-            // calls are ignored.
-            this._restartOpenBmServerSemaphore = false;
         }
 
         /// <summary>

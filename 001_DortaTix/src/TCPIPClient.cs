@@ -50,6 +50,7 @@ namespace DortaTix
         private int _clientRetryCounter = 1;
         private object _sync = new object();
         private object _syncReconnect = new object();
+        private object _syncQueue = new object();
         private bool mSemaphoreReconnect;
 
         #endregion
@@ -66,20 +67,23 @@ namespace DortaTix
         #region Destructor
 
         /// <summary>
-        /// Runs on the finalizer thread, and it sends a disconnect over a connection that may
-        /// already be closed.
+        /// Runs on the finalizer thread; it sends a disconnect only over a connection that is
+        /// still open, and does nothing for a client that was never started.
         /// </summary>
         ~TCPIPClient()
         {
             var cMethodeName = CLASS_NAME + ".dtor";
             Logger.Log(new LogMessage("Quit TCPIPClient --> Cancel Thread", eLogLvl.eDEBUG, cMethodeName));
 
-            if (_worker.IsBusy)
+            if (_worker != null && _worker.IsBusy)
             {
                 _worker.CancelAsync();
             }
-            Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.eINFO1, cMethodeName));
-            Send(new DisconnectMessage());
+            if (_tcpClient != null && _tcpClient.Connected)
+            {
+                Logger.Log(new LogMessage("Send DisconnectMessage ", eLogLvl.eINFO1, cMethodeName));
+                Send(new DisconnectMessage());
+            }
         }
 
         #endregion
@@ -88,20 +92,23 @@ namespace DortaTix
 
         public void AddJob(JobSendMessage tJob)
         {
-            // Only eLow and eHigh are queued; a job with any other priority is dropped.
-            if (tJob.Prio == ePrio.eLow)
+            lock (_syncQueue)
             {
-                _jobQueueLowPrio.Enqueue(tJob);
-            }
-            else if (tJob.Prio == ePrio.eHigh)
-            {
-                _jobQueueHighPrio.Enqueue(tJob);
-            }
-            // A job queued while the worker is still busy is picked up by its running loop, since
-            // the loop checks both queues again after each job.
-            if (!_worker.IsBusy)
-            {
-                _worker.RunWorkerAsync();
+                // Only eLow and eHigh are queued; a job with any other priority is dropped.
+                if (tJob.Prio == ePrio.eLow)
+                {
+                    _jobQueueLowPrio.Enqueue(tJob);
+                }
+                else if (tJob.Prio == ePrio.eHigh)
+                {
+                    _jobQueueHighPrio.Enqueue(tJob);
+                }
+                // A job queued while the worker is still busy is picked up by its running loop, or
+                // by the restart in _worker_RunWorkerCompleted once the loop has ended.
+                if (!_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
             }
         }
 
@@ -120,13 +127,16 @@ namespace DortaTix
                    (0 < _jobQueueHighPrio.Count))
             {
                 JobSendMessage cJob;
-                if (0 < _jobQueueHighPrio.Count)
+                lock (_syncQueue)
                 {
-                    cJob = _jobQueueHighPrio.Dequeue();
-                }
-                else
-                {
-                    cJob = _jobQueueLowPrio.Dequeue();
+                    if (0 < _jobQueueHighPrio.Count)
+                    {
+                        cJob = _jobQueueHighPrio.Dequeue();
+                    }
+                    else
+                    {
+                        cJob = _jobQueueLowPrio.Dequeue();
+                    }
                 }
                 try
                 {
@@ -160,6 +170,11 @@ namespace DortaTix
 
         public void Stop()
         {
+            // No more pings after Stop; Connect starts the timer again.
+            if (_openBMAliveTimer != null)
+            {
+                _openBMAliveTimer.Stop();
+            }
             // Closes the stream before the client so no write is left on a half-closed socket.
             if(_networkStream!=null)
             {
@@ -214,6 +229,8 @@ namespace DortaTix
                 // This short pause gives the restarted server time before the next Connect.
                 Thread.Sleep(300);
                 _clientRetryCounter++;
+                // Cleared before Connect, so a failed Connect can call Reconnect for the next try.
+                mSemaphoreReconnect = false;
                 Connect();
             }
             mSemaphoreReconnect = false;
@@ -304,7 +321,17 @@ namespace DortaTix
             var cMethodeName = CLASS_NAME + ".HandleRecievedHeader";
             var cAsyncIBusMessageResult = (AsyncIBusMessageResult) (asyncResult.AsyncState);
             var cNetworkStream = cAsyncIBusMessageResult.NetorkStream;
-            var cBytesRead = cNetworkStream.EndRead(asyncResult);
+            int cBytesRead;
+            try
+            {
+                cBytesRead = cNetworkStream.EndRead(asyncResult);
+            }
+            catch (Exception)
+            {
+                // The stream was closed by Reconnect or Stop while this read was pending; the
+                // chain of the new connection goes on without it.
+                return;
+            }
 
             // A read of 0 bytes means the gateway closed the session: the receive chain ends, and
             // the next ping meets the broken session and reconnects.
@@ -312,9 +339,17 @@ namespace DortaTix
             {
                 return;
             }
-            // A header is handled only when EndRead returns all 8 requested bytes. A short read
-            // drops those bytes and starts a new header read.
-            if (cBytesRead == cAsyncIBusMessageResult.NumberOfBytesToRead)
+            // A short read keeps its bytes and reads the rest of the header into the same buffer;
+            // the header is handled once all 8 bytes are in.
+            cAsyncIBusMessageResult.BytesRead += cBytesRead;
+            if (cAsyncIBusMessageResult.BytesRead < cAsyncIBusMessageResult.NumberOfBytesToRead)
+            {
+                cNetworkStream.BeginRead(cAsyncIBusMessageResult.Buffer, cAsyncIBusMessageResult.BytesRead,
+                                         cAsyncIBusMessageResult.NumberOfBytesToRead - cAsyncIBusMessageResult.BytesRead,
+                                         HandleRecieveHeader, cAsyncIBusMessageResult);
+                return;
+            }
+            if (cAsyncIBusMessageResult.BytesRead == cAsyncIBusMessageResult.NumberOfBytesToRead)
             {
                 var cIBusMessage = IBusOpenBMConverter.GetMessageFromOpenHeader(cAsyncIBusMessageResult.Buffer);
 
@@ -359,11 +394,32 @@ namespace DortaTix
                 return;
             }
             var cAsyncIBusMessageResult = (AsyncIBusMessageResult) (asyncResult.AsyncState);
-            int bytesRead = cAsyncIBusMessageResult.NetorkStream.EndRead(asyncResult);
+            int bytesRead;
+            try
+            {
+                bytesRead = cAsyncIBusMessageResult.NetorkStream.EndRead(asyncResult);
+            }
+            catch (Exception)
+            {
+                // The stream was closed by Reconnect or Stop while this read was pending.
+                return;
+            }
+            if (bytesRead == 0)
+            {
+                return;
+            }
             iIBusMessage cIBusMEssage = cAsyncIBusMessageResult.IBusMessage;
-            // The event fires only when the whole payload arrives in one read; a partial payload
-            // is dropped.
-            if (bytesRead == cAsyncIBusMessageResult.NumberOfBytesToRead)
+            // A partial payload keeps its bytes and the rest is read into the same buffer; the
+            // event fires once the whole payload is in.
+            cAsyncIBusMessageResult.BytesRead += bytesRead;
+            if (cAsyncIBusMessageResult.BytesRead < cAsyncIBusMessageResult.NumberOfBytesToRead)
+            {
+                cAsyncIBusMessageResult.NetorkStream.BeginRead(cAsyncIBusMessageResult.Buffer, cAsyncIBusMessageResult.BytesRead,
+                                                               cAsyncIBusMessageResult.NumberOfBytesToRead - cAsyncIBusMessageResult.BytesRead,
+                                                               HandleRecievedData, cAsyncIBusMessageResult);
+                return;
+            }
+            if (cAsyncIBusMessageResult.BytesRead == cAsyncIBusMessageResult.NumberOfBytesToRead)
             {
                 FireOnNewIbusMessage(new IBusMessageEventArgs(new IBusMessage(cIBusMEssage.Src, cIBusMEssage.Dst,
                                                                               cAsyncIBusMessageResult.Buffer.ToList(), "")));
@@ -378,7 +434,7 @@ namespace DortaTix
         /// <summary>
         /// Writes under _sync so frames from the worker, the timer and the handshake never
         /// interleave. If the socket is down or the write throws, the client reconnects and the
-        /// message is queued again at low priority.
+        /// message is queued again at low priority, unless the reconnect has given up.
         /// </summary>
         private void Send(iIBusMessage tMsg)
         {
@@ -392,7 +448,7 @@ namespace DortaTix
                                               cMethodeName));
                     byte[] cMessagearray = IBusOpenBMConverter.ToOpenBMMessage(tMsg, 0, 0);
                     // Write is skipped while the client is disconnected; the message is resent
-                    // through the queue after the reconnect.
+                    // through the queue after the reconnect, and dropped once retries are used up.
                     if (_tcpClient.Connected)
                     {
                         _networkStream.Write(cMessagearray, 0, cMessagearray.Length);
@@ -402,9 +458,12 @@ namespace DortaTix
                         Logger.Log(new LogMessage("Stream closed! Error sending Message: " + tMsg.MessageString,
                                                   eLogLvl.eERROR, cMethodeName));
                         Reconnect();
-                        Logger.Log(new LogMessage("Enqueue Message: " + tMsg.MessageString,
-                                                  eLogLvl.eINFO0, cMethodeName));
-                        AddJob(new JobSendMessage(tMsg,"","",ePrio.eLow));
+                        if (_clientRetryCounter <= _clientRetryPing)
+                        {
+                            Logger.Log(new LogMessage("Enqueue Message: " + tMsg.MessageString,
+                                                      eLogLvl.eINFO0, cMethodeName));
+                            AddJob(new JobSendMessage(tMsg,"","",ePrio.eLow));
+                        }
                     }
                     Logger.Log(new LogMessage("Sent Message: " + tMsg.MessageString,
                                               tMsg is PingMessage ? eLogLvl.eDEBUG : eLogLvl.eDEBUG1,
@@ -416,9 +475,12 @@ namespace DortaTix
                                               "Exception: " + ex.Message + "Inner: " + ex.InnerException + "Stack: " + ex.StackTrace,
                                               eLogLvl.eERROR, cMethodeName));
                     Reconnect();
-                    Logger.Log(new LogMessage("Enqueue Message: " + tMsg.MessageString,
-                                              eLogLvl.eINFO0, cMethodeName));
-                    AddJob(new JobSendMessage(tMsg,"","",ePrio.eLow));
+                    if (_clientRetryCounter <= _clientRetryPing)
+                    {
+                        Logger.Log(new LogMessage("Enqueue Message: " + tMsg.MessageString,
+                                                  eLogLvl.eINFO0, cMethodeName));
+                        AddJob(new JobSendMessage(tMsg,"","",ePrio.eLow));
+                    }
                 }
             }
         }
@@ -431,10 +493,16 @@ namespace DortaTix
             Logger.Log(new LogMessage("Send HiOpenBM ", eLogLvl.eINFO1, cMethodeName));
             Send(new HiMessage());
 
-            // The reply must arrive within 100 ms, and the timeout stays set on this stream, which
-            // is closed right after the handshake.
+            // Each read of the reply must arrive within 100 ms, and the timeout stays set on this
+            // stream, which is closed right after the handshake. A reply in pieces is read until
+            // all 8 bytes are in.
             _networkStream.ReadTimeout = 100;
-            _networkStream.Read(cBuffer, 0, cBuffer.Length);
+            var cCount = 0;
+            int cRead;
+            while (cCount < cBuffer.Length && (cRead = _networkStream.Read(cBuffer, cCount, cBuffer.Length - cCount)) > 0)
+            {
+                cCount += cRead;
+            }
             // The session port is read little-endian from bytes 4 and 5 of the 8-byte reply, so
             // bytes 0x1F, 0x10 give 0x10*0x100 + 0x1F = 4127.
             var cPort = cBuffer[5]*0x100 + cBuffer[4];
@@ -466,6 +534,13 @@ namespace DortaTix
             {
                 Logger.Log(new LogMessage(e.Result.ToString(),
                                           eLogLvl.eINFO1, cMethodeName));
+            }
+            lock (_syncQueue)
+            {
+                if ((0 < _jobQueueLowPrio.Count || 0 < _jobQueueHighPrio.Count) && !_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
             }
         }
 

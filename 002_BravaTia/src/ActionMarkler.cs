@@ -562,21 +562,24 @@ namespace BravaTia
 
                 // --- searching for ByteData
                 XmlNode rawBData = null;
-                // Data is not folded into allComplete, so a missing Data element is not reported
-                // through it; the loop below then iterates rawBData as it stands.
-                HandleConfig(XMLHelper.FirstChild(raw, "Data", ref rawBData), "Data", rawBData);
+                // A missing Data element fails the message like the other parts, and the loop
+                // below is skipped.
+                allComplete &= HandleConfig(XMLHelper.FirstChild(raw, "Data", ref rawBData), "Data", rawBData);
 
                 data = new List<byte>();
                 // --- get data
-                foreach (XmlNode byteLine in rawBData)
+                if (rawBData != null)
                 {
-                    byte rawB = default(byte);
-                    if (!HandleConfig(XMLHelper.ReadInnerXml(byteLine, "BYTE", ref rawB), "BYTE", rawB))
+                    foreach (XmlNode byteLine in rawBData)
                     {
-                        allComplete = false;
-                        break;
+                        byte rawB = default(byte);
+                        if (!HandleConfig(XMLHelper.ReadInnerXml(byteLine, "BYTE", ref rawB), "BYTE", rawB))
+                        {
+                            allComplete = false;
+                            break;
+                        }
+                        data.Add(rawB);
                     }
-                    data.Add(rawB);
                 }
                 // A message is rejected when Src or Dst is zero, any BYTE read failed or
                 // CustomName is empty; a zero Src or Dst counts as unset because both start at 0

@@ -182,8 +182,8 @@ namespace BravaTia
 		{
 			CLASS_NAME = typeof(Config).ToString();
 			_piIsPlay = false;
-			// ReadConfig returns early if the file cannot be loaded, leaving _carModel null and
-			// every option at its field default; CarModel callers then get null.
+			// ReadConfig returns early if the file cannot be loaded, with the default car model
+			// BMWe39 and every option at its field default.
 			ReadConfig();
 
 			//setting car is unlocked true by default
@@ -207,6 +207,7 @@ namespace BravaTia
 			catch (Exception)
 			{
 				Logger.Log(new LogMessage("cant find config file @ " + CommonStrings.Texts.ConfigFilePath, eLogLvl.eERROR, config));
+				_carModel = new BMWe39();
 				return;
 			}
 			// Only the first "garravan.interface.logic" element is read; further ones are ignored.
@@ -254,9 +255,12 @@ namespace BravaTia
 					case eCarModel.e46:
 						_carModel = new BMWe46();
 						break;
+					default:
+						_carModel = new BMWe39();
+						break;
 				}
-				// A value that parses but matches no case leaves _carModel null, and the log shows
-				// an empty name.
+				// A value that parses but matches no case, such as a number, gets BMWe39 like an
+				// unparsable one.
 				Logger.Log(new LogMessage("Created Instance of " + _carModel, eLogLvl.eDEBUG, config));
 			}
 			else

@@ -53,6 +53,7 @@ namespace BravaTia
 			_worker.WorkerReportsProgress = true;
 			_worker.ProgressChanged += Worker_ProgressChanged;
 			_worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
+			_worker.RunWorkerCompleted += RestartWorkerIfQueued;
 
 			Logger.Log(new LogMessage(string.Format("CarModel is {0} --> {1} MessageFactory", Config.CarModel, (Config.CarModel is BMWe46) ? "disable" : "enable"), eLogLvl.eINFO0, loggingIdentifierString));
 			Logger.Log(new LogMessage("Instance", eLogLvl.eINFO0, loggingIdentifierString));
@@ -82,7 +83,9 @@ namespace BravaTia
 			(sender as BackgroundWorker).ReportProgress(0, new LogMessage("start", eLogLvl.eDEBUG, loggingIdentifierString));
 			while (_stringToSendQueue.Count > 0)
 			{
-				string value = _stringToSendQueue.Dequeue();
+				string value;
+				lock (_stringToSendQueue)
+					value = _stringToSendQueue.Dequeue();
 				List<byte> byteArray = new List<byte>();
 				// Scrolling window: a 21-character string gives 3 messages, starting at characters
 				// 0, 1 and 2, each 19 long; the last one is sent below.
@@ -131,12 +134,26 @@ namespace BravaTia
 			// string.
 			value += " ";
 			Logger.Log(new LogMessage(string.Format("have to send string: '{0}'", value), eLogLvl.eDEBUG, loggingIdentifierString));
-			_stringToSendQueue.Enqueue(value);
 			// Only one worker run at a time; a string queued while it runs is picked up by the
-			// running while loop, since it keeps going until the queue is empty.
-			if (!_worker.IsBusy)
+			// running while loop, or by RestartWorkerIfQueued once the loop has ended.
+			lock (_stringToSendQueue)
 			{
-				_worker.RunWorkerAsync();
+				_stringToSendQueue.Enqueue(value);
+				if (!_worker.IsBusy)
+				{
+					_worker.RunWorkerAsync();
+				}
+			}
+		}
+
+		private void RestartWorkerIfQueued(object sender, RunWorkerCompletedEventArgs e)
+		{
+			lock (_stringToSendQueue)
+			{
+				if (_stringToSendQueue.Count > 0 && !_worker.IsBusy)
+				{
+					_worker.RunWorkerAsync();
+				}
 			}
 		}
 

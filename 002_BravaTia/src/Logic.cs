@@ -182,9 +182,10 @@ namespace BravaTia {
          String senderInfo = "HI_Logic.Recieve:";
 
          // This drains everything queued so far. A message enqueued just as the loop ends is
-         // handled when the next message restarts the worker.
+         // handled when _worker_RunWorkerCompleted restarts the worker.
          while(0 < _iBusMessageFromCarForControlQueue.Count) {
-            iIBusMessage tIBusMessage = _iBusMessageFromCarForControlQueue.Dequeue();
+            iIBusMessage tIBusMessage;
+            lock (_iBusMessageFromCarForControlQueue) tIBusMessage = _iBusMessageFromCarForControlQueue.Dequeue();
             if(tIBusMessage == null) continue;
 
             // Frames no rule decodes, position info among them, arrive often, so they are logged
@@ -428,7 +429,8 @@ namespace BravaTia {
 
       private void WorkerCustomAction_DoWork(object sender, DoWorkEventArgs e) {
          while(0 < _iBusMessageFromCarForCustomActionsQueue.Count) {
-            var tIBusMessage = _iBusMessageFromCarForCustomActionsQueue.Dequeue();
+            iIBusMessage tIBusMessage;
+            lock (_iBusMessageFromCarForCustomActionsQueue) tIBusMessage = _iBusMessageFromCarForCustomActionsQueue.Dequeue();
             // Messages dequeued before Start fills the action list are dropped, not kept.
             if(_actionList == null) continue;
             // Custom actions see every message, including position info. All other actions skip
@@ -551,6 +553,16 @@ namespace BravaTia {
                }
             }
          }
+         lock (_iBusMessageFromCarForControlQueue) {
+            if (0 < _iBusMessageFromCarForControlQueue.Count && false == _workerRecievedMessage.IsBusy) {
+               _workerRecievedMessage.RunWorkerAsync();
+            }
+         }
+         lock (_iBusMessageFromCarForCustomActionsQueue) {
+            if (0 < _iBusMessageFromCarForCustomActionsQueue.Count && false == _workerCustomAction.IsBusy) {
+               _workerCustomAction.RunWorkerAsync();
+            }
+         }
       }
       #endregion
 
@@ -611,14 +623,18 @@ namespace BravaTia {
       private void _hardwareController_OnNewIBusMessage(object sender, IBusMessageEventArgs targs) {
          // The same message goes into both queues so that control handling and custom actions
          // advance independently. Each worker is started only when idle, and a running worker
-         // picks up new entries through its while loop.
-         _iBusMessageFromCarForControlQueue.Enqueue(targs.IBusMessage);
-         if (false == _workerRecievedMessage.IsBusy) {
-            _workerRecievedMessage.RunWorkerAsync();
+         // picks up new entries through its while loop or its restart on completion.
+         lock (_iBusMessageFromCarForControlQueue) {
+            _iBusMessageFromCarForControlQueue.Enqueue(targs.IBusMessage);
+            if (false == _workerRecievedMessage.IsBusy) {
+               _workerRecievedMessage.RunWorkerAsync();
+            }
          }
-         _iBusMessageFromCarForCustomActionsQueue.Enqueue(targs.IBusMessage);
-         if (false == _workerCustomAction.IsBusy) {
-            _workerCustomAction.RunWorkerAsync();
+         lock (_iBusMessageFromCarForCustomActionsQueue) {
+            _iBusMessageFromCarForCustomActionsQueue.Enqueue(targs.IBusMessage);
+            if (false == _workerCustomAction.IsBusy) {
+               _workerCustomAction.RunWorkerAsync();
+            }
          }
       }
 

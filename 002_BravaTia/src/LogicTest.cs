@@ -99,7 +99,7 @@ namespace BravaTia
             mCons2++;
             mArrival++;
             mAvgSpeed++;
-            SetRecievedMessage(null, new IBusMessageEventArgs(new IBusMessage(128, 0xbf, new List<byte> { 0x18, Convert.ToByte(mCons1), Convert.ToByte(mCons2) }, "")));
+            SetRecievedMessage(null, new IBusMessageEventArgs(new IBusMessage(128, 0xbf, new List<byte> { 0x18, (byte)mCons1, (byte)mCons2 }, "")));
         }
 
         private List<byte> GetObcValue(eTelegram tObcTelegram, int tValue)

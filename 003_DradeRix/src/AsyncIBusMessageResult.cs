@@ -38,6 +38,10 @@ namespace DradeRix
         public iIBusMessage IBusMessage { get; private set; }
         public int NumberOfBytesToRead { get; private set; }
         public byte[] Buffer { get; set; }
+        /// <summary>
+        /// Bytes of Buffer filled so far, so a read that returns fewer bytes is continued.
+        /// </summary>
+        public int BytesRead { get; set; }
     
 
         /// <summary>

@@ -94,7 +94,7 @@ namespace DradeRix
             //External Files openbm-gateway.log
 
             var openbmlogfilepath = "/home/GarravanInterface/Log/";
-            var openbmlogfile = String.Concat(openbmlogfilepath, @"\openbm-gateway.log");
+            var openbmlogfile = String.Concat(openbmlogfilepath, "openbm-gateway.log");
             if (File.Exists(openbmlogfile))
             {
                 FileInfo objFile = new FileInfo(openbmlogfile);
@@ -102,7 +102,7 @@ namespace DradeRix
                 if (objFile.Length > 2097152)  // in byte
                 {
                     objFile.Delete();
-                    File.Create(openbmlogfile);
+                    File.Create(openbmlogfile).Dispose();
                 }
             }
 
@@ -251,7 +251,7 @@ namespace DradeRix
                 {
                     // Writes a message only if its level is at or below the current level; null
                     // and empty texts are skipped.
-                    if (logMessage != null && mLogLvl >= logMessage.LogLvl && logMessage.LogText.Length >= 1)
+                    if (logMessage != null && mLogLvl >= logMessage.LogLvl && !string.IsNullOrEmpty(logMessage.LogText))
                     {
                         sw.WriteLine(
                             $"l:\\{logMessage.LogLvl}\\{logMessage.SenderInfo}(0): {logMessage.DateTime:G}.{logMessage.DateTime.Millisecond:D3} ({logMessage.DateTime.Millisecond}) Thread-ID={Thread.CurrentThread.ManagedThreadId} {logMessage.LogText}");
@@ -263,10 +263,14 @@ namespace DradeRix
             {
                // Add an Size if
                 var fi = new System.IO.FileInfo(_pathLogBackUp);
-                // Over 5 MiB (5242880 bytes), the backup is renamed with a _PartN suffix; the path
-                // is unchanged, so the next copy starts a fresh file.
+                // Over 5 MiB (5242880 bytes), the backup is renamed with the first free _PartN
+                // suffix; the path is unchanged, so the next copy starts a fresh file.
                 if (fi.Length > 5242880)
                 {
+                    while (File.Exists(System.IO.Path.ChangeExtension(_pathLogBackUp, null) + "_Part" + _logBackupCounter + ".log"))
+                    {
+                        _logBackupCounter = _logBackupCounter + 1;
+                    }
                     File.Move(_pathLogBackUp,
                         System.IO.Path.ChangeExtension(_pathLogBackUp, null) + "_Part" + _logBackupCounter + ".log");
                     _logBackupCounter = _logBackupCounter + 1;

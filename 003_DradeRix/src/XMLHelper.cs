@@ -290,9 +290,7 @@ namespace DradeRix
         {
             if (tParentNode.OwnerDocument != null)
             {
-                XmlNode sXmlNode = tParentNode.OwnerDocument.RemoveChild(tParentNode);
-                tParentNode.RemoveChild(tChildNode);
-                tParentNode.AppendChild(sXmlNode);
+                XmlNode sXmlNode = tParentNode.RemoveChild(tChildNode);
                 return sXmlNode;
             }
             return null;

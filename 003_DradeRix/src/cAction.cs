@@ -75,7 +75,7 @@ namespace DradeRix
 
             // A condition matches only when source, destination and data all equal the incoming
             // message; several conditions may match one message.
-            var tmpEnableList = from g in mEnableConditionList where g.IBusMessage.Src == tIBusMessage.Src && g.IBusMessage.Dst == tIBusMessage.Dst && g.IBusMessage.Data == tIBusMessage.Data select g;
+            var tmpEnableList = from g in mEnableConditionList where g.IBusMessage.Src == tIBusMessage.Src && g.IBusMessage.Dst == tIBusMessage.Dst && g.IBusMessage.Data.SequenceEqual(tIBusMessage.Data) select g;
             foreach (var enableCondition in tmpEnableList)
             {
                 WriteLogFile(
@@ -86,9 +86,8 @@ namespace DradeRix
                 enableCondition.ConditionIsTrue = true;
             }
 
-            // A matching disable condition is reset to false here, so its ConditionIsTrue is true
-            // only if set elsewhere.
-            var tmpDisableList = from g in mDisableConditionList where g.IBusMessage.Src == tIBusMessage.Src && g.IBusMessage.Dst == tIBusMessage.Dst && g.IBusMessage.Data == tIBusMessage.Data select g;
+            // A matching disable condition is set true here, which clears Enabled below.
+            var tmpDisableList = from g in mDisableConditionList where g.IBusMessage.Src == tIBusMessage.Src && g.IBusMessage.Dst == tIBusMessage.Dst && g.IBusMessage.Data.SequenceEqual(tIBusMessage.Data) select g;
             foreach (var disableCondition in tmpDisableList)
             {
                 WriteLogFile(
@@ -96,7 +95,7 @@ namespace DradeRix
                     eLogLvl.eINFO0, MethodeInfo);
                 WriteLogFile($"Check CustomAction: {mActionName} Message: {tIBusMessage.MessageString} ", eLogLvl.eINFO1,
                     MethodeInfo);
-                disableCondition.ConditionIsTrue = false;
+                disableCondition.ConditionIsTrue = true;
             }
 
             // This check can only clear Enabled; nothing in this method sets it true, so it must

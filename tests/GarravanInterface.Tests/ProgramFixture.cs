@@ -27,6 +27,7 @@ namespace GarravanInterface.Tests
             Directory.CreateDirectory("/home/GarravanInterface/Config");
             Directory.CreateDirectory("/home/GarravanInterface/Log");
             File.Copy(Path.Combine(Root, "Config", "helgeinterface.xml"), "/home/GarravanInterface/Config/helgeinterface.xml", true);
+            File.WriteAllBytes("/home/GarravanInterface/Log/openbm-gateway.log", new byte[2097153]);
         }
 
         private static string FindRoot()

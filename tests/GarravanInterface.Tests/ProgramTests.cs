@@ -185,15 +185,18 @@ namespace GarravanInterface.Tests
         }
 
         [Fact]
-        public void Pdc_ShowsTheDisplayAndItsDistancesOnKodi()
+        public void Pdc_ShowsTheDisplayAndItsDistancesOnKodi_AndHidesItWithTheIgnitionOff()
         {
+            _car.Bus("80 BF 11 01");
             int tFrames = _car.FrameMark, tCommands = _car.CommandMark;
             _car.Bus("60 D0 5A");
             Assert.Contains(_car.WaitCommands(tCommands, Has("IBUS_PDC_SHOW")), c => c.Contains("--action=\"SetProperty(IBUS_PDC_SHOW,1,10000)\""));
             Assert.Contains("3F 60 1B", _car.WaitFrames(tFrames, "3F 60 1B"));
             _car.Bus("60 3F A0 24 25 26 27 28 29 30 31 FF FF");
             string tData = _car.WaitCommands(tCommands, Has("IBUS_PDC_RLS,")).First(c => c.Contains("IBUS_PDC_RLS,"));
-            Assert.Contains("--action=\"SetProperty(IBUS_PDC_RLS,37,10000)\" --action=\"SetProperty(IBUS_PDC_RLS_IMG,7,10000)\"", tData);
+            Assert.Contains("--action=\"SetProperty(IBUS_PDC_RLS,37,10000)\" --action=\"SetProperty(IBUS_PDC_RLS_IMG,13,10000)\"", tData);
+            _car.Bus("80 BF 11 00");
+            Assert.Contains(_car.WaitCommands(tCommands, Has("IBUS_PDC_SHOW,0")), c => c.Contains("--action=\"SetProperty(IBUS_PDC_SHOW,0,10000)\""));
         }
 
         [Fact]
@@ -255,6 +258,9 @@ namespace GarravanInterface.Tests
             int tMark = _car.CommandMark;
             _car.Bus("80 E7 24 03 00 " + Hex("+20.5 C"));
             Assert.Contains(_car.WaitCommands(tMark, Has("IBUS_OBC_TEMP,")), c => c.Contains("--action=\"SetProperty(IBUS_OBC_TEMP,+20.5 C,10000)\""));
+            // A telegram longer than the sensor's field is read up to the field's length.
+            _car.Bus("80 E7 24 03 00 " + Hex("-01.5 C") + " 00");
+            Assert.Contains(_car.WaitCommands(tMark, Has("IBUS_OBC_TEMP,-")), c => c.Contains("--action=\"SetProperty(IBUS_OBC_TEMP,-01.5 C,10000)\""));
         }
 
         [Fact]
@@ -272,14 +278,14 @@ namespace GarravanInterface.Tests
             {
                 int tMark = _car.FrameMark;
                 string tAnswer = Post(tClient, "{\"jsonrpc\": \"2.0\", \"method\": \"IKE.DisplayText\", \"params\": {\"Property\": \"Hello\"}, \"id\": 7}");
-                Assert.Equal("{\"jsonrpc\": \"2.0\", \"result\": [\"Hello\", no Result], \"id\": \"7\"}", tAnswer);
+                Assert.Equal("{\"jsonrpc\": \"2.0\", \"result\": [\"Hello\", \"no Result\"], \"id\": \"7\"}", tAnswer);
                 string tHello = "68 80 23 62 30 07 " + Hex("Hello ");
                 Assert.Contains(tHello, _car.WaitFrames(tMark, tHello));
 
                 tAnswer = Post(tClient, "{\"jsonrpc\": \"2.0\", \"method\": \"OBC.Refresh\", \"params\": {\"Property\": \"OBC_RANGE\"}, \"id\": 8}");
                 Assert.StartsWith("{\"jsonrpc\": \"2.0\", \"result\": [\"OBC_RANGE\", ", tAnswer);
                 tAnswer = Post(tClient, "{\"jsonrpc\": \"2.0\", \"method\": \"OBC.Reset\", \"params\": {\"Property\": \"OBC_CONS1\"}, \"id\": 9}");
-                Assert.Equal("{\"jsonrpc\": \"2.0\", \"result\": [\"OBC_CONS1\", OK], \"id\": \"9\"}", tAnswer);
+                Assert.Equal("{\"jsonrpc\": \"2.0\", \"result\": [\"OBC_CONS1\", \"OK\"], \"id\": \"9\"}", tAnswer);
                 List<string> tFrames = _car.WaitFrames(tMark, "BF 80 41 06 01", "3B 80 41 04 10");
                 Assert.Contains("BF 80 41 06 01", tFrames);
                 Assert.Contains("3B 80 41 04 10", tFrames);
@@ -292,18 +298,55 @@ namespace GarravanInterface.Tests
         }
 
         [Fact]
-        public void GatewaySessionsLost_TheGatewayIsRestartedAndBothClientsConnectAgain()
+        public void GatewaySessionsLost_TheGatewayIsRestartedAndBothClientsConnectAgain_AndReadWhatComesInPieces()
         {
             int tMark = _car.CommandMark;
-            _car.Gateway.DropSessions();
-            List<string> tCommands = _car.WaitCommands(tMark, Has("pkill openbm-gateway", "nohup"));
-            Assert.Contains("osmc: pkill openbm-gateway", tCommands);
-            Assert.Contains("osmc: nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &", tCommands);
-            for (int i = 0; i < 100 && _car.Gateway.SessionCount < 2; i++) Thread.Sleep(100);
-            Assert.Equal(2, _car.Gateway.SessionCount);
-            tMark = _car.CommandMark;
-            _car.Bus("F0 3B 48 33");
-            Assert.Contains(_car.WaitCommands(tMark, Has("Action(Play)")), c => c.Contains("--action=\"Action(Play)\""));
+            // From here on the handshake reply and the frames reach the clients in pieces.
+            _car.Gateway.InPieces = true;
+            try
+            {
+                _car.Gateway.DropSessions();
+                List<string> tCommands = _car.WaitCommands(tMark, Has("pkill openbm-gateway", "nohup"));
+                Assert.Contains("osmc: pkill openbm-gateway", tCommands);
+                Assert.Contains("osmc: nohup /home/GarravanInterface/OpenBmServer/openbm-gateway-run > /dev/null 2>&1 &", tCommands);
+                for (int i = 0; i < 100 && _car.Gateway.SessionCount < 2; i++) Thread.Sleep(100);
+                Assert.Equal(2, _car.Gateway.SessionCount);
+                tMark = _car.CommandMark;
+                int tFrames = _car.FrameMark;
+                _car.Bus("F0 3B 48 33", "68 18 38 00 00");
+                Assert.Contains(_car.WaitCommands(tMark, Has("Action(Play)")), c => c.Contains("--action=\"Action(Play)\""));
+                Assert.Contains(_car.WaitFrames(tFrames, "18 68 39"), f => f.StartsWith("18 68 39"));
+            }
+            finally
+            {
+                _car.Gateway.InPieces = false;
+            }
+        }
+
+        [Fact]
+        public void GatewayClientStopped_PingsNoMoreAndStaysDisconnected()
+        {
+            int tRestarts = 0, tSessions = _car.Gateway.SessionCount;
+            DortaTix.TCPIPClient tClient = new DortaTix.TCPIPClient();
+            tClient.Start(() => Interlocked.Increment(ref tRestarts));
+            for (int i = 0; i < 50 && _car.Gateway.SessionCount <= tSessions; i++) Thread.Sleep(100);
+            Assert.Equal(tSessions + 1, _car.Gateway.SessionCount);
+            tClient.Stop();
+            Thread.Sleep(4000);
+            Assert.Equal(0, tRestarts);
+            Assert.Equal(tSessions, _car.Gateway.SessionCount);
+        }
+
+        [Fact]
+        public void CdChangerEmulator_WithTheIgnitionOff_StopsItsTimedStateResponses()
+        {
+            // The state request restarts the 20 s response timer; with the ignition off it
+            // sends one more state and then stops.
+            _car.Bus("80 BF 11 00", "68 18 38 00 00");
+            Thread.Sleep(22000);
+            int tMark = _car.FrameMark;
+            Thread.Sleep(20000);
+            Assert.DoesNotContain(_car.WaitFrames(tMark), f => f.StartsWith("18 68 39"));
         }
 
         [Fact]
@@ -319,6 +362,8 @@ namespace GarravanInterface.Tests
                 tFound = Directory.GetFiles("/home/GarravanInterface/Log", "*.log").Any(f => File.ReadAllText(f).Contains(tLogged));
             }
             Assert.True(tFound);
+            // The gateway's log over 2 MiB, laid by Install, was emptied when the Logger started.
+            Assert.Equal(0, new FileInfo("/home/GarravanInterface/Log/openbm-gateway.log").Length);
         }
     }
 }

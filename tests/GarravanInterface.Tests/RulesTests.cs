@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml;
 using BravaTia;
 using DortaTix;
 using DradeRix;
 using DradeRix.Action;
+using DradeRix.CarModel;
 using DradeRix.Enum;
 using DradeRix.JSON;
 using DradeRix.Job;
@@ -33,6 +35,7 @@ namespace GarravanInterface.Tests
         [InlineData("F0 3B 49 81", eTelegram.eBMRotatorKnobTurnedRight)]
         [InlineData("F0 3B 49 0A", eTelegram.eNoTelegram)]
         [InlineData("F0 3B 48", eTelegram.eNoTelegram)]
+        [InlineData("F0 3B 47 00", eTelegram.eNoTelegram)]
         [InlineData("00 BF 72 22", eTelegram.eRemoteUnlockPressed)]
         [InlineData("68 18 01", eTelegram.eRadCdRegAlive)]
         [InlineData("68 18 38 0A 01", eTelegram.eRadCdPrev)]
@@ -40,6 +43,7 @@ namespace GarravanInterface.Tests
         [InlineData("68 3B 46 04", eTelegram.eRadGtLcdClear_SelectOff)]
         [InlineData("68 3B A5 62 01 41 20 46 4D 44 20", eTelegram.eRadGtLcdClear_RadioModeActive)]
         [InlineData("68 3B A5 62 01 41 20 20 20 20 41", eTelegram.eRadGtLcdClear_MenuActive)]
+        [InlineData("68 3B 21 60 00 60 06 50 31 3A 20 4E 4F 20 44 49 53 43", eTelegram.eNoTelegram)]
         [InlineData("80 BF 11 04", eTelegram.eIgnitionStart)]
         [InlineData("80 BF 11 05", eTelegram.eNoTelegram)]
         [InlineData("80 BF 18 0F 1E", eTelegram.eSpeedAndRpm)]
@@ -60,6 +64,11 @@ namespace GarravanInterface.Tests
         {
             Assert.Equal(eTelegram.eRemoteLockPressed, eTelegram.eRemoteLockPressed.GetTelegram().TelegramEnum);
             Assert.Equal(eTelegram.eLightLszReqLight, eTelegram.eLightLszReqLight.GetTelegram().TelegramEnum);
+            foreach (eTelegram tTelegram in new[] { eTelegram.eBMArrowRightPressed, eTelegram.eBMRotatorKnobTurnedLeft, eTelegram.eBMRotatorKnobTurnedRight, eTelegram.eBMClockPressed, eTelegram.eBMButton3Pressed })
+            {
+                Assert.Equal(tTelegram, tTelegram.GetTelegram().TelegramEnum);
+            }
+            Assert.Equal(new byte[] { 0x40, 0x10, 0xFF, 0xFF }, eTelegram.eObcResetTimer2.GetTelegram().Data);
             Assert.Null(eTelegram.eSpeedAndRpm.GetTelegram());
             Assert.Equal(eTelegram.eControlMessage, IBusMessageHelper.GetEnum(new DisconnectMessage()));
         }
@@ -79,7 +88,7 @@ namespace GarravanInterface.Tests
         }
 
         [Fact]
-        public void XmlHelperReaders_FollowTheirParsingRules()
+        public void XmlHelper_ReadsByItsParsingRules_AndRemovesAChild()
         {
             XmlDocument tDoc = new XmlDocument();
             tDoc.LoadXml("<r><a>true</a><b>not true</b><c>nope</c><d><eDEBUG/></d><e>12x</e><f>0x1F</f><g>IKE</g><h>1F</h><i><RAD/></i><j>text</j></r>");
@@ -106,29 +115,75 @@ namespace GarravanInterface.Tests
             Assert.False(XMLHelper.ReadInnerXml(tRoot.SelectSingleNode("h"), "BYTE", ref tByte));
             Assert.True(XMLHelper.FirstChild(tRoot, "i", ref tByte));
             Assert.Equal(0x68, tByte);
+            XmlNode tD = tRoot.SelectSingleNode("d");
+            XMLHelper.RemoveElement(tD, tD.FirstChild);
+            Assert.False(tD.HasChildNodes);
+            Assert.Same(tD, tRoot.SelectSingleNode("d"));
         }
 
         [Fact]
-        public void CustomAction_RunsOnEnable_AndADisableBlocksIt()
+        public void ActionMarkler_RefusesARawMessageWithoutData()
+        {
+            XmlDocument tDoc = new XmlDocument();
+            tDoc.LoadXml("<IBusMessage><RawData><Src><BYTE>0xF0</BYTE></Src><Dst><BYTE>0x3B</BYTE></Dst><CustomName>no data</CustomName></RawData></IBusMessage>");
+            object[] tArgs = { tDoc.DocumentElement, null };
+            MethodInfo tRead = typeof(ActionMarkler).GetMethod("GetIBusMessageFromXMLNode", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.False((bool)tRead.Invoke(ActionMarkler.Instance, tArgs));
+            Assert.Null(tArgs[1]);
+        }
+
+        [Fact]
+        public void CustomAction_RunsOnEnable_AndADisableStopsItUntilTheNextEnable()
         {
             List<iJob> tQueued = new List<iJob>();
             Condition tEnable = new Condition(Frame("F0 3B 48 33"));
             Condition tDisable = new Condition(Frame("00 BF 72 16"));
             CustomAction tAction = new CustomAction("Test", j => { lock (tQueued) tQueued.Add(j); },
-                new List<iJob> { new JobExecuteControl(eControls.ePlay) }, new List<Condition> { tEnable }, new List<Condition> { tDisable });
+                new List<iJob> { new JobWait("", 500), new JobExecuteControl(eControls.ePlay) }, new List<Condition> { tEnable }, new List<Condition> { tDisable });
 
             tAction.CheckCondition(Frame("F0 3B 33"));
             SpinWait.SpinUntil(() => { lock (tQueued) return tQueued.Count == 1; }, 3000);
             Assert.Single(tQueued);
             Assert.Equal(eControls.ePlay, ((JobExecuteControl)tQueued[0]).SurfaceControl);
 
-            tAction.CheckCondition(Frame("F0 3B 48 34"));
-            tAction.CheckCondition(Frame("00 BF 72 16"));
+            // A disable during the wait stops the run before its control.
             tAction.CheckCondition(Frame("F0 3B 48 33"));
-            Thread.Sleep(500);
+            tAction.CheckCondition(Frame("00 BF 72 16"));
+            Thread.Sleep(1000);
             Assert.Single(tQueued);
             Assert.False(tAction.Enabled);
             Assert.False(tEnable.ConditionIsTrue);
+
+            // The next enable runs the jobs again.
+            tAction.CheckCondition(Frame("F0 3B 48 33"));
+            SpinWait.SpinUntil(() => { lock (tQueued) return tQueued.Count == 2; }, 3000);
+            Assert.Equal(2, tQueued.Count);
+        }
+
+        [Fact]
+        public void cAction_ADisableMessageClearsEnabled()
+        {
+            Condition tEnable = new Condition(Frame("F0 3B 48 33"));
+            Condition tDisable = new Condition(Frame("00 BF 72 16"));
+            cAction tAction = new cAction("Test", (t, l, s) => { }, j => { }, new Queue<iJob>(), new List<Condition> { tEnable }, new List<Condition> { tDisable });
+            tAction.CheckCondition(Frame("F0 3B 48 33"));
+            Assert.True(tEnable.ConditionIsTrue);
+            tAction.Enabled = true;
+            tAction.CheckCondition(Frame("00 BF 72 16"));
+            Assert.True(tDisable.ConditionIsTrue);
+            Assert.False(tAction.Enabled);
+        }
+
+        [Fact]
+        public void LockUnlockAtSpeed_AnUnlockWhileTheLockRuns_RunsAfterIt()
+        {
+            List<string> tSent = new List<string>();
+            ActionLockUnlockCarAtSpeed tAction = new ActionLockUnlockCarAtSpeed(j => { Thread.Sleep(500); lock (tSent) tSent.Add(((JobSendMessage)j).IBusMessage.CustomName); }, new BMWe39(), 30, 5);
+            tAction.CarIsUnlocked = true;
+            tAction.Speed = 40;
+            tAction.Speed = 0;
+            SpinWait.SpinUntil(() => { lock (tSent) return tSent.Count == 2; }, 3000);
+            Assert.Equal(new[] { "Lock Doors", "UnLock Doors" }, tSent);
         }
 
         [Fact]
@@ -145,6 +200,18 @@ namespace GarravanInterface.Tests
             Assert.True(JSONHelper.TryID(tBody, out int tId));
             Assert.Equal(12, tId);
             Assert.False(JSONHelper.TryID("{\"id\":\"x\"}", out tId));
+            Assert.True(JSONHelper.TryID("{\"id\":3,\"method\":\"OBC.Refresh\",\"params\":{\"Property\":\"OBC_RANGE\"}}", out tId));
+            Assert.Equal(3, tId);
+        }
+
+        [Fact]
+        public void RpcJsonHelper_ReadsCompactRequestsWithTheIdAnywhere()
+        {
+            string tBody = "{\"id\":4,\"method\":\"IKE.DisplayText\",\"params\":{\"Property\":\"Hi\"}}";
+            Assert.True(BravaTia.JSON_RPC.JSONHelper.TryClassAndMethodeName(tBody, out string tClass, out string tMethod));
+            Assert.Equal(("IKE", "DisplayText"), (tClass, tMethod));
+            Assert.True(BravaTia.JSON_RPC.JSONHelper.TryID(tBody, out int tId));
+            Assert.Equal(4, tId);
         }
 
         [Fact]
@@ -174,8 +241,8 @@ namespace GarravanInterface.Tests
 
         [Theory]
         [InlineData(0x0E, 20)]
-        [InlineData(0x0F, 0)]
-        [InlineData(0x4A, 19)]
+        [InlineData(0x0F, 20)]
+        [InlineData(0x4A, 1)]
         [InlineData(0x4B, 0)]
         public void PdcPictureValue_FollowsTheDistance(byte tValue, int tPicture)
         {

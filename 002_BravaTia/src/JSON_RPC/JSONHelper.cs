@@ -10,12 +10,12 @@ namespace BravaTia.JSON_RPC
         public static bool TryClassAndMethodeName(string url, out string className, out string methodeName)
         {
             className = methodeName = string.Empty;
-            string regexMethod = "\"method\":\\s\".+?\"";
+            string regexMethod = "\"method\":\\s*\".+?\"";
             Match match = Regex.Match(url, regexMethod);
             if (match.Success)
             {
                 string fullName = match.Value;
-                fullName = Regex.Replace(fullName, "\"method\":\\s\"", "").Replace("\"", "");
+                fullName = Regex.Replace(fullName, "\"method\":\\s*\"", "").Replace("\"", "");
                 if (fullName.Contains('.'))
                 {
                     methodeName = fullName.Remove(0, fullName.IndexOf('.') + 1);
@@ -44,11 +44,11 @@ namespace BravaTia.JSON_RPC
         {
             string temp = string.Empty;
             id = -1;
-            string regexMethod = "\"id\":\\s\\d+?}";
+            string regexMethod = "\"id\":\\s*\\d+";
             Match match = Regex.Match(url, regexMethod);
             if (match.Success)
             {
-                temp = Regex.Replace(match.Value, "\"id\":\\s", "").Replace("\"", "").Replace("}", "");
+                temp = Regex.Replace(match.Value, "\"id\":\\s*", "").Replace("\"", "").Replace("}", "");
                 return Int32.TryParse(temp, out id);
             }
             else

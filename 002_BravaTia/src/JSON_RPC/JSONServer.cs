@@ -46,21 +46,29 @@ namespace BravaTia.JSON_RPC
         {
             string tPath = CLASS_NAME + ".ListenerCallback";
             HttpListener tListener = (HttpListener)Result.AsyncState;
-            HttpListenerContext tContext = tListener.EndGetContext(Result);
-            DradeRix.Logger.Log(new DradeRix.LogMessage("got new Message: '" + tContext.Request.Url + "'", DradeRix.Enum.eLogLvl.eDEBUG, tPath));
+            // A request that fails here is logged, and the listener takes the next one all the same.
+            try
+            {
+                HttpListenerContext tContext = tListener.EndGetContext(Result);
+                DradeRix.Logger.Log(new DradeRix.LogMessage("got new Message: '" + tContext.Request.Url + "'", DradeRix.Enum.eLogLvl.eDEBUG, tPath));
 
-            JSONRequest jsonRequest = new JSONRequest(tContext);
-            if (jsonRequest != null && jsonRequest.Response != null)
-            {
-                FireOnNewJSONRequest(new JSONEventArgs(jsonRequest));
+                JSONRequest jsonRequest = new JSONRequest(tContext);
+                if (jsonRequest != null && jsonRequest.Response != null)
+                {
+                    FireOnNewJSONRequest(new JSONEventArgs(jsonRequest));
+                }
+                else
+                {
+                    DradeRix.Logger.Log(new DradeRix.LogMessage("no Hi JsonRequest --> dump it", DradeRix.Enum.eLogLvl.eERROR, tPath));
+                    System.IO.Stream tOutput = tContext.Response.OutputStream;
+                    byte[] tErrorMessage = Encoding.UTF8.GetBytes("Error -> can not handle Request");
+                    tOutput.Write(tErrorMessage, 0, tErrorMessage.Length);
+                    tOutput.Close();
+                }
             }
-            else
+            catch (Exception ex)
             {
-                DradeRix.Logger.Log(new DradeRix.LogMessage("no Hi JsonRequest --> dump it", DradeRix.Enum.eLogLvl.eERROR, tPath));
-                System.IO.Stream tOutput = tContext.Response.OutputStream;
-                byte[] tErrorMessage = Encoding.UTF8.GetBytes("Error -> can not handle Request");
-                tOutput.Write(tErrorMessage, 0, tErrorMessage.Length);
-                tOutput.Close();
+                DradeRix.Logger.Log(new DradeRix.LogMessage("Error handling request: " + ex.Message, DradeRix.Enum.eLogLvl.eERROR, tPath));
             }
             tListener.BeginGetContext(ListenerCallback, tListener);
             return;

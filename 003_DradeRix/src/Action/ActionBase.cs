@@ -40,9 +40,7 @@ namespace DradeRix.Action
 			AddJobToQueue = addJobToQueue;
 
             // + member
-		    if(CLASS_NAME == string.Empty){ throw new ArgumentException("className"); }
-			// The empty-string check runs before this assignment, so it tests the field still at
-			// its default, not the className argument.
+		    if(className == string.Empty){ throw new ArgumentException("className"); }
 			CLASS_NAME = className;
 
             //log construktion
@@ -57,9 +55,12 @@ namespace DradeRix.Action
         /// <param name="jobList">abzuharbeitende Jobliste</param>
         public void AppendToWorkerJobList(List<iJob> jobList)
         {
-            // This is not locked; it is written from the caller's thread and read from the
-            // completion handler.
-            _jobListToAppend.AddRange(jobList);
+            // Locked, since it is written from the caller's thread and read from the completion
+            // handler.
+            lock (_jobListToAppend)
+            {
+                _jobListToAppend.AddRange(jobList);
+            }
         }
 
         /// <summary>
@@ -91,18 +92,21 @@ namespace DradeRix.Action
                 Logger.Log(new LogMessage(e.Result.ToString(), eLogLvl.eINFO1, senderInfo));
             }
 
-            //if there are aditional jobs and the worker is currently not busy
-            if (_jobListToAppend.Count > 0 && !(sender as BackgroundWorker).IsBusy)
+            lock (_jobListToAppend)
             {
-                // log
-                Logger.Log(new LogMessage("there are additional jobs --> restart worker", eLogLvl.eWARNING, senderInfo));
+                //if there are aditional jobs and the worker is currently not busy
+                if (_jobListToAppend.Count > 0 && !(sender as BackgroundWorker).IsBusy)
+                {
+                    // log
+                    Logger.Log(new LogMessage("there are additional jobs --> restart worker", eLogLvl.eWARNING, senderInfo));
 
-                //add jobs to new list and clear _jobListToAppend
-                Enabled = true;
-                (sender as BackgroundWorker).RunWorkerAsync(new List<iJob>(_jobListToAppend));
-                // The worker gets a copy before the buffer is cleared, so clearing cannot empty
-                // the list the new run is working through.
-                _jobListToAppend.Clear();
+                    //add jobs to new list and clear _jobListToAppend
+                    Enabled = true;
+                    (sender as BackgroundWorker).RunWorkerAsync(new List<iJob>(_jobListToAppend));
+                    // The worker gets a copy before the buffer is cleared, so clearing cannot empty
+                    // the list the new run is working through.
+                    _jobListToAppend.Clear();
+                }
             }
         }
 

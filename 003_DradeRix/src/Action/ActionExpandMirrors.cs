@@ -72,7 +72,6 @@ namespace DradeRix.Action
                 // goes into an already-running list.
                 _worker.RunWorkerAsync(new List<iJob> { new JobWait("Wait for complete Start",1000)});
                 AppendToWorkerJobList(_carModel.ExpandMirrors());
-                AppendToWorkerJobList(_carModel.ExpandMirrors());
             }
             Logger.Log(new LogMessage(CLASS_NAME + " Instance", eLogLvl.eINFO0, strLogLocation));
 

@@ -122,6 +122,7 @@ namespace DradeRix.Action
 
             _worker.DoWork += WorkerJobListOnDoWork;
             _worker.ProgressChanged += Worker_ProgressChanged;
+            _worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
             _worker.WorkerReportsProgress = true;
 
             Logger.Log(new LogMessage(CLASS_NAME + ".Instance", eLogLvl.eINFO0, strLogLocation));
@@ -144,9 +145,16 @@ namespace DradeRix.Action
             // lock or unlock again.
             CarIsUnlocked = value;
             var lstJobs = value ? _carModel.UnlockDoors() : _carModel.LockDoors();
-            // Throws if the previous lock or unlock job list is still running, since no IsBusy
-            // check is made.
-            _worker.RunWorkerAsync(lstJobs);
+            // A list that comes while the previous lock or unlock list still runs is appended and
+            // runs after it.
+            if (_worker.IsBusy)
+            {
+                AppendToWorkerJobList(lstJobs);
+            }
+            else
+            {
+                _worker.RunWorkerAsync(lstJobs);
+            }
         }
     }
 }

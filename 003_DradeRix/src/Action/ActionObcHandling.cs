@@ -178,9 +178,10 @@ namespace DradeRix.Action {
                         _obcSensorList.First(x => x.TelegramEnum == tIBusMessage.TelegramEnum);
 
                     // Payload text starts after two leading data bytes, so the bytes left after
-                    // those two must fit the sensor's length. For example, a sensor length of 8
-                    // accepts a 10-byte message, and an 11-byte message is logged and dropped.
-                    if (foundSensor.ArrayLengthInTelegram < (tIBusMessage.Data.Count - 2)) {
+                    // those two must hold the sensor's length. For example, a sensor length of 8
+                    // needs a message of at least 10 bytes, and a 9-byte message is logged and
+                    // dropped.
+                    if ((tIBusMessage.Data.Count - 2) < foundSensor.ArrayLengthInTelegram) {
                         Logger.Log(new LogMessage(
                             string.Format(
                                 "Messagelength is incompatible to ObcLength! Telegram: {0}, Message: {1} OBC Sensor: {2} LengthInTelegram: {3}",
@@ -267,11 +268,11 @@ namespace DradeRix.Action {
             string action = string.Format("xbmc-send --host={0} --port=9777 ", _sshUser.ConnectionInfo.Host);
             int i = 0;
             foreach (ObcSensor obcSensor in _obcSensorList.FindAll(x => x.ValueChanged)) {
+                // The flag is cleared before the value is read, so a value that a new telegram
+                // sets meanwhile flags the sensor again and is sent on the next pass.
+                obcSensor.ValueChanged = false;
                 action += string.Format(" --action=\"SetProperty({0},{1},10000)\"", EscapeForShell(obcSensor.Name),
                     EscapeForShell(obcSensor.Value), obcSensor.Unit);
-                // The flag is cleared as soon as the action is appended. The sensor is not sent
-                // again until a new telegram changes its value.
-                obcSensor.ValueChanged = false;
                 // With i starting at 0 and reset to 0 just before the increment, the first command
                 // carries 7 actions and every later one carries 6. For example, 15 changed sensors
                 // are sent as 7, 6 and 2.

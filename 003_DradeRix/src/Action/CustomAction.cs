@@ -23,7 +23,7 @@ namespace DradeRix.Action
 
         //-----------------------------------------------------------------------------
         public CustomAction(string actionName, System.Action<iJob> addJobToQueue, List<iJob> jobList, List<Condition> enableConditionList,
-            List<Condition> disableConditionList) : base(addJobToQueue, typeof (ActionCollapseMirrors)+ actionName)
+            List<Condition> disableConditionList) : base(addJobToQueue, typeof (CustomAction)+ actionName)
         {
             // The field only keeps the queue delegate; the base constructor receives it as well.
             _addJobToQueue = addJobToQueue;
@@ -89,6 +89,12 @@ namespace DradeRix.Action
                 conditionTrue = true;
             }
 
+            // Disable flags count for this message only, so a disable that matched before blocks
+            // no later enable.
+            foreach (var cond in _disableConditionList)
+            {
+                cond.ConditionIsTrue = false;
+            }
             foreach (
                 var cond in
                     _disableConditionList.Where(x => x.IBusMessage.Src == tIBusMessage.Src && x.IBusMessage.Dst == tIBusMessage.Dst
@@ -96,7 +102,6 @@ namespace DradeRix.Action
             {
                 Logger.Log(new LogMessage($"{CLASS_NAME} got DisableCondition Message: {tIBusMessage.MessageString} ", eLogLvl.eINFO0,
                     methodname));
-                // Disable flags are never reset here, so once set they block every later enable.
                 cond.ConditionIsTrue = true;
             }
 

@@ -145,6 +145,7 @@ namespace DradeRix.Action
             _worker.DoWork += WorkerOnDoWork;
             _worker.ProgressChanged += Worker_ProgressChanged;
             _worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
+            _worker.RunWorkerCompleted += RestartWorkerIfQueued;
             _worker.WorkerReportsProgress = true;
 
             _reqWorker.DoWork += _reqWorker_DoWork;
@@ -220,8 +221,15 @@ namespace DradeRix.Action
         {
             var methodName = CLASS_NAME + ".DisablePDC";
             // Connects before anything else, so a disable can still send the hide command after a
-            // dropped session. Connect can throw here, on a timer thread or in a property setter.
-            CheckConnectionAndConnect();
+            // dropped session. A failed connect is logged and the disable goes on without it.
+            try
+            {
+                CheckConnectionAndConnect();
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(new LogMessage("SSH connect failed: " + ex.Message, eLogLvl.eWARNING, methodName));
+            }
             if (_reqWorker.IsBusy)
             {
                 // Cancelling stops the request loop even when the action is already disabled.
@@ -248,8 +256,8 @@ namespace DradeRix.Action
             // If the session is down, the hide command is lost rather than queued.
             if (_sshUser.IsConnected)
             {
-                // kodi command "xbmc-send --host=$HOST --port=9777 --action="SetProperty(ShowPDC,0,10000)"
-                _sshUser.RunCommand(string.Format("xbmc-send --host={0} --port=9777 --action=\"SetProperty(ShowPDC,0,10000)\"", _sshUser.ConnectionInfo.Host));
+                // kodi command "xbmc-send --host=$HOST --port=9777 --action="SetProperty(IBUS_PDC_SHOW,0,10000)"
+                _sshUser.RunCommand(string.Format("xbmc-send --host={0} --port=9777 --action=\"SetProperty(IBUS_PDC_SHOW,0,10000)\"", _sshUser.ConnectionInfo.Host));
             }
             else
             {
@@ -268,11 +276,14 @@ namespace DradeRix.Action
             {
                 case eTelegram.ePdcStart:
                     Logger.Log(new LogMessage(string.Format("got Enum: '{0}'", iBusMessage.TelegramEnum), eLogLvl.eINFO1, methodName));
-                    _controlQueue.Enqueue(Control.ShowPDC);
-                    // Count is never negative, so this starts the worker whenever it is idle.
-                    if (!_worker.IsBusy && _controlQueue.Count >= 0)
+                    lock (_controlQueue)
                     {
-                        _worker.RunWorkerAsync();
+                        _controlQueue.Enqueue(Control.ShowPDC);
+                        // Count is never negative, so this starts the worker whenever it is idle.
+                        if (!_worker.IsBusy && _controlQueue.Count >= 0)
+                        {
+                            _worker.RunWorkerAsync();
+                        }
                     }
                     // The flag is set only when the display was not already active, so a display
                     // started elsewhere is never switched off by DisablePdc.
@@ -314,10 +325,13 @@ namespace DradeRix.Action
                             _pdcCancelTimer.Stop();
                         }
                     }
-                    _controlQueue.Enqueue(Control.SendDataToKodi);
-                    if (!_worker.IsBusy)
+                    lock (_controlQueue)
                     {
-                        _worker.RunWorkerAsync();
+                        _controlQueue.Enqueue(Control.SendDataToKodi);
+                        if (!_worker.IsBusy)
+                        {
+                            _worker.RunWorkerAsync();
+                        }
                     }
                     break;
             }
@@ -354,11 +368,13 @@ namespace DradeRix.Action
 
             CheckConnectionAndConnect();
 
-            // The queue is read here and written by telegram handling on another thread without a
-            // lock.
+            // The queue is read here and written by telegram handling on another thread, both
+            // under its lock.
             while (_controlQueue.Count > 0)
             {
-                var ctrl = _controlQueue.Dequeue();
+                Control ctrl;
+                lock (_controlQueue)
+                    ctrl = _controlQueue.Dequeue();
 
                 (sender as BackgroundWorker).ReportProgress(0, new LogMessage(string.Format("Do Control: {0}", ctrl), eLogLvl.eINFO1, methodName));
                 switch (ctrl)
@@ -382,8 +398,11 @@ namespace DradeRix.Action
                             // Re-queues a connect and then the same step, so the loop retries
                             // until the session comes up. With no connection this loops without
                             // pausing.
-                            _controlQueue.Enqueue(Control.Connect);
-                            _controlQueue.Enqueue(Control.ShowPDC);
+                            lock (_controlQueue)
+                            {
+                                _controlQueue.Enqueue(Control.Connect);
+                                _controlQueue.Enqueue(Control.ShowPDC);
+                            }
                         }
                         else
                         {
@@ -419,8 +438,11 @@ namespace DradeRix.Action
                     case Control.SendDataToKodi:
                         if (!_sshUser.IsConnected)
                         {
-                            _controlQueue.Enqueue(Control.Connect);
-                            _controlQueue.Enqueue(Control.SendDataToKodi);
+                            lock (_controlQueue)
+                            {
+                                _controlQueue.Enqueue(Control.Connect);
+                                _controlQueue.Enqueue(Control.SendDataToKodi);
+                            }
                         }
                         else
                         {
@@ -479,6 +501,17 @@ namespace DradeRix.Action
                 }
             }
             doWorkEventArgs.Result = "Worker: Ready to start over";
+        }
+
+        private void RestartWorkerIfQueued(object sender, RunWorkerCompletedEventArgs e)
+        {
+            lock (_controlQueue)
+            {
+                if (_controlQueue.Count > 0 && !_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
+            }
         }
 
         private void _reqWorker_DoWork(object sender, DoWorkEventArgs e)

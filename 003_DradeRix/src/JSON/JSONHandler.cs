@@ -39,6 +39,7 @@ namespace DradeRix.JSON
             _worker.ProgressChanged += WorkerOnProgressChanged;
             _worker.DoWork += _worker_DoWork;
             _worker.RunWorkerCompleted += worker_RunWorkerCompleted;
+            _worker.RunWorkerCompleted += RestartWorkerIfQueued;
             Logger.Log(new LogMessage($"Instance JSONObject: {_className}", eLogLvl.eINFO1, methodeName));
         }
 
@@ -68,7 +69,9 @@ namespace DradeRix.JSON
             // reply from this worker thread.
             while (_jsonRequestQueue.Count > 0)
             {
-                JSONRequest jsonRequest = _jsonRequestQueue.Dequeue();
+                JSONRequest jsonRequest;
+                lock (_jsonRequestQueue)
+                    jsonRequest = _jsonRequestQueue.Dequeue();
                 foreach (string param in jsonRequest.ParamzsList)
                 {
                     (sender as System.ComponentModel.BackgroundWorker).ReportProgress(0, new LogMessage($"do Action: '{jsonRequest.ClassName}.{jsonRequest.MethodeName}' with parameter: '{param}'", eLogLvl.eINFO1, methodeName));
@@ -98,17 +101,31 @@ namespace DradeRix.JSON
         /// <summary>
         /// The worker is started whether or not the request matched this class, which gives an
         /// empty run when nothing was queued. A request that arrives while the worker is busy is
-        /// picked up by the running loop only if it is enqueued before the queue empties.
+        /// picked up by the running loop, or by RestartWorkerIfQueued once the loop has ended.
         /// </summary>
         public void CheckRequest(JSONRequest jsonRequest)
         {
-            if (ClassName == jsonRequest.ClassName)
+            lock (_jsonRequestQueue)
             {
-                _jsonRequestQueue.Enqueue(jsonRequest);
+                if (ClassName == jsonRequest.ClassName)
+                {
+                    _jsonRequestQueue.Enqueue(jsonRequest);
+                }
+                if (!_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
             }
-            if (!_worker.IsBusy)
+        }
+
+        private void RestartWorkerIfQueued(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
+        {
+            lock (_jsonRequestQueue)
             {
-                _worker.RunWorkerAsync();
+                if (_jsonRequestQueue.Count > 0 && !_worker.IsBusy)
+                {
+                    _worker.RunWorkerAsync();
+                }
             }
         }
     }
@@ -161,9 +178,9 @@ namespace DradeRix.JSON
         }
         public static bool TryID(string url, out int id)
         {
-            // Captures the digits after the last "id:" before a closing brace; a non-number makes
-            // the result false and leaves id at 0.
-            const string idPattern = "id.*?:.*\\d+.?}";
+            // Captures the digits of the "id" member, wherever it stands; a non-number makes the
+            // result false.
+            const string idPattern = "\"id\":\"?\\d+";
             id = -1;
             Match params_listMatch = Regex.Match(url, idPattern);
             return params_listMatch.Success && Int32.TryParse(Regex.Replace(params_listMatch.Value, "id.*?:", "").Replace("\"", "").Replace("}", ""), out id);
@@ -190,6 +207,7 @@ namespace DradeRix.JSON
             // including spaces inside values.
             System.IO.StreamReader reader = new System.IO.StreamReader(context.Request.InputStream, context.Request.ContentEncoding);
             string url = reader.ReadToEnd();
+            reader.Dispose();
             if (url == string.Empty)
             {
                 url = context.Request.Url.ToString();
@@ -218,15 +236,14 @@ namespace DradeRix.JSON
         }
         public void AddResult(string result)
         {
-            // An empty result is stored as the bare words no Result. Answer writes results
-            // unquoted, so a result must already be valid JSON text for the reply to be valid
-            // JSON.
+            // An empty result is stored as the words no Result. Answer writes each result as an
+            // escaped JSON string.
             result = (result == string.Empty ? "no Result" : result);
             _resultList.Add(result);
         }
         /// <summary>
-        /// Pairs each escaped parameter with its raw result inside one array, for example ["a1", 5,
-        /// "b2", 7]. The id is written as a string. The output stream is closed, so this can be
+        /// Pairs each escaped parameter with its escaped result inside one array, for example ["a1",
+        /// "5", "b2", "7"]. The id is written as a string. The output stream is closed, so this can be
         /// called only once per request.
         /// </summary>
         public string Answer()
@@ -238,7 +255,7 @@ namespace DradeRix.JSON
                 {
                     answerString += ", ";
                 }
-                answerString += $@"""{EscapeJsonString(ParamzsList[i])}"", {_resultList[i]}";
+                answerString += $@"""{EscapeJsonString(ParamzsList[i])}"", ""{EscapeJsonString(_resultList[i])}""";
             }
             answerString += $@"], ""id"": ""{ID}""" + '}';
             byte[] buffer = System.Text.Encoding.UTF8.GetBytes(answerString);

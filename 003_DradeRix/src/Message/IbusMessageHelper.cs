@@ -46,7 +46,7 @@ namespace DradeRix.Message
                     src = 0xF0;//eIbusController.LCM
                     dst = 0x3B;//eIbusController.BordMonitor
                     data.Add(0x48);
-                    data.Add(0x10);
+                    data.Add(0x00);
                     break;
                 case eTelegram.eBMArrowRightPressedLong:
                     src = 0xF0;//eIbusController.LCM
@@ -63,14 +63,14 @@ namespace DradeRix.Message
                 case eTelegram.eBMRotatorKnobTurnedLeft:
                     src = 0xF0;//eIbusController.LCM
                     dst = 0x3B;//eIbusController.BordMonitor
-                    data.Add(0x48);
-                    data.Add(0x81);
+                    data.Add(0x49);
+                    data.Add(0x01);
                     break;
                 case eTelegram.eBMRotatorKnobTurnedRight:
                     src = 0xF0;//eIbusController.LCM
                     dst = 0x3B;//eIbusController.BordMonitor
                     data.Add(0x49);
-                    data.Add(0x01);
+                    data.Add(0x81);
                     break;
                 case eTelegram.eBMClockPressedLong:
                     src = 0xF0;//eIbusController.LCM
@@ -82,7 +82,7 @@ namespace DradeRix.Message
                     src = 0xF0;//eIbusController.LCM
                     dst = 0x3B;//eIbusController.BordMonitor
                     data.Add(0x48);
-                    data.Add(0x87);
+                    data.Add(0x07);
                     break;
                 case eTelegram.eBMClockReleased:
                     src = 0xF0;//eIbusController.LCM
@@ -185,7 +185,7 @@ namespace DradeRix.Message
                     src = 0xF0;//eIbusController.LCM
                     dst = 0x68;//eIbusController.BMBT
                     data.Add(0x48);
-                    data.Add(0x11);
+                    data.Add(0x12);
                     break;
                 case eTelegram.eBMButton4Pressed:
                     src = 0xF0;//eIbusController.LCM
@@ -429,6 +429,7 @@ namespace DradeRix.Message
                 case eTelegram.eObcResetTimer2:
                     src = 0x3B;//eIbusController.BordMonitor
                     dst = 0x80;//eIbusController.IKE
+                    data.Add(0x40);
                     data.Add(0x10);
                     data.Add(0xFF);
                     data.Add(0xFF);
@@ -476,9 +477,9 @@ namespace DradeRix.Message
             }
             Byte src = tMsg.Src;
             Byte dst = tMsg.Dst;
-            // The list is used as it stands. A null Data throws at the first Count or index below,
-            // and several blocks index data[0] before checking Count, so an empty payload there
-            // throws instead of returning eNoTelegram.
+            // The list is used as it stands. A null Data throws at the first Count or index below;
+            // each block checks Count before it reads a byte, so a short payload returns
+            // eNoTelegram.
             List<byte> data = tMsg.Data;
 
             // Ping
@@ -495,9 +496,6 @@ namespace DradeRix.Message
                 {
                     return eTelegram.eNoTelegram;
                 }
-                // The same bytes 0x48 0x10 are also built for eBMArrowRightPressed in GetTelegram,
-                // but here they always decode as left pressed because this test comes first. Right
-                // pressed is recognised only from 0x48 0x00.
                 if (data[0] == 0x48 && data[1] == 0x10)
                 {
                     return eTelegram.eBMArrowLeftPressed;
@@ -536,9 +534,7 @@ namespace DradeRix.Message
                 }
                 // Unlike the other keys, the knob turn is matched over a range of second bytes.
                 // 0x01 to 0x09 count as left and 0x81 to 0x89 as right, so any step count inside a
-                // range gives the same event. GetTelegram builds left as 0x48 0x81 and right as
-                // 0x49 0x01, and those bytes decode here as eBMButton2Pressed and
-                // eBMRotatorKnobTurnedLeft.
+                // range gives the same event. GetTelegram builds one step, 0x49 0x01 and 0x49 0x81.
                 if (data[0] == 0x49 && (data[1] >= 0x01 && data[1] <= 0x09))
                 {
                     return eTelegram.eBMRotatorKnobTurnedLeft;
@@ -567,9 +563,6 @@ namespace DradeRix.Message
                 {
                     return eTelegram.eBMClockPressed;
                 }
-                // 0x48 0x87 decodes only as released. GetTelegram builds these same bytes for both
-                // eBMClockPressed and eBMClockReleased, so a built clock-press frame decodes as
-                // eBMClockReleased.
                 if (data[0] == 0x48 && data[1] == 0x87)
                 {
                     return eTelegram.eBMClockReleased;
@@ -594,9 +587,9 @@ namespace DradeRix.Message
                 {
                     return eTelegram.eBMSelectPressed_4_3;
                 }
-                // This is the only three-byte key rule, but the Count check above guarantees only
-                // two bytes. A two-byte 0x47 0x00 payload reaches data[2] and throws.
-                if (data[0] == 0x47 && data[1] == 0x00 && data[2] == 0x0F) //16:9
+                // This is the only three-byte key rule, so it checks the third byte's presence
+                // itself.
+                if (data.Count > 2 && data[0] == 0x47 && data[1] == 0x00 && data[2] == 0x0F) //16:9
                 {
                     return eTelegram.eBMSelectPressed_16_9;
                 }
@@ -613,8 +606,6 @@ namespace DradeRix.Message
                     return eTelegram.eBMTonePressed;
                 }
                 // Button payloads are decoded for destinations 0x3B, 0x68 and 0xFF alike.
-                // GetTelegram builds 0x48 0x11 for both button 1 and button 3, and that decodes as
-                // button 1. Button 3 is recognised only from 0x48 0x12.
                 if (data[0] == 0x48 && data[1] == 0x11)
                 {
                     return eTelegram.eBMButton1Pressed;
@@ -669,8 +660,8 @@ namespace DradeRix.Message
             if (src == 0x68 && dst == 0x18)
             {
                 // This test runs before the length check, so a payload with a single 0x01 byte
-                // decodes as alive. An empty payload throws here.
-                if (data[0] == 0x01)
+                // decodes as alive. An empty payload is no telegram.
+                if (data.Count > 0 && data[0] == 0x01)
                 {
                     return eTelegram.eRadCdRegAlive;
                 }
@@ -795,7 +786,7 @@ namespace DradeRix.Message
                 }
                 // CDC and 2 next datas     no tape            no aux
                 if ((data[0] == 0x23 && data[1] == 0x62 && data[2] == 0x10 && data[3] == 0x4E && data[4] == 0x4F && data[5] == 0x20 && data[6] == 0x54 && data[7] == 0x41 && data[8] == 0x50 && data[9] == 0x45 && data[10] == 0x20 && data[11] == 0x20 && data[12] == 0x20 && data[13] == 0x20 && data[14] == 0x20 && data[15] == 0x20) ||
-                    (data[0] == 0x23 && data[1] == 0x62 && data[2] == 0x30 && data[3] == 0x07 && data[4] == 0x20 && data[5] == 0x20 && data[6] == 0x20 && data[7] == 0x20 && data[8] == 0x20 && data[9] == 0x08 && data[10] == 0x20 && data[11] == 0x20 && data[12] == 0x4E && data[13] == 0x4F && data[14] == 0x20 && data[15] == 0x54 && data[10] == 0x41 && data[11] == 0x50 && data[12] == 0x45))
+                    (data[0] == 0x23 && data[1] == 0x62 && data[2] == 0x30 && data[3] == 0x07 && data[4] == 0x20 && data[5] == 0x20 && data[6] == 0x20 && data[7] == 0x20 && data[8] == 0x20 && data[9] == 0x08 && data[10] == 0x20 && data[11] == 0x20 && data[12] == 0x4E && data[13] == 0x4F && data[14] == 0x20 && data[15] == 0x54 && data.Count > 18 && data[16] == 0x41 && data[17] == 0x50 && data[18] == 0x45))
                 {
                     return eTelegram.eRadGtLcdClear_TapeModeActive;
                 }
@@ -804,14 +795,14 @@ namespace DradeRix.Message
                     return eTelegram.eRadGtLcdClear_AuxModeActive;
                 }
                 // PI and last 4 characters
-                if (data[0] == 0x21 && data[1] == 0x60 && data[2] == 0x00 && data[3] == 0x60 && data[4] == 0x06 && data[5] == 0x50 && data[6] == 0x31 && data[7] == 0x3A && data[8] == 0x20 && data[9] == 0x4E && data[10] == 0x4F && data[11] == 0x20 && data[12] == 0x44 && data[13] == 0x49 && data[14] == 0x53 && data[15] == 0x43 && data[16] == 0x06 && data[17] == 0x50 && data[18] == 0x32 && data[19] == 0x3A && data[20] == 0x20 && data[21] == 0x4E && data[22] == 0x4F && data[23] == 0x20 && data[12] == 0x44 && data[13] == 0x49 && data[14] == 0x53 && data[15] == 0x43)
+                if (data.Count > 23 && data[0] == 0x21 && data[1] == 0x60 && data[2] == 0x00 && data[3] == 0x60 && data[4] == 0x06 && data[5] == 0x50 && data[6] == 0x31 && data[7] == 0x3A && data[8] == 0x20 && data[9] == 0x4E && data[10] == 0x4F && data[11] == 0x20 && data[12] == 0x44 && data[13] == 0x49 && data[14] == 0x53 && data[15] == 0x43 && data[16] == 0x06 && data[17] == 0x50 && data[18] == 0x32 && data[19] == 0x3A && data[20] == 0x20 && data[21] == 0x4E && data[22] == 0x4F && data[23] == 0x20 && data[12] == 0x44 && data[13] == 0x49 && data[14] == 0x53 && data[15] == 0x43)
                 {
                     return eTelegram.eRadGtLcdClear_PiActiveBM24;
                 }
                 return eTelegram.eNoTelegram;
             }
             // IKE normal
-            if (src == 0x80 && dst == 0xBF && data[0] == 0x11)
+            if (src == 0x80 && dst == 0xBF && data.Count > 0 && data[0] == 0x11)
             {
                 if (data.Count < 2)
                 {
@@ -907,12 +898,12 @@ namespace DradeRix.Message
                 }
                 return eTelegram.eNoTelegram;
             }
-            // Trip-computer replies are keyed by the second byte once the first byte is 0x24.
-            // data[0] is read without a length check, so an empty payload throws. A first byte
-            // other than 0x24 falls through to the light rules and ends as eNoTelegram.
+            // Trip-computer replies are keyed by the second byte once the first byte is 0x24. An
+            // empty payload or a first byte other than 0x24 falls through to the light rules and
+            // ends as eNoTelegram.
             if (src == 0x80 && (dst == 0xE7 || dst == 0xFF))
             {
-                if (data[0] == 0x24)
+                if (data.Count > 0 && data[0] == 0x24)
                 {
                     if (data.Count < 2)
                     {

@@ -26,9 +26,9 @@ namespace DradeRix.Sensors
             }
             set
             {
-                // The changed flag is compared against the raw value before '?' is replaced, and
+                // The changed flag compares the value after '?' is replaced, as it is stored, and
                 // it is only ever set here, never cleared. A null value throws in Replace.
-                if (mValue != value)
+                if (mValue != value.Replace('?', '°'))
                 {
                     ValueChanged = true;
                 }

@@ -29,8 +29,8 @@ namespace DradeRix.Sensors
             }
         }
         /// <summary>
-        /// Below 0x0f gives 20, 0x0f to 0x4a scales down to 0 to 19, and 0x4b or above gives 0. For
-        /// example, 0x2d (45) gives (45 - 15) / 3 = 10.
+        /// Below 0x0f gives 20, 0x0f to 0x4a scales down from 20 to 1, and 0x4b or above gives 0.
+        /// For example, 0x2d (45) gives 20 - (45 - 15) / 3 = 10.
         /// </summary>
         public int PicValue
         {
@@ -43,7 +43,7 @@ namespace DradeRix.Sensors
                 }
                 else if (picValue < 0x4b)
                 {
-                    picValue = ((picValue - 0x0f) / 3);
+                    picValue = 20 - ((picValue - 0x0f) / 3);
                 }
                 else
                 {
