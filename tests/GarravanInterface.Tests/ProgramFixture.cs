@@ -27,7 +27,9 @@ namespace GarravanInterface.Tests
             Directory.CreateDirectory("/home/GarravanInterface/Config");
             Directory.CreateDirectory("/home/GarravanInterface/Log");
             File.Copy(Path.Combine(Root, "Config", "helgeinterface.xml"), "/home/GarravanInterface/Config/helgeinterface.xml", true);
+            // A gateway log over 2 MiB, newest by access so that the Logger's clean-up keeps it.
             File.WriteAllBytes("/home/GarravanInterface/Log/openbm-gateway.log", new byte[2097153]);
+            File.SetLastAccessTime("/home/GarravanInterface/Log/openbm-gateway.log", DateTime.Now.AddYears(1));
         }
 
         private static string FindRoot()
@@ -55,8 +57,11 @@ namespace GarravanInterface.Tests
             Gateway.Start();
             Pi = new PiSshStandIn(StandIns.Program.UsersOf("/home/GarravanInterface/Config/helgeinterface.xml"), Path.GetTempFileName());
             Pi.OnCommand += tLine => { lock (Commands) Commands.Add(tLine); };
-            Pi.StartAsync(IPAddress.Loopback);
             new cXBMCSurfaceController();
+            // The Pi's SSH comes up after the program, as when the Pi boots later than it: the
+            // controller's sessions connect through their retries.
+            Thread.Sleep(1500);
+            Pi.StartAsync(IPAddress.Loopback);
             // Start-up: the light show, the mirrors and the forced play state settle first.
             Thread.Sleep(7000);
         }
