@@ -607,30 +607,12 @@ namespace DortaTix
             var streamObject = (AsyncIBusMessageResult)asyncResult.AsyncState;
 
             NetworkStream netStream = streamObject.NetorkStream;
-            int bytesRead;
-            try
-            {
-                bytesRead = netStream.EndRead(asyncResult);
-            }
-            catch (Exception)
-            {
-                // The stream was closed by Reconnect or Stop while this read was pending.
-                return;
-            }
 
-            // A read of 0 bytes means the relay closed the session: the receive chain ends, and
-            // the next ping meets the broken session and reconnects.
-            if (bytesRead == 0)
+            // A short read goes on into the same buffer, so the header is handled once the full 8
+            // bytes are in. When the relay closed the session the receive chain ends, and the next
+            // ping meets the broken session and reconnects.
+            if (!streamObject.EndRead(asyncResult, new AsyncCallback(HandleRecieveHeader)))
             {
-                return;
-            }
-
-            // A short read keeps its bytes and reads the rest of the header into the same buffer;
-            // the header is handled once the full 8 bytes are in.
-            streamObject.BytesRead += bytesRead;
-            if (streamObject.BytesRead < streamObject.NumberOfBytesToRead)
-            {
-                netStream.BeginRead(streamObject.Buffer, streamObject.BytesRead, streamObject.NumberOfBytesToRead - streamObject.BytesRead, new AsyncCallback(HandleRecieveHeader), streamObject);
                 return;
             }
             if (streamObject.BytesRead == streamObject.NumberOfBytesToRead)
@@ -678,28 +660,10 @@ namespace DortaTix
             }
 
             var streamObject = (AsyncIBusMessageResult)asyncResult.AsyncState;
-            int bytesRead;
-            try
-            {
-                bytesRead = streamObject.NetorkStream.EndRead(asyncResult);
-            }
-            catch (Exception)
-            {
-                // The stream was closed by Reconnect or Stop while this read was pending.
-                return;
-            }
 
-            // A read of 0 bytes means the relay closed the session, and the receive chain ends.
-            if (bytesRead == 0)
+            // A partial body goes on into the same buffer; a closed session ends the chain.
+            if (!streamObject.EndRead(asyncResult, new AsyncCallback(HandleRecievedData)))
             {
-                return;
-            }
-
-            // A partial body keeps its bytes and the rest is read into the same buffer.
-            streamObject.BytesRead += bytesRead;
-            if (streamObject.BytesRead < streamObject.NumberOfBytesToRead)
-            {
-                streamObject.NetorkStream.BeginRead(streamObject.Buffer, streamObject.BytesRead, streamObject.NumberOfBytesToRead - streamObject.BytesRead, new AsyncCallback(HandleRecievedData), streamObject);
                 return;
             }
             if (streamObject.BytesRead == streamObject.NumberOfBytesToRead)

@@ -321,32 +321,13 @@ namespace DortaTix
             var cMethodeName = CLASS_NAME + ".HandleRecievedHeader";
             var cAsyncIBusMessageResult = (AsyncIBusMessageResult) (asyncResult.AsyncState);
             var cNetworkStream = cAsyncIBusMessageResult.NetorkStream;
-            int cBytesRead;
-            try
-            {
-                cBytesRead = cNetworkStream.EndRead(asyncResult);
-            }
-            catch (Exception)
-            {
-                // The stream was closed by Reconnect or Stop while this read was pending; the
-                // chain of the new connection goes on without it.
-                return;
-            }
 
-            // A read of 0 bytes means the gateway closed the session: the receive chain ends, and
-            // the next ping meets the broken session and reconnects.
-            if (cBytesRead == 0)
+            // A short read goes on into the same buffer, so the header is handled once all 8 bytes
+            // are in. A closed session ends the receive chain, and the next ping meets the broken
+            // session and reconnects; a stream that Reconnect or Stop closed while the read was
+            // pending ends the old chain.
+            if (!cAsyncIBusMessageResult.EndRead(asyncResult, HandleRecieveHeader))
             {
-                return;
-            }
-            // A short read keeps its bytes and reads the rest of the header into the same buffer;
-            // the header is handled once all 8 bytes are in.
-            cAsyncIBusMessageResult.BytesRead += cBytesRead;
-            if (cAsyncIBusMessageResult.BytesRead < cAsyncIBusMessageResult.NumberOfBytesToRead)
-            {
-                cNetworkStream.BeginRead(cAsyncIBusMessageResult.Buffer, cAsyncIBusMessageResult.BytesRead,
-                                         cAsyncIBusMessageResult.NumberOfBytesToRead - cAsyncIBusMessageResult.BytesRead,
-                                         HandleRecieveHeader, cAsyncIBusMessageResult);
                 return;
             }
             if (cAsyncIBusMessageResult.BytesRead == cAsyncIBusMessageResult.NumberOfBytesToRead)
@@ -394,31 +375,13 @@ namespace DortaTix
                 return;
             }
             var cAsyncIBusMessageResult = (AsyncIBusMessageResult) (asyncResult.AsyncState);
-            int bytesRead;
-            try
-            {
-                bytesRead = cAsyncIBusMessageResult.NetorkStream.EndRead(asyncResult);
-            }
-            catch (Exception)
-            {
-                // The stream was closed by Reconnect or Stop while this read was pending.
-                return;
-            }
-            if (bytesRead == 0)
+            // A partial payload goes on into the same buffer, and the event fires once the whole
+            // payload is in.
+            if (!cAsyncIBusMessageResult.EndRead(asyncResult, HandleRecievedData))
             {
                 return;
             }
             iIBusMessage cIBusMEssage = cAsyncIBusMessageResult.IBusMessage;
-            // A partial payload keeps its bytes and the rest is read into the same buffer; the
-            // event fires once the whole payload is in.
-            cAsyncIBusMessageResult.BytesRead += bytesRead;
-            if (cAsyncIBusMessageResult.BytesRead < cAsyncIBusMessageResult.NumberOfBytesToRead)
-            {
-                cAsyncIBusMessageResult.NetorkStream.BeginRead(cAsyncIBusMessageResult.Buffer, cAsyncIBusMessageResult.BytesRead,
-                                                               cAsyncIBusMessageResult.NumberOfBytesToRead - cAsyncIBusMessageResult.BytesRead,
-                                                               HandleRecievedData, cAsyncIBusMessageResult);
-                return;
-            }
             if (cAsyncIBusMessageResult.BytesRead == cAsyncIBusMessageResult.NumberOfBytesToRead)
             {
                 FireOnNewIbusMessage(new IBusMessageEventArgs(new IBusMessage(cIBusMEssage.Src, cIBusMEssage.Dst,

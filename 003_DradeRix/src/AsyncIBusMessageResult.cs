@@ -41,7 +41,38 @@ namespace DradeRix
         /// <summary>
         /// Bytes of Buffer filled so far, so a read that returns fewer bytes is continued.
         /// </summary>
-        public int BytesRead { get; set; }
+        public int BytesRead { get; private set; }
+
+        /// <summary>
+        /// Ends a read begun with this object as its state and returns true once NumberOfBytesToRead
+        /// bytes are in. A short read keeps its bytes, reads the rest into Buffer with the same
+        /// callback and returns false. A read of 0 bytes (the session was closed) or a stream that
+        /// was closed while the read was pending returns false and starts no read, which ends the
+        /// receive chain.
+        /// </summary>
+        public bool EndRead(IAsyncResult tAsyncResult, AsyncCallback tCallback)
+        {
+            int cBytesRead;
+            try
+            {
+                cBytesRead = NetorkStream.EndRead(tAsyncResult);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            if (cBytesRead == 0)
+            {
+                return false;
+            }
+            BytesRead += cBytesRead;
+            if (BytesRead < NumberOfBytesToRead)
+            {
+                NetorkStream.BeginRead(Buffer, BytesRead, NumberOfBytesToRead - BytesRead, tCallback, this);
+                return false;
+            }
+            return true;
+        }
     
 
         /// <summary>
