@@ -288,17 +288,17 @@ namespace DortaTix
         private void mTestTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             mTestTimer.Stop();
-            AddNewRecievedMessage(new IBusMessage((byte)0x80, (byte)0xBF, new[] { (byte)17, Convert.ToByte(1) }.ToList()));
+            AddNewRecievedMessage(new IBusMessage(0x80, 0xBF, new[] { (byte)17, Convert.ToByte(1) }.ToList()));
             Thread.Sleep(5000);
-            AddNewRecievedMessage(new IBusMessage((byte)0x68, (byte)0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
+            AddNewRecievedMessage(new IBusMessage(0x68, 0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
             Thread.Sleep(19000);
-            AddNewRecievedMessage(new IBusMessage((byte)0x68, (byte)0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
+            AddNewRecievedMessage(new IBusMessage(0x68, 0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
             Thread.Sleep(19000 + 1500);
-            AddNewRecievedMessage(new IBusMessage((byte)0x68, (byte)0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
+            AddNewRecievedMessage(new IBusMessage(0x68, 0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
             Thread.Sleep(25000 + 500);
-            AddNewRecievedMessage(new IBusMessage((byte)0x68, (byte)0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
+            AddNewRecievedMessage(new IBusMessage(0x68, 0x18, new[] { (byte)0x38, Convert.ToByte(0), Convert.ToByte(0) }.ToList()));
             Thread.Sleep(25000);
-            AddNewRecievedMessage(new IBusMessage((byte)0x80, (byte)0xBF, new[] { (byte)17, Convert.ToByte(0) }.ToList()));
+            AddNewRecievedMessage(new IBusMessage(0x80, 0xBF, new[] { (byte)17, Convert.ToByte(0) }.ToList()));
         }
 
         #region BackgroundWorker
@@ -780,14 +780,14 @@ namespace DortaTix
             var listRet = new List<JobSendMessage>();
 
             var data = new List<byte>();
-            data.Add((byte)0x39);
-            data.Add((byte)0x07);
-            data.Add((byte)0x98);
-            data.Add((byte)0x00);
-            data.Add((byte)0x40);
-            data.Add((byte)0x00);
-            data.Add((byte)0x07);
-            data.Add((byte)0x99);
+            data.Add(0x39);
+            data.Add(0x07);
+            data.Add(0x98);
+            data.Add(0x00);
+            data.Add(0x40);
+            data.Add(0x00);
+            data.Add(0x07);
+            data.Add(0x99);
 
             var msg = new IBusMessage(eIbusController.CdChanger, eIbusController.RAD, data);
             listRet.Add(new JobSendMessage(msg, "M7F1 answer", senderInfo));
@@ -802,26 +802,26 @@ namespace DortaTix
             var listRet = new List<JobSendMessage>();
 
             var data = new List<byte>();
-            data.Add((byte)0x39);
+            data.Add(0x39);
             if (_piIsPlay || forcePlay)
             {
                 // These two bytes differ for the playing and stopped states; all the other bytes
                 // of the status frame stay the same.
-                data.Add((byte)2);
-                data.Add((byte)9);
+                data.Add(2);
+                data.Add(9);
                 remark = "play";
             }
             else
             {
-                data.Add((byte)0);
-                data.Add((byte)2);
+                data.Add(0);
+                data.Add(2);
                 remark = "not playing";
             }
 
-            data.Add((byte)0);
-            data.Add((byte)0x80);
-            data.Add((byte)0);
-            data.Add((byte)0x06);
+            data.Add(0);
+            data.Add(0x80);
+            data.Add(0);
+            data.Add(0x06);
             data.Add(_trackCounter);//track
 
             // The reset runs after the track number has been added, so one message can still carry

@@ -105,7 +105,7 @@ namespace DortaTix
         private void ReadConfig()
         {
             string senderInfo = this.GetType() + "." + MethodBase.GetCurrentMethod().Name;
-            Logger.Log(new DradeRix.LogMessage("Start loading Config", eLogLvl.eDEBUG, senderInfo));
+            Logger.Log(new LogMessage("Start loading Config", eLogLvl.eDEBUG, senderInfo));
 
             var configXML = new XmlDocument();
 

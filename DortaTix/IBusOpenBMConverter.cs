@@ -2,7 +2,6 @@ namespace DortaTix
 {
     using System;
     using System.Collections.Generic;
-    using System.Linq;
 
     using DradeRix;
 
@@ -36,11 +35,9 @@ namespace DortaTix
             retval.Add(0);
             retval.Add(0);
 
-            List<byte> buffer = retval.ToList();
+            retval.AddRange(data);
 
-            buffer.AddRange(data);
-
-            return buffer.ToArray();
+            return retval.ToArray();
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System.IO.Ports;
 using DradeRix;
 
 namespace DortaTix
@@ -6,5 +5,5 @@ namespace DortaTix
     /// <summary>
     /// Handler for status changes, with the sender and its arguments.
     /// </summary>
-    public delegate void PiStatusEvenHandler(object tSender, PiStatusEventArgs tArgs);
+    public delegate void PiStatusEventHandler(object tSender, PiStatusEventArgs tArgs);
 }

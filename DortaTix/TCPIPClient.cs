@@ -468,8 +468,7 @@ namespace DortaTix
             }
             // The session port is read little-endian from bytes 4 and 5 of the 8-byte reply, so
             // bytes 0x1F, 0x10 give 0x10*0x100 + 0x1F = 4127.
-            var cPort = cBuffer[5]*0x100 + cBuffer[4];
-            return cPort;
+            return cBuffer[5]*0x100 + cBuffer[4];
         }
 
         #endregion

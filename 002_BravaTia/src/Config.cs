@@ -279,7 +279,7 @@ namespace BravaTia
 		/// <summary>
 		/// Event raised if one of the player states changes
 		/// </summary>
-		public event PiStatusEvenHandler OnPiStatusChanged;
+		public event PiStatusEventHandler OnPiStatusChanged;
 
 		/// <summary>
 		/// raises the OnPlayerChanged event
