@@ -71,10 +71,10 @@ namespace BravaTia
             if (defaultActions != null)
             {
                 // --- ActionPdcHandling
-                XmlNode pdcNode = null;
+                XmlNode sectionNode = null;
                 ActionObcHandling obcActionObjc;
 
-                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "PDC", ref pdcNode), "PDC", pdcNode))
+                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "PDC", ref sectionNode), "PDC", sectionNode))
                 {
                     // These defaults apply whenever Threshold or TimeOut is missing or unreadable.
                     int threshold = 30;
@@ -84,12 +84,12 @@ namespace BravaTia
 
                     // active starts at false, so a section without a readable active flag builds
                     // nothing.
-                    HandleConfig(XMLHelper.FirstChild(pdcNode, "active", ref active), "active", active);
+                    HandleConfig(XMLHelper.FirstChild(sectionNode, "active", ref active), "active", active);
                     // --- only build action when active
                     if (active)
                     {
-                        HandleConfig(XMLHelper.Read(pdcNode, "Threshold", ref threshold), "Threshold", threshold);
-                        HandleConfig(XMLHelper.Read(pdcNode, "TimeOut", ref timeout), "TimeOut", timeout);
+                        HandleConfig(XMLHelper.Read(sectionNode, "Threshold", ref threshold), "Threshold", threshold);
+                        HandleConfig(XMLHelper.Read(sectionNode, "TimeOut", ref timeout), "TimeOut", timeout);
 
                         ActionPdcHandling actionPdc = new ActionPdcHandling(addJobToList, Config.SSHAddress, Config.PiUser, Config.PiPassword, threshold, timeout);
 
@@ -103,24 +103,24 @@ namespace BravaTia
                     }
                 }
                 // --- ActionComfortBlink
-                pdcNode = null;
-                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "ComfortBlink", ref pdcNode), "ComfortBlink", pdcNode))
+                sectionNode = null;
+                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "ComfortBlink", ref sectionNode), "ComfortBlink", sectionNode))
                 {
                     bool active = false;
                     int blinkinTime = 2100;
                     int corneringTime = 0;
 
-                    HandleConfig(XMLHelper.FirstChild(pdcNode, "active", ref active), "active", active);
+                    HandleConfig(XMLHelper.FirstChild(sectionNode, "active", ref active), "active", active);
                     // BlinkinTime and CorneringTime are read even when the action stays inactive;
                     // the values are then unused.
-                    HandleConfig(XMLHelper.Read(pdcNode, "BlinkinTime", ref blinkinTime), "BlinkinTime", blinkinTime);
-                    HandleConfig(XMLHelper.Read(pdcNode, "CorneringTime", ref corneringTime), "CorneringTime", corneringTime);
+                    HandleConfig(XMLHelper.Read(sectionNode, "BlinkinTime", ref blinkinTime), "BlinkinTime", blinkinTime);
+                    HandleConfig(XMLHelper.Read(sectionNode, "CorneringTime", ref corneringTime), "CorneringTime", corneringTime);
 
                     // --- only build action when active
                     if (active)
                     {
-                        ActionComfortBlink actionLock = new ActionComfortBlink(addJobToList, Config.CarModel, blinkinTime, corneringTime);
-                        actionList.Add(actionLock);
+                        ActionComfortBlink actionComfortBlink = new ActionComfortBlink(addJobToList, Config.CarModel, blinkinTime, corneringTime);
+                        actionList.Add(actionComfortBlink);
                     }
                 }
                 // --- ActionObcHandling
@@ -131,21 +131,21 @@ namespace BravaTia
                 actionList.Add(obcActionObjc);
 
                 // --- ActionLightShow
-                pdcNode = null;
-                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "LightShow", ref pdcNode), "LightShow", pdcNode))
+                sectionNode = null;
+                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "LightShow", ref sectionNode), "LightShow", sectionNode))
                 {
                     bool onCarClose = false;
                     bool onCarOpen = false;
                     bool active = false;
                     int enableTimeFactor = 1;
 
-                    HandleConfig(XMLHelper.FirstChild(pdcNode, "active", ref active), "active", active);
+                    HandleConfig(XMLHelper.FirstChild(sectionNode, "active", ref active), "active", active);
                     // --- only build action when active
                     if(active)
                     {
-                        HandleConfig(XMLHelper.FirstChild(pdcNode, "OnCarClose", ref onCarClose), "OnCarClose", onCarClose);
-                        HandleConfig(XMLHelper.FirstChild(pdcNode, "OnCarOpen", ref onCarOpen), "OnCarOpen", onCarOpen);
-                        HandleConfig(XMLHelper.Read(pdcNode, "EnableTimeFactor", ref enableTimeFactor), "EnableTimeFactor", enableTimeFactor);
+                        HandleConfig(XMLHelper.FirstChild(sectionNode, "OnCarClose", ref onCarClose), "OnCarClose", onCarClose);
+                        HandleConfig(XMLHelper.FirstChild(sectionNode, "OnCarOpen", ref onCarOpen), "OnCarOpen", onCarOpen);
+                        HandleConfig(XMLHelper.Read(sectionNode, "EnableTimeFactor", ref enableTimeFactor), "EnableTimeFactor", enableTimeFactor);
 
                         ActionLightShow actionLightShow = new ActionLightShow(addJobToList, Config.CarModel, enableTimeFactor, onCarOpen, onCarClose);
 
@@ -155,19 +155,19 @@ namespace BravaTia
                     }
                 }
                 // --- ActionExpandMirrors
-                pdcNode = null;
-                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "ExpandMirrors", ref pdcNode), "ExpandMirrors", pdcNode))
+                sectionNode = null;
+                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "ExpandMirrors", ref sectionNode), "ExpandMirrors", sectionNode))
                 {
                     bool onCarClose = false;
                     bool onCarOpen = false;
                     bool active = false;
 
-                    HandleConfig(XMLHelper.FirstChild(pdcNode, "active", ref active), "active", active);
+                    HandleConfig(XMLHelper.FirstChild(sectionNode, "active", ref active), "active", active);
                     // --- only build action when active
                     if(active)
                     {
-                        HandleConfig(XMLHelper.FirstChild(pdcNode, "OnCarClose", ref onCarClose), "OnCarClose", onCarClose);
-                        HandleConfig(XMLHelper.FirstChild(pdcNode, "OnCarOpen", ref onCarOpen), "OnCarOpen", onCarOpen);
+                        HandleConfig(XMLHelper.FirstChild(sectionNode, "OnCarClose", ref onCarClose), "OnCarClose", onCarClose);
+                        HandleConfig(XMLHelper.FirstChild(sectionNode, "OnCarOpen", ref onCarOpen), "OnCarOpen", onCarOpen);
 
                         ActionExpandMirrors actionML = new ActionExpandMirrors(addJobToList, Config.CarModel, onCarOpen, onCarClose);
 
@@ -177,19 +177,19 @@ namespace BravaTia
                     }
                 }
                 // --- ActionCollapseMirrors
-                pdcNode = null;
-                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "CollapseMirrors", ref pdcNode), "CollapseMirrors", pdcNode))
+                sectionNode = null;
+                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "CollapseMirrors", ref sectionNode), "CollapseMirrors", sectionNode))
                 {
                     bool onCarClose = false;
                     bool onCarOpen = false;
                     bool active = false;
 
-                    HandleConfig(XMLHelper.FirstChild(pdcNode, "active", ref active), "active", active);
+                    HandleConfig(XMLHelper.FirstChild(sectionNode, "active", ref active), "active", active);
                     // --- only build action when active
                     if (active)
                     {
-                        HandleConfig(XMLHelper.FirstChild(pdcNode, "OnCarClose", ref onCarClose), "OnCarClose", onCarClose);
-                        HandleConfig(XMLHelper.FirstChild(pdcNode, "OnCarOpen", ref onCarOpen), "OnCarOpen", onCarOpen);
+                        HandleConfig(XMLHelper.FirstChild(sectionNode, "OnCarClose", ref onCarClose), "OnCarClose", onCarClose);
+                        HandleConfig(XMLHelper.FirstChild(sectionNode, "OnCarOpen", ref onCarOpen), "OnCarOpen", onCarOpen);
 
                         ActionCollapseMirrors actionML = new ActionCollapseMirrors(addJobToList, Config.CarModel, onCarOpen, onCarClose);
 
@@ -199,19 +199,19 @@ namespace BravaTia
                     }
                 }
                 // --- ActionLockUnlockCarAtSpeed
-                pdcNode = null;
-                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "LockUnlockCarAtSpeed", ref pdcNode), "LockUnlockCarAtSpeed", pdcNode))
+                sectionNode = null;
+                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "LockUnlockCarAtSpeed", ref sectionNode), "LockUnlockCarAtSpeed", sectionNode))
                 {
                     int thresoldClose = 30;
                     int thresoldOpen = 30;
                     bool active = false;
 
-                    HandleConfig(XMLHelper.FirstChild(pdcNode, "active", ref active), "active", active);
+                    HandleConfig(XMLHelper.FirstChild(sectionNode, "active", ref active), "active", active);
                     // --- only build action when active
                     if(active)
                     {
-                        HandleConfig(XMLHelper.Read(pdcNode, "ThresoldClose", ref thresoldClose), "ThresoldClose", thresoldClose);
-                        HandleConfig(XMLHelper.Read(pdcNode, "ThresoldOpen", ref thresoldOpen), "ThresoldOpen", thresoldOpen);
+                        HandleConfig(XMLHelper.Read(sectionNode, "ThresoldClose", ref thresoldClose), "ThresoldClose", thresoldClose);
+                        HandleConfig(XMLHelper.Read(sectionNode, "ThresoldOpen", ref thresoldOpen), "ThresoldOpen", thresoldOpen);
 
                         // --- build the action
                         ActionLockUnlockCarAtSpeed actionLock = new ActionLockUnlockCarAtSpeed(addJobToList, Config.CarModel, thresoldClose, thresoldOpen);
@@ -222,7 +222,7 @@ namespace BravaTia
                         BindingHelper.Bind(Config.Instance, "CarIsUnlocked", actionLock, "CarIsUnlocked");
 
                         bool useIgnitionControl = false;
-                        HandleConfig(XMLHelper.FirstChild(pdcNode, "OpenIgnitionOFF", ref useIgnitionControl), "OpenIgnitionOFF", useIgnitionControl);
+                        HandleConfig(XMLHelper.FirstChild(sectionNode, "OpenIgnitionOFF", ref useIgnitionControl), "OpenIgnitionOFF", useIgnitionControl);
 
                         // --- add ignition state if set in if
                         if (useIgnitionControl)
@@ -234,12 +234,12 @@ namespace BravaTia
                     }
                 }
                 // --- ActionPreHeaterHandling
-                pdcNode = null;
-                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "PreHeater", ref pdcNode), "PreHeater", pdcNode))
+                sectionNode = null;
+                if (HandleConfig(XMLHelper.FirstChild(defaultActions, "PreHeater", ref sectionNode), "PreHeater", sectionNode))
                 {
                     bool active = false;
 
-                    HandleConfig(XMLHelper.FirstChild(pdcNode, "active", ref active), "active", active);
+                    HandleConfig(XMLHelper.FirstChild(sectionNode, "active", ref active), "active", active);
                     // --- only build action when active
                     if(active)
                     {
@@ -260,7 +260,7 @@ namespace BravaTia
                 {
                     string actionName = "NotDefined";
                     List<Condition> enableConditionList = new List<Condition>();
-                    List<Condition> diableConditionList = new List<Condition>();
+                    List<Condition> disableConditionList = new List<Condition>();
                     List<iJob> jobList = new List<iJob>();
 
                     // --- temp listNode
@@ -270,7 +270,7 @@ namespace BravaTia
                         // --- get EnableConditionList
                         && HandleConfig(XMLHelper.FirstChild(customAction, "EnableConditionList", ref listNode), "EnableConditionList", listNode)
                         // --- get EnableConditions
-                        && HandleConfig(GetCoditionList(listNode, ref enableConditionList), "Conditions", enableConditionList)
+                        && HandleConfig(GetConditionList(listNode, ref enableConditionList), "Conditions", enableConditionList)
                         )
                     {
                         // listNode is reset before each lookup so that a failed FirstChild cannot
@@ -279,7 +279,7 @@ namespace BravaTia
                         // --- get DisableConditionList
                         if (!HandleConfig(XMLHelper.FirstChild(customAction, "DisableConditionList", ref listNode), "DisableConditionList", listNode)
                             // --- get DisableConditions
-                            || HandleConfig(GetCoditionList(listNode, ref diableConditionList), "Conditions", diableConditionList)
+                            || HandleConfig(GetConditionList(listNode, ref disableConditionList), "Conditions", disableConditionList)
                             )
                         {
                             listNode = null;
@@ -300,7 +300,7 @@ namespace BravaTia
                                 else
                                 {
                                     // --- no fails add new CustomAction
-                                    actionList.Add(new CustomAction(actionName, addJobToList, jobList, enableConditionList, diableConditionList));
+                                    actionList.Add(new CustomAction(actionName, addJobToList, jobList, enableConditionList, disableConditionList));
                                 }
                             }
                         }
@@ -442,7 +442,7 @@ namespace BravaTia
             return true;
         }
 
-        private bool GetCoditionList(XmlNode tConditionListNode, ref List<Condition> tConditionList)
+        private bool GetConditionList(XmlNode tConditionListNode, ref List<Condition> tConditionList)
         {
             // A null node or list fails the read; an empty list node succeeds with no conditions.
             if (tConditionListNode == null || tConditionList == null)
@@ -460,18 +460,18 @@ namespace BravaTia
                     HandleConfig(XMLHelper.FirstChild(cNode, "IBusMessage", ref tNode), "IBusMessage", tNode);
                     // Conditions that fail to build are skipped without error, so the list can end
                     // up shorter than the XML, or empty.
-                    if (GetConditionFromFromXMLNode(tNode, ref cond))
+                    if (GetConditionFromXMLNode(tNode, ref cond))
                     {
                         tConditionList.Add(cond);
                     }
                 }
-                // --- PorpertyCondition
+                // --- PropertyCondition
                 else if (XMLHelper.ChildExists(cNode, "Property"))
                 {
                     HandleConfig(XMLHelper.FirstChild(cNode, "Property", ref tNode), "Property", tNode);
                     // Property conditions currently never yield a Condition, so such entries are
                     // silently dropped.
-                    if (GetConditionFromPorpertyName(cNode.FirstChild, ref cond))
+                    if (GetConditionFromPropertyName(cNode.FirstChild, ref cond))
                     {
                         tConditionList.Add(cond);
                     }
@@ -485,7 +485,7 @@ namespace BravaTia
             return true;
         }
 
-        private bool GetConditionFromPorpertyName(XmlNode tPropertyNode, ref Condition tCondition)
+        private bool GetConditionFromPropertyName(XmlNode tPropertyNode, ref Condition tCondition)
         {
             return false;
         }
@@ -493,7 +493,7 @@ namespace BravaTia
         /// <summary>
         /// Wraps a parsed IBus message as a Condition; tCondition is left unchanged on failure.
         /// </summary>
-        private bool GetConditionFromFromXMLNode(XmlNode tIBusMessageNode, ref Condition tCondition)
+        private bool GetConditionFromXMLNode(XmlNode tIBusMessageNode, ref Condition tCondition)
         {
 
 
@@ -572,7 +572,7 @@ namespace BravaTia
                 {
                     foreach (XmlNode byteLine in rawBData)
                     {
-                        byte rawB = default(byte);
+                        byte rawB = 0;
                         if (!HandleConfig(XMLHelper.ReadInnerXml(byteLine, "BYTE", ref rawB), "BYTE", rawB))
                         {
                             allComplete = false;

@@ -93,7 +93,7 @@ namespace BravaTia
 				{
 					// Fixed message header, sent before every text chunk.
 					byteArray = new List<byte>() { 0x23, 0x62, 0x30, 0x07 };
-					byteArray.AddRange(Encoding.ASCII.GetBytes(value.Remove(maxLength)).ToList());
+					byteArray.AddRange(Encoding.ASCII.GetBytes(value.Remove(maxLength)));
 					(sender as BackgroundWorker).ReportProgress(0, new LogMessage("send: '" + value.Remove(maxLength) + "'", eLogLvl.eDEBUG, loggingIdentifierString));
 					AddJobToQueue(new JobSendMessage(new IBusMessage(eIbusController.RAD, eIbusController.IKE, byteArray, "send: " + value.Remove(maxLength)), "", "", ePrio.eHigh));
 					// Moving the start forward by one character makes the text scroll left.
@@ -102,7 +102,7 @@ namespace BravaTia
 				}
 				(sender as BackgroundWorker).ReportProgress(0, new LogMessage("send: '" + value + "'", eLogLvl.eDEBUG, loggingIdentifierString));
 				byteArray = new List<byte>() { 0x23, 0x62, 0x30, 0x07 };
-				byteArray.AddRange(Encoding.ASCII.GetBytes(value).ToList());
+				byteArray.AddRange(Encoding.ASCII.GetBytes(value));
 				AddJobToQueue(new JobSendMessage(new IBusMessage(eIbusController.RAD, eIbusController.IKE, byteArray, "send: " + value), "", "", ePrio.eHigh));
 				// The final position stays shown five times longer than a scroll step before the
 				// next queued string starts.

@@ -23,7 +23,7 @@ namespace BravaTia {
    public class Logic: ConfigBase, iLogic {
       #region ATTRIBUTES
       public String CLASS_NAME = "";
-      private bool _rotatorKnowPressedLong = false;
+      private bool _rotatorKnobPressedLong = false;
       private readonly iHardwareController _hardwareController;
       private readonly CdChangerEmulator _cdChangerEmulator;
       private LogicTest _logicTest;
@@ -233,7 +233,7 @@ namespace BravaTia {
                case eTelegram.eBMRotatorKnobPressedLong:
                   // The flag is set before the PiIsActive check, so the release that follows is
                   // swallowed even when the player is inactive.
-                  _rotatorKnowPressedLong = true;
+                  _rotatorKnobPressedLong = true;
                   if(!Config.PiIsActive) break;
                   FireOnNewControl(new ControlEventArgs(eControls.eContextMenu));
                   continue;
@@ -243,10 +243,10 @@ namespace BravaTia {
                   // A long press sets the flag and is followed by a short-press message on
                   // release. That short message is then swallowed, so a long press rewinds without
                   // also fast forwarding, and the flag is reset for the next press.
-                  if(!_rotatorKnowPressedLong && Config.PiIsActive) {
+                  if(!_rotatorKnobPressedLong && Config.PiIsActive) {
                      FireOnNewControl(new ControlEventArgs(eControls.eSelect));
                   }
-                  _rotatorKnowPressedLong = false;
+                  _rotatorKnobPressedLong = false;
                   continue;
             
 
@@ -387,8 +387,8 @@ namespace BravaTia {
                case eTelegram.eSpeedAndRpm:
                   // Data[1] is scaled by 2 (for example, 50 becomes 100), and Data[2] is scaled by
                   // 100 (for example, 30 becomes 3000).
-                  Config.Speed = Convert.ToInt32(tIBusMessage.Data[1] * 2);
-                  Config.Velocity = Convert.ToInt32(((Int16)tIBusMessage.Data[2]) * 100);
+                  Config.Speed = tIBusMessage.Data[1] * 2;
+                  Config.Velocity = tIBusMessage.Data[2] * 100;
                   break;
 
                case eTelegram.eIgnitionOff:
@@ -489,7 +489,7 @@ namespace BravaTia {
                      // start-up value, so any navi or earlier OBC date keeps precedence. This
                      // branch returns without setting the clock, and the date is applied with the
                      // next time message.
-                     if(_year == 1989) {
+                     if(_year == Texts.StartUpDate) {
                         _year = Convert.ToInt32(Encoding.ASCII.GetString(iBusMessage.Data.ToArray(), 9, 4));
                         _month = Convert.ToInt32(Encoding.ASCII.GetString(iBusMessage.Data.ToArray(), 6, 2));
                         _day = Convert.ToInt32(Encoding.ASCII.GetString(iBusMessage.Data.ToArray(), 3, 2));
@@ -505,7 +505,7 @@ namespace BravaTia {
             if(_hardwareController.SetDateAndTime(new DateTime(_year, _month, _day, _hour, _min, 0))) {
                Logger.Log(new LogMessage("DONE - Set Date", eLogLvl.eINFO1, senderInfo));
             } else {
-               Logger.Log(new LogMessage(String.Format("Error Set Date. --> Try next Time"), eLogLvl.eERROR, senderInfo));
+               Logger.Log(new LogMessage("Error Set Date. --> Try next Time", eLogLvl.eERROR, senderInfo));
             }
          });
 
