@@ -135,7 +135,7 @@ namespace BravaTia {
          JSONHandler tJSONHandler = new JSONHandler();
          iAction tAction = _actionList.FirstOrDefault(x => x.GetType() ==  typeof(ActionObcHandling));
          if (tAction != null && tAction is ActionObcHandling) {
-            tJSONHandler.AddJSONAction(new JSONAction(((ActionObcHandling) tAction).ExcecuteMethode, "OBC"));
+            tJSONHandler.AddJSONAction(new JSONAction(((ActionObcHandling) tAction).ExecuteMethode, "OBC"));
          }
          tJSONHandler.AddJSONAction(new JSONAction(_messageFactory.SendStringJSON, "IKE"));
 

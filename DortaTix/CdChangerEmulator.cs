@@ -606,7 +606,7 @@ namespace DortaTix
 
             var streamObject = (AsyncIBusMessageResult)asyncResult.AsyncState;
 
-            NetworkStream netStream = streamObject.NetorkStream;
+            NetworkStream netStream = streamObject.NetworkStream;
 
             // A short read goes on into the same buffer, so the header is handled once the full 8
             // bytes are in. When the relay closed the session the receive chain ends, and the next

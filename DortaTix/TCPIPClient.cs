@@ -320,7 +320,7 @@ namespace DortaTix
             }
             var cMethodeName = CLASS_NAME + ".HandleRecievedHeader";
             var cAsyncIBusMessageResult = (AsyncIBusMessageResult) (asyncResult.AsyncState);
-            var cNetworkStream = cAsyncIBusMessageResult.NetorkStream;
+            var cNetworkStream = cAsyncIBusMessageResult.NetworkStream;
 
             // A short read goes on into the same buffer, so the header is handled once all 8 bytes
             // are in. A closed session ends the receive chain, and the next ping meets the broken

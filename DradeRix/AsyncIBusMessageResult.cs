@@ -20,7 +20,7 @@ namespace DradeRix
         {
             if (networkStream == null) throw new ArgumentNullException("networkStream");
             if (ibusMessage == null) throw new ArgumentNullException("ibusMessage");
-            NetorkStream = networkStream;
+            NetworkStream = networkStream;
             IBusMessage = ibusMessage;
             // A non-positive count is stored as -1, so callers can test for "no fixed length"
             // instead of zero.
@@ -34,7 +34,7 @@ namespace DradeRix
         /// <summary>
         /// Set once in the constructor and never null; both constructors reject a null stream.
         /// </summary>
-        public NetworkStream NetorkStream { get; private set; }
+        public NetworkStream NetworkStream { get; private set; }
         public iIBusMessage IBusMessage { get; private set; }
         public int NumberOfBytesToRead { get; private set; }
         public byte[] Buffer { get; set; }
@@ -55,7 +55,7 @@ namespace DradeRix
             int cBytesRead;
             try
             {
-                cBytesRead = NetorkStream.EndRead(tAsyncResult);
+                cBytesRead = NetworkStream.EndRead(tAsyncResult);
             }
             catch (Exception)
             {
@@ -68,7 +68,7 @@ namespace DradeRix
             BytesRead += cBytesRead;
             if (BytesRead < NumberOfBytesToRead)
             {
-                NetorkStream.BeginRead(Buffer, BytesRead, NumberOfBytesToRead - BytesRead, tCallback, this);
+                NetworkStream.BeginRead(Buffer, BytesRead, NumberOfBytesToRead - BytesRead, tCallback, this);
                 return false;
             }
             return true;

@@ -29,16 +29,15 @@ namespace DradeRix
                 }
             };
 
-            // Reverse direction: the variable names are swapped, but the value read from target is
-            // written to source.
+            // Reverse direction: the value read from target is written to source.
             target.PropertyChanged += (s, a) =>
             {
-                var targetValue = sourceProperty.GetValue(source, null);
-                var sourceValue = targetProperty.GetValue(target, null);
+                var sourceValue = sourceProperty.GetValue(source, null);
+                var targetValue = targetProperty.GetValue(target, null);
 
-                if (!object.Equals(targetValue, sourceValue))
+                if (!object.Equals(sourceValue, targetValue))
                 {
-                    sourceProperty.SetValue(source, sourceValue, null);
+                    sourceProperty.SetValue(source, targetValue, null);
                 }
             };
         }

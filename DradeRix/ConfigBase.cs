@@ -1,7 +1,6 @@
 using System.Xml;
 using DradeRix.CommonStrings;
 using DradeRix.Enum;
-using System.Security.Cryptography;
 
 namespace DradeRix
 {

@@ -93,8 +93,7 @@ namespace DradeRix
 
             //External Files openbm-gateway.log
 
-            var openbmlogfilepath = "/home/GarravanInterface/Log/";
-            var openbmlogfile = String.Concat(openbmlogfilepath, "openbm-gateway.log");
+            var openbmlogfile = String.Concat(_logFilePath, "openbm-gateway.log");
             if (File.Exists(openbmlogfile))
             {
                 FileInfo objFile = new FileInfo(openbmlogfile);

@@ -302,8 +302,8 @@ namespace DradeRix.Action {
             return value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("`", "\\`");
         }
 
-        public string ExcecuteMethode(string methodeName, string paramz) {
-            string senderInfo = CLASS_NAME + ".ExcecuteMethode";
+        public string ExecuteMethode(string methodeName, string paramz) {
+            string senderInfo = CLASS_NAME + ".ExecuteMethode";
             // The parameter is trimmed so that names with surrounding spaces still match the
             // exact-case labels below.
             paramz = paramz.Trim();
@@ -313,15 +313,15 @@ namespace DradeRix.Action {
                 case "Refresh":
                     return RefreshObcValues(paramz);
                 case "Reset":
-                    return ResethObcValues(paramz);
+                    return ResetObcValues(paramz);
             }
             // Unknown method names return "ERROR". Unknown parameters within a known method still
             // return "OK" or a cached value.
             return "ERROR";
         }
 
-        private string ResethObcValues(string obcValue) {
-            string senderInfo = CLASS_NAME + ".ResethObcValues";
+        private string ResetObcValues(string obcValue) {
+            string senderInfo = CLASS_NAME + ".ResetObcValues";
             switch (obcValue) {
                 case "OBC_CONS1":
                     AddJobToQueue(
@@ -440,7 +440,7 @@ namespace DradeRix.Action {
         }
 
         private string RefreshObcValues(string obcValue) {
-            string senderInfo = CLASS_NAME + ".ResethObcValues";
+            string senderInfo = CLASS_NAME + ".ResetObcValues";
             string returnValue = "OK";
             // This returns the last cached value with its unit while a fresh request is queued.
             // The new value arrives later through CheckCondition. Names without a sensor, such as

@@ -35,7 +35,7 @@ namespace DradeRix.CarModel
             string senderInfo = CLASS_NAME + ".LightShow";
             // The same data list is handed to every message in the loop, so all repetitions share
             // one byte sequence.
-            List<iJob> low = new List<iJob>();
+            List<iJob> jobList = new List<iJob>();
             List<byte> data = new List<byte>();
             data.Add(0x0C);
             data.Add(0x00);
@@ -61,12 +61,12 @@ namespace DradeRix.CarModel
                 // 19000 ms each; for example, 3 executions give send, wait, send, wait, send.
                 if (i > 1)
                 {
-                    low.Add(new JobWait(senderInfo, 19000));
+                    jobList.Add(new JobWait(senderInfo, 19000));
                 }
                 // Zero or a negative factor skips the loop and returns an empty list.
-                low.Add(new JobSendMessage(new IBusMessage(eIbusController.DIS, eIbusController.LCM, data, i + " Time Light On: vorn: Nebel, blinker, Standlicht, hinten: Standlicht, blinker, Kennzeichen leuchte"), string.Empty, senderInfo));
+                jobList.Add(new JobSendMessage(new IBusMessage(eIbusController.DIS, eIbusController.LCM, data, i + " Time Light On: vorn: Nebel, blinker, Standlicht, hinten: Standlicht, blinker, Kennzeichen leuchte"), string.Empty, senderInfo));
             }
-            return low;
+            return jobList;
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace DradeRix.CarModel
 
             // The data bytes are built but never wrapped in a job, so the returned list is always
             // empty.
-            List<iJob> low = new List<iJob>();
+            List<iJob> jobList = new List<iJob>();
             List<byte> data = new List<byte>();
             data.Add(0x0C);
             data.Add(0x00);
@@ -92,7 +92,7 @@ namespace DradeRix.CarModel
             data.Add(0x00);
             data.Add(0x00);
 
-            return low;
+            return jobList;
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace DradeRix.CarModel
             string senderInfo = CLASS_NAME + ".CollapseMirrors";
 
             // The leading 200 ms wait delays the first telegram after any jobs queued ahead of it.
-            List<iJob> low = new List<iJob> { new JobWait(senderInfo, 200) };
+            List<iJob> jobList = new List<iJob> { new JobWait(senderInfo, 200) };
             //Data: 0x0C, 0x01, 0x31, 0x01   0x0C, 0x02, 0x31, 0x01
             List<byte> data = new List<byte>();
             // The second byte picks the side (0x01 here, 0x02 for the second message), and the
@@ -112,22 +112,22 @@ namespace DradeRix.CarModel
             data.Add(0x01);
             data.Add(0x31);
             data.Add(0x01);
-            low.Add(new JobSendMessage(
+            jobList.Add(new JobSendMessage(
                 new IBusMessage(eIbusController.DIS, eIbusController.GEN,
                 data, "Collapse mirror left"), string.Empty, senderInfo));
 
             // 600 ms separates the left and right telegrams so the two commands are sent apart.
-            low.Add(new JobWait(senderInfo, 600));
+            jobList.Add(new JobWait(senderInfo, 600));
             //Message2
             data = new List<byte>();
             data.Add(0x0C);
             data.Add(0x02);
             data.Add(0x31);
             data.Add(0x01);
-            low.Add(new JobSendMessage(
+            jobList.Add(new JobSendMessage(
                 new IBusMessage(eIbusController.DIS, eIbusController.GEN,
                 data, "Collapse mirror right"), string.Empty, senderInfo));
-            return low;
+            return jobList;
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace DradeRix.CarModel
             string senderInfo = CLASS_NAME + ".ExpandMirrors";
 
             // Same timing as CollapseMirrors: 200 ms lead, then left, 600 ms, then right.
-            List<iJob> low = new List<iJob> { new JobWait(senderInfo, 200) };
+            List<iJob> jobList = new List<iJob> { new JobWait(senderInfo, 200) };
             //Data: 0x0C, 0x01, 0x30, 0x01       0x0C, 0x02, 0x30, 0x01
             List<byte> data = new List<byte>();
             // It differs from CollapseMirrors only in the third byte, 0x30 instead of 0x31.
@@ -146,20 +146,20 @@ namespace DradeRix.CarModel
             data.Add(0x01);
             data.Add(0x30);
             data.Add(0x01);
-            low.Add(new JobSendMessage(
+            jobList.Add(new JobSendMessage(
                 new IBusMessage(eIbusController.DIS, eIbusController.GEN,
                 data, "Expand mirror left"), string.Empty, senderInfo));
-            low.Add(new JobWait(senderInfo, 600));
+            jobList.Add(new JobWait(senderInfo, 600));
             //Message2
             data = new List<byte>();
             data.Add(0x0C);
             data.Add(0x02);
             data.Add(0x30);
             data.Add(0x01);
-            low.Add(new JobSendMessage(
+            jobList.Add(new JobSendMessage(
                 new IBusMessage(eIbusController.DIS, eIbusController.GEN,
                 data, "Expand mirror right"), string.Empty, senderInfo));
-            return low;
+            return jobList;
         }
 
         /// <summary>
@@ -171,7 +171,7 @@ namespace DradeRix.CarModel
             string senderInfo = CLASS_NAME + ".LockDoors";
 
             // Returns exactly one send job with no waits.
-            List<iJob> low = new List<iJob>();
+            List<iJob> jobList = new List<iJob>();
             List<byte> data = new List<byte>();
             // This second allocation replaces the list created on the line above.
             data = new List<byte>();
@@ -179,11 +179,11 @@ namespace DradeRix.CarModel
             data.Add(0x34);
             data.Add(0x01);
 
-            low.Add(new JobSendMessage(
+            jobList.Add(new JobSendMessage(
                 new IBusMessage(eIbusController.DIS, eIbusController.GEN,
                 data, "Lock Doors"), string.Empty, senderInfo));
 
-            return low;
+            return jobList;
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace DradeRix.CarModel
             string senderInfo = CLASS_NAME + ".UnlockDoors";
 
             // Returns exactly one send job with no waits.
-            List<iJob> low = new List<iJob>();
+            List<iJob> jobList = new List<iJob>();
             List<byte> data = new List<byte>();
             // This second allocation replaces the list created on the line above.
             data = new List<byte>();
@@ -203,11 +203,11 @@ namespace DradeRix.CarModel
             data.Add(0x03);
             data.Add(0x01);
 
-            low.Add(new JobSendMessage(
+            jobList.Add(new JobSendMessage(
                 new IBusMessage(eIbusController.DIS, eIbusController.GEN,
                 data, "UnLock Doors"), string.Empty, senderInfo));
 
-            return low;
+            return jobList;
         }
 
         /// <summary>

@@ -72,19 +72,19 @@ namespace DradeRix.JSON
                 JSONRequest jsonRequest;
                 lock (_jsonRequestQueue)
                     jsonRequest = _jsonRequestQueue.Dequeue();
-                foreach (string param in jsonRequest.ParamzsList)
+                foreach (string param in jsonRequest.ParamsList)
                 {
                     (sender as System.ComponentModel.BackgroundWorker).ReportProgress(0, new LogMessage($"do Action: '{jsonRequest.ClassName}.{jsonRequest.MethodeName}' with parameter: '{param}'", eLogLvl.eINFO1, methodeName));
                     string result = _funcToDo(jsonRequest.MethodeName, param);
 
                     (sender as System.ComponentModel.BackgroundWorker).ReportProgress(0, new LogMessage($"done Action: '{jsonRequest.ClassName}.{jsonRequest.MethodeName}', got result from Action: '{(result != "" ? result : "none")}'", eLogLvl.eINFO1, methodeName));
-                    (sender as System.ComponentModel.BackgroundWorker).ReportProgress(0, (object)$"got Result: {result} for param: {param}");
+                    (sender as System.ComponentModel.BackgroundWorker).ReportProgress(0, $"got Result: {result} for param: {param}");
                     jsonRequest.AddResult(result);
 
                 }
-                (sender as System.ComponentModel.BackgroundWorker).ReportProgress(0, (object)jsonRequest.Answer());
+                (sender as System.ComponentModel.BackgroundWorker).ReportProgress(0, jsonRequest.Answer());
             }
-            e.Result = (object)"finished JSONreguest --> ready to start over ";
+            e.Result = "finished JSONreguest --> ready to start over ";
         }
         private void WorkerOnProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
         {
@@ -194,7 +194,7 @@ namespace DradeRix.JSON
         public string ClassName { get; private set; }
         public string Url { get; private set; }
         public string MethodeName { get; private set; }
-        public List<string> ParamzsList { get; private set; }
+        public List<string> ParamsList { get; private set; }
         public int ID { get; private set; }
         public System.Net.HttpListenerResponse Response { get; private set; }
 
@@ -214,23 +214,23 @@ namespace DradeRix.JSON
             }
             Logger.Log(new LogMessage($"Info: '{url}'", eLogLvl.eINFO0, methodeName));
             url = url.Replace(" ", string.Empty);
-            string buffer1 = "Error", buffer2 = "Error";
-            List<string> buffer3;
-            int buffer4 = -1;
+            string methodName = "Error", className = "Error";
+            List<string> paramsList;
+            int id = -1;
             // The three parses run in this order and stop at the first failure. On failure none of
-            // the properties are set, so Response and ParamzsList stay null, and Answer or the
+            // the properties are set, so Response and ParamsList stay null, and Answer or the
             // worker would then fail on them.
             if (
-                JSONHelper.TryClassAndMethodeName(url, out buffer2, out buffer1)
-                && JSONHelper.TryParamsList(url, out buffer3)
-                && JSONHelper.TryID(url, out buffer4)
+                JSONHelper.TryClassAndMethodeName(url, out className, out methodName)
+                && JSONHelper.TryParamsList(url, out paramsList)
+                && JSONHelper.TryID(url, out id)
                 )
             {
                 Url = url;
-                ClassName = buffer2;
-                MethodeName = buffer1;
-                ParamzsList = buffer3;
-                ID = buffer4;
+                ClassName = className;
+                MethodeName = methodName;
+                ParamsList = paramsList;
+                ID = id;
                 Response = context.Response;
             }
         }
@@ -255,7 +255,7 @@ namespace DradeRix.JSON
                 {
                     answerString += ", ";
                 }
-                answerString += $@"""{EscapeJsonString(ParamzsList[i])}"", ""{EscapeJsonString(_resultList[i])}""";
+                answerString += $@"""{EscapeJsonString(ParamsList[i])}"", ""{EscapeJsonString(_resultList[i])}""";
             }
             answerString += $@"], ""id"": ""{ID}""" + '}';
             byte[] buffer = System.Text.Encoding.UTF8.GetBytes(answerString);

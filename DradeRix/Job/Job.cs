@@ -7,7 +7,7 @@ namespace DradeRix.Job
         /// <summary>
         /// An empty working info is replaced by "send " followed by the control name.
         /// </summary>
-        public JobExecuteControl(eControls surfaceControl, string workingInfo = "", string gerneralInfo = "", ePrio prio = ePrio.eLow) : base(workingInfo == "" ? ($"send {surfaceControl}") : workingInfo, gerneralInfo, prio)
+        public JobExecuteControl(eControls surfaceControl, string workingInfo = "", string generalInfo = "", ePrio prio = ePrio.eLow) : base(workingInfo == "" ? ($"send {surfaceControl}") : workingInfo, generalInfo, prio)
         {
             SurfaceControl = surfaceControl;
         }
@@ -39,7 +39,7 @@ namespace DradeRix.Job
         /// An empty working info is replaced by "send " followed by the message's custom name. A
         /// null message throws here.
         /// </summary>
-        public JobSendMessage(iIBusMessage iBusMessage, string workingInfo = "", string gerneralInfo = "", ePrio prio = ePrio.eLow) : base(workingInfo == "" ? ($"send {iBusMessage.CustomName}") : workingInfo, gerneralInfo, prio)
+        public JobSendMessage(iIBusMessage iBusMessage, string workingInfo = "", string generalInfo = "", ePrio prio = ePrio.eLow) : base(workingInfo == "" ? ($"send {iBusMessage.CustomName}") : workingInfo, generalInfo, prio)
         {
             IBusMessage = iBusMessage;
         }
