@@ -72,7 +72,7 @@ namespace BravaTia
             {
                 // --- ActionPdcHandling
                 XmlNode sectionNode = null;
-                ActionObcHandling obcActionObjc;
+                ActionObcHandling actionObc;
 
                 if (HandleConfig(XMLHelper.FirstChild(defaultActions, "PDC", ref sectionNode), "PDC", sectionNode))
                 {
@@ -125,10 +125,10 @@ namespace BravaTia
                 }
                 // --- ActionObcHandling
 
-                obcActionObjc = new ActionObcHandling(addJobToList, Config.CarModel, Config.SSHAddress, Config.PiUser, Config.PiPassword);
+                actionObc = new ActionObcHandling(addJobToList, Config.CarModel, Config.SSHAddress, Config.PiUser, Config.PiPassword);
 
-                BindingHelper.BindOneWay(Config.Instance, "PiIsActive", obcActionObjc, "PiIsActive");
-                actionList.Add(obcActionObjc);
+                BindingHelper.BindOneWay(Config.Instance, "PiIsActive", actionObc, "PiIsActive");
+                actionList.Add(actionObc);
 
                 // --- ActionLightShow
                 sectionNode = null;
