@@ -214,21 +214,21 @@ namespace DradeRix.JSON
             }
             Logger.Log(new LogMessage($"Info: '{url}'", eLogLvl.eINFO0, methodeName));
             url = url.Replace(" ", string.Empty);
-            string methodName = "Error", className = "Error";
+            string requestMethodeName = "Error", className = "Error";
             List<string> paramsList;
             int id = -1;
             // The three parses run in this order and stop at the first failure. On failure none of
             // the properties are set, so Response and ParamsList stay null, and Answer or the
             // worker would then fail on them.
             if (
-                JSONHelper.TryClassAndMethodeName(url, out className, out methodName)
+                JSONHelper.TryClassAndMethodeName(url, out className, out requestMethodeName)
                 && JSONHelper.TryParamsList(url, out paramsList)
                 && JSONHelper.TryID(url, out id)
                 )
             {
                 Url = url;
                 ClassName = className;
-                MethodeName = methodName;
+                MethodeName = requestMethodeName;
                 ParamsList = paramsList;
                 ID = id;
                 Response = context.Response;
