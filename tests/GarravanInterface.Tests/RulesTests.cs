@@ -145,6 +145,8 @@ namespace GarravanInterface.Tests
             SpinWait.SpinUntil(() => { lock (tQueued) return tQueued.Count == 1; }, 3000);
             Assert.Single(tQueued);
             Assert.Equal(eControls.ePlay, ((JobExecuteControl)tQueued[0]).SurfaceControl);
+            // The first run ends before the next enable, so that enable starts a run of its own.
+            Thread.Sleep(300);
 
             // A disable during the wait stops the run before its control.
             tAction.CheckCondition(Frame("F0 3B 48 33"));
